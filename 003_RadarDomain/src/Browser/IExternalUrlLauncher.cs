@@ -1,0 +1,6 @@
+namespace Radar.Domain.Browser;
+
+public interface IExternalUrlLauncher
+{
+    Task OpenAsync(string url, CancellationToken cancellationToken);
+}

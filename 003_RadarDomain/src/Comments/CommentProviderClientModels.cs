@@ -1,0 +1,29 @@
+using Radar.Domain.PullRequests;
+using Radar.Domain.Settings;
+
+namespace Radar.Domain.Comments;
+
+public interface ISourceControlCommentPostingClient
+{
+    SourceControlProviderType SourceProviderType { get; }
+
+    Task<CommentPostingCapability> GetCapabilityAsync(
+        PullRequestRef pullRequest,
+        CommentPostingSettings settings,
+        CancellationToken cancellationToken);
+
+    Task<SourceControlCommentPostingResponse> PostCommentAsync(
+        PullRequestRef pullRequest,
+        CommentPostingPlanItem item,
+        CancellationToken cancellationToken);
+}
+
+public sealed record SourceControlCommentPostingResponse(
+    string? ProviderCommentId,
+    string? ProviderThreadId,
+    Uri? ProviderCommentUrl);
+
+public sealed record SourceControlPostCommentResponse(
+    string? CommentId,
+    string? ThreadId,
+    Uri? CommentUrl);

@@ -1,0 +1,14 @@
+namespace Radar.Domain.Comments;
+
+public interface ICommentPostingWorkflowService
+{
+    Task<CommentPostingPlan> BuildPlanAsync(
+        CommentPostingRequest request,
+        IReadOnlyList<CommentDraft> drafts,
+        CancellationToken cancellationToken);
+
+    Task<CommentPostingResult> PostAsync(
+        CommentPostingRequest request,
+        IReadOnlyList<CommentDraft> drafts,
+        CancellationToken cancellationToken);
+}

@@ -1,0 +1,13 @@
+using Radar.Domain.PullRequests;
+
+namespace Radar.Domain.Comments;
+
+public interface ISourceControlCommentPostingRegistry
+{
+    Task<CommentPostingCapability> GetCapabilityAsync(
+        PullRequestRef pullRequest,
+        CommentPostingSettings settings,
+        CancellationToken cancellationToken);
+
+    ISourceControlCommentPostingClient? TryGetClient(PullRequestRef pullRequest);
+}

@@ -1,0 +1,6 @@
+namespace Radar.Domain.GenAI;
+
+public interface IGenAiProviderCatalogue
+{
+    Task<IReadOnlyList<GenAiProviderDescriptor>> GetAvailableProvidersAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,3 @@
+namespace Radar.Domain.GenAI;
+
+public sealed record ReviewModelMessage(string Role, string Content);

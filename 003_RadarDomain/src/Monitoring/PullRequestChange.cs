@@ -1,0 +1,5 @@
+using Radar.Domain.PullRequests;
+
+namespace Radar.Domain.Monitoring;
+
+public sealed record PullRequestChange(PullRequestSummary PullRequest, PullRequestChangeKind Kind);

@@ -1,0 +1,6 @@
+namespace Radar.Domain.Onboarding;
+
+public interface ILocalProviderDetector
+{
+    Task<IReadOnlyList<LocalProviderProbeResult>> DetectAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,7 @@
+namespace Radar.Domain.Onboarding;
+
+public enum LocalProviderKind
+{
+    LmStudio,
+    Ollama
+}

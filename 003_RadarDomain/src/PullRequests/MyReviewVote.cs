@@ -1,0 +1,11 @@
+namespace Radar.Domain.PullRequests;
+
+public enum MyReviewVote
+{
+    Approved,
+    ApprovedWithSuggestions,
+    WaitingForAuthor,
+    ChangesRequested,
+    Rejected,
+    Commented
+}

@@ -1,0 +1,23 @@
+using Radar.Domain.Settings;
+
+namespace Radar.Domain.Reviews;
+
+public enum ReviewChunkPurpose
+{
+    Summary,
+    DeepReviewCandidate,
+    DeepReview,
+    ConsolidationInput
+}
+
+public enum ReviewCoverageLevel
+{
+    DeepReviewed,
+    Summarised,
+    TriageOnly,
+    MetadataOnly,
+    Excluded,
+    Truncated,
+    Unavailable,
+    NotProcessed
+}

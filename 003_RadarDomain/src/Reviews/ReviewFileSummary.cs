@@ -1,0 +1,2 @@
+namespace Radar.Domain.Reviews;
+public sealed record ReviewFileSummary(string FilePath, string ChunkId, string Summary, bool IsSuccessful, string? ErrorCode, string? ErrorMessage);

@@ -1,0 +1,8 @@
+namespace Radar.Domain.Reviews;
+
+public enum ReviewFindingVerificationVerdict
+{
+    Confirmed,
+    Refuted,
+    CannotVerify
+}

@@ -1,0 +1,3 @@
+namespace Radar.Domain.Reviews;
+
+public sealed record ReviewPreviewMessage(string Code, string Severity, string Message, string Detail);

@@ -1,0 +1,3 @@
+namespace Radar.Domain.Reviews;
+
+public sealed record ReviewPreviewResult(bool IsFound, ReviewPreviewModel? Preview, IReadOnlyList<ReviewPreviewMessage> Messages);

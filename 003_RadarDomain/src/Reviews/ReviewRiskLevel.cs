@@ -1,0 +1,10 @@
+namespace Radar.Domain.Reviews;
+
+public enum ReviewRiskLevel
+{
+    Unknown,
+    Low,
+    Medium,
+    High,
+    Critical
+}

@@ -1,0 +1,6 @@
+namespace Radar.Domain.Secrets;
+
+public interface ISecretRedactor
+{
+    string Redact(string value);
+}

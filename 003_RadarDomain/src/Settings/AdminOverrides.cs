@@ -1,0 +1,5 @@
+namespace Radar.Domain.Settings;
+
+public sealed record AdminOverrides(
+    IReadOnlyDictionary<string, bool> LockedFields,
+    int? PolicyVersion = null);

@@ -1,0 +1,7 @@
+namespace Radar.Domain.Settings;
+
+public interface ISettingsPathProvider
+{
+    string SettingsFilePath { get; }
+    string SecretFilePath { get; }
+}

@@ -1,0 +1,6 @@
+namespace Radar.Domain.Settings;
+
+public sealed record OutputSettings(
+    string Folder,
+    string FileNamePattern,
+    bool IncludePromptMetadata);

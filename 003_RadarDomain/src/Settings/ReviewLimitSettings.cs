@@ -1,0 +1,6 @@
+namespace Radar.Domain.Settings;
+
+public sealed record ReviewLimitSettings(
+    int MaxFiles,
+    int MaxCharactersPerFileDiff,
+    int MaxTotalPromptCharacters);

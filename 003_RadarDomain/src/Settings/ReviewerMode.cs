@@ -1,0 +1,8 @@
+namespace Radar.Domain.Settings;
+
+public enum ReviewerMode
+{
+    AssignedToMe,
+    AssignedToTeam,
+    RepositoryScope
+}

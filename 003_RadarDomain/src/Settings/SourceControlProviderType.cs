@@ -1,0 +1,7 @@
+namespace Radar.Domain.Settings;
+
+public enum SourceControlProviderType
+{
+    AzureDevOps,
+    GitHub
+}
