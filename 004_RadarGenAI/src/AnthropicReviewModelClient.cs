@@ -139,7 +139,7 @@ public sealed class AnthropicReviewModelClient : IReviewModelClient
             response.IsSuccess,
             _settings.Name,
             GenAiProviderType.Anthropic,
-            _settings.Model,
+            _settings.Model ?? string.Empty,
             response.Duration,
             response.IsSuccess ? "Provider test succeeded." : response.Error?.Message ?? "Provider test failed.",
             response.Usage,
@@ -150,14 +150,14 @@ public sealed class AnthropicReviewModelClient : IReviewModelClient
 
     public ReviewModelCapabilities GetCapabilities()
         => new(
-            SupportsStreaming: true,
+            SupportsChat: true,
+            SupportsStreaming: false,
+            SupportsJsonMode: false,
             SupportsStructuredOutput: false,
-            SupportsJsonMode: true,
-            SupportsSystemMessages: false,
-            SupportsTemperature: true,
-            SupportsMaxOutputTokens: false,
-            MaxContextTokens: _settings.ContextWindow,
-            Warnings: ["Uses the Anthropic native /v1/messages API. JSON output is requested via prompting."]);
+            SupportsUsageReporting: true,
+            IsLocal: ProviderSafety.IsLocalUrl(_settings.BaseUrl),
+            ContextWindow: _settings.ContextWindow,
+            Notes: ["Uses the Anthropic native /v1/messages API. JSON output is requested via prompting."]);
 
     /// <summary>
     /// Anthropic's typed error body is documented:
@@ -180,13 +180,20 @@ public sealed class AnthropicReviewModelClient : IReviewModelClient
             {
                 var errorType = error.TryGetProperty("type", out var typeElement) ? typeElement.GetString() : null;
                 var message = error.TryGetProperty("message", out var messageElement) ? messageElement.GetString() : null;
-                if (!string.IsNullOrWhiteSpace(message))
+                // The shared mapper may already carry the same text; add it once.
+                if (!string.IsNullOrWhiteSpace(message) &&
+                    !mapped.Message.Contains(message, StringComparison.Ordinal))
                 {
                     return mapped with
                     {
                         Message = mapped.Message + " Anthropic: " + message,
                         ProviderErrorType = errorType ?? mapped.ProviderErrorType
                     };
+                }
+
+                if (errorType is not null && mapped.ProviderErrorType is null)
+                {
+                    return mapped with { ProviderErrorType = errorType };
                 }
             }
         }

@@ -10,21 +10,21 @@ public sealed class AzureOpenAiReviewModelClient : OpenAiCompatibleReviewModelCl
     private const string DefaultResponsesApiVersion = "2025-04-01-preview";
 
     public AzureOpenAiReviewModelClient(ReviewModelClientOptions options)
-        : base(options, Domain.Settings.GenAiProviderType.AzureOpenAiCompatible)
+        : base(options, Domain.Settings.GenAiProviderType.AzureOpenAi)
     {
     }
 
     public override ReviewModelCapabilities GetCapabilities()
     {
         return new ReviewModelCapabilities(
-            SupportsStreaming: true,
-            SupportsStructuredOutput: false,
+            SupportsChat: true,
+            SupportsStreaming: false,
             SupportsJsonMode: true,
-            SupportsSystemMessages: true,
-            SupportsTemperature: true,
-            SupportsMaxOutputTokens: false,
-            MaxContextTokens: Settings.ContextWindow,
-            Warnings: new[]
+            SupportsStructuredOutput: false,
+            SupportsUsageReporting: true,
+            IsLocal: ProviderSafety.IsLocalUrl(Settings.BaseUrl),
+            ContextWindow: Settings.ContextWindow,
+            Notes: new[]
             {
                 UsesResponsesEndpoint
                     ? "Uses the Azure OpenAI Responses API endpoint from the base URL."

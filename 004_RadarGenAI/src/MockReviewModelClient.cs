@@ -17,8 +17,9 @@ public sealed class MockReviewModelClient : IReviewModelClient
     {
         cancellationToken.ThrowIfCancellationRequested();
         var stopwatch = Stopwatch.StartNew();
-        var pullRequestId = request.Metadata.TryGetValue("pullRequestId", out var id) ? id : string.Empty;
-        var text = request.Metadata.TryGetValue("workflow", out var workflow) && string.Equals(workflow, "authorOpinion", StringComparison.OrdinalIgnoreCase)
+        var metadata = request.Metadata ?? new Dictionary<string, string>();
+        var pullRequestId = metadata.TryGetValue("pullRequestId", out var id) ? id : string.Empty;
+        var text = metadata.TryGetValue("workflow", out var workflow) && string.Equals(workflow, "authorOpinion", StringComparison.OrdinalIgnoreCase)
             ? AuthorOpinion(pullRequestId)
             : pullRequestId == "148217" ? CatalogCacheReview() : GenericReview();
         return Task.FromResult(new ReviewModelResponse(
@@ -329,7 +330,7 @@ public sealed class MockReviewModelClient : IReviewModelClient
     public Task<ProviderConnectivityTestResult> TestConnectionAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(new ProviderConnectivityTestResult(true, _settings.Name, _settings.Type, _settings.Model, TimeSpan.Zero, "Mock provider is available.", new ReviewModelUsage(0, 0, 0), GetCapabilities(), null, DateTimeOffset.UtcNow));
+        return Task.FromResult(new ProviderConnectivityTestResult(true, _settings.Name, _settings.Type, _settings.Model ?? string.Empty, TimeSpan.Zero, "Mock provider is available.", new ReviewModelUsage(0, 0, 0), GetCapabilities(), null, DateTimeOffset.UtcNow));
     }
 
     public ReviewModelCapabilities GetCapabilities() => new(true, false, true, true, true, true, _settings.ContextWindow, ["Deterministic offline provider."]);

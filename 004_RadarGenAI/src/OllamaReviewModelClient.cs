@@ -119,7 +119,7 @@ public sealed class OllamaReviewModelClient : IReviewModelClient
                 started.Elapsed,
                 ProviderHttpErrorMapper.RequestFailed(
                     exception,
-                    localBaseUrl: true));
+                    includeEndpointHint: true));
         }
         catch (JsonException)
         {
@@ -155,10 +155,10 @@ public sealed class OllamaReviewModelClient : IReviewModelClient
             cancellationToken);
 
         return new ProviderConnectivityTestResult(
-            Success: response.IsSuccess,
+            IsSuccess: response.IsSuccess,
             ProviderName: _settings.Name,
-            Provider: GenAiProviderType.Ollama,
-            Model: _settings.Model,
+            ProviderType: GenAiProviderType.Ollama,
+            ModelOrDeployment: _settings.Model ?? string.Empty,
             Duration: response.Duration,
             Message: response.IsSuccess
                 ? "Provider test succeeded."
@@ -170,12 +170,12 @@ public sealed class OllamaReviewModelClient : IReviewModelClient
     }
 
     public ReviewModelCapabilities GetCapabilities() => new(
-        SupportsStreaming: true,
-        SupportsTools: false,
-        SupportsStrictJsonResponseFormat: false,
-        RequiresAzureApiVersion: false,
-        SupportsDeploymentNames: false,
-        LocalOnly: true,
+        SupportsChat: true,
+        SupportsStreaming: false,
+        SupportsJsonMode: false,
+        SupportsStructuredOutput: false,
+        SupportsUsageReporting: true,
+        IsLocal: ProviderSafety.IsLocalUrl(_settings.BaseUrl ?? "http://localhost:11434"),
         ContextWindow: _settings.ContextWindow,
         Notes: new[]
         {

@@ -47,7 +47,9 @@ public class OpenAiCompatibleReviewModelClient : IReviewModelClient
         var sendReasoningEffortNone = disableThinking
             && (IsOllamaEndpoint || ProviderType == GenAiProviderType.LmStudio);
 
-        var reasoningModel = ProviderType == GenAiProviderType.AzureOpenAi
+        // OpenAI's reasoning models (o-series, GPT-5) reject max_tokens and a custom
+        // temperature. Azure has its own client; this covers the OpenAI type itself.
+        var reasoningModel = ProviderType is GenAiProviderType.OpenAi or GenAiProviderType.AzureOpenAi
             && OpenAiReasoningModels.IsReasoningModel(request.Model);
         var maxOutputTokens = request.MaxOutputTokens ?? Settings.MaxOutputTokens;
 
@@ -249,15 +251,12 @@ public class OpenAiCompatibleReviewModelClient : IReviewModelClient
     }
 
     public virtual ReviewModelCapabilities GetCapabilities() => new(
-        SupportsStreaming: true,
-        SupportsTools: false,
-        SupportsStrictJsonResponseFormat:
-            ProviderType == GenAiProviderType.OpenAiCompatible
-            || ProviderType == GenAiProviderType.LmStudio
-            || ProviderType == GenAiProviderType.AzureOpenAi,
-        RequiresAzureApiVersion: ProviderType == GenAiProviderType.AzureOpenAi,
-        SupportsDeploymentNames: true,
-        LocalOnly: ProviderSafety.IsLocalUrl(Settings.BaseUrl),
+        SupportsChat: true,
+        SupportsStreaming: false,
+        SupportsJsonMode: ProviderType != GenAiProviderType.LmStudio,
+        SupportsStructuredOutput: ProviderType == GenAiProviderType.LmStudio,
+        SupportsUsageReporting: true,
+        IsLocal: ProviderSafety.IsLocalUrl(Settings.BaseUrl),
         ContextWindow: Settings.ContextWindow,
         Notes: new[]
         {
@@ -420,10 +419,10 @@ public class OpenAiCompatibleReviewModelClient : IReviewModelClient
 
     protected ProviderConnectivityTestResult ToTestResult(ReviewModelResponse response)
         => new(
-            Success: response.IsSuccess,
+            IsSuccess: response.IsSuccess,
             ProviderName: response.ProviderName,
-            Provider: ProviderType,
-            Model: Settings.DeploymentName ?? Settings.Model,
+            ProviderType: ProviderType,
+            ModelOrDeployment: Settings.DeploymentName ?? Settings.Model ?? string.Empty,
             Duration: response.Duration,
             Message: response.IsSuccess
                 ? "Provider test succeeded."
@@ -439,7 +438,7 @@ public class OpenAiCompatibleReviewModelClient : IReviewModelClient
         TimeSpan duration,
         ReviewModelError error) => new(
             IsSuccess: false,
-            Content: null,
+            Content: string.Empty,
             Usage: null,
             Error: error,
             ProviderName: providerName,

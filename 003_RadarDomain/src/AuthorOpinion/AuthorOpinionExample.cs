@@ -1,12 +1,5 @@
 namespace Radar.Domain.AuthorOpinion;
 
-public enum AuthorOpinionExampleType
-{
-    None = 0,
-    ExistingCodePattern = 1,
-    SuggestedCodeExample = 2
-}
-
 /// <summary>
 /// A recommendation's concrete example, flagged by <see cref="IsIllustrative"/> when it only
 /// illustrates the suggested change.

@@ -18,11 +18,6 @@ public sealed record AuthorOpinionPreviewResult(
     AuthorOpinionPreviewModel? Preview,
     IReadOnlyList<ReviewPreviewMessage> Messages);
 
-public sealed record AuthorOpinionFileActionResult(
-    bool Succeeded,
-    string? Message,
-    string? Path);
-
 public sealed record AuthorOpinionRerunRequest(
     string SourceOpinionId,
     PullRequestRef PullRequest,
@@ -35,17 +30,6 @@ public sealed record AuthorOpinionRerunRequest(
 public interface IAuthorOpinionPreviewService
 {
     Task<AuthorOpinionPreviewResult> LoadAsync(
-        string opinionId,
-        CancellationToken cancellationToken);
-}
-
-public interface IAuthorOpinionFileActionService
-{
-    Task<AuthorOpinionFileActionResult> OpenFileAsync(
-        string opinionId,
-        CancellationToken cancellationToken);
-
-    Task<AuthorOpinionFileActionResult> OpenFolderAsync(
         string opinionId,
         CancellationToken cancellationToken);
 }

@@ -2,5 +2,5 @@ namespace Radar.Domain.Browser;
 
 public interface IExternalUrlLauncher
 {
-    Task OpenAsync(string url, CancellationToken cancellationToken);
+    Task OpenAsync(string url, CancellationToken cancellationToken = default);
 }

@@ -23,8 +23,13 @@ public sealed record CommentDraft(
     bool IsSelectedByDefault,
     CommentDraftSafetyMetadata SafetyMetadata,
     IReadOnlyList<CommentDraftValidationMessage> Messages,
-    ReviewFindingEvidence Evidence = null,
-    bool IncludeEvidenceInCopiedText = false);
+    ReviewFindingEvidence? Evidence = null,
+    bool IncludeEvidenceInCopiedText = false)
+{
+    public bool IsPostable => !string.IsNullOrWhiteSpace(SuggestedComment) || !string.IsNullOrWhiteSpace(Body) && !SafetyMetadata.ContainsPotentialSecret;
+
+    public bool IsEligibleForPosting => IsCopyReady && !IsSpeculative && !SafetyMetadata.ContainsUnsupportedLineReference;
+}
 
 public sealed record CommentDraftGroup(
     string GroupKey,

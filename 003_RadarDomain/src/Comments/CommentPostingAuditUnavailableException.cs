@@ -7,7 +7,7 @@ public sealed class CommentPostingAuditUnavailableException : Exception
 {
     public CommentPostingAuditUnavailableException(
         string auditFilePath,
-        string preservedFilePath,
+        string? preservedFilePath,
         Exception? innerException = null)
         : base(
             "Diffsift cannot verify posting history because the local audit file is unreadable. " +
@@ -20,5 +20,5 @@ public sealed class CommentPostingAuditUnavailableException : Exception
 
     public string AuditFilePath { get; }
 
-    public string PreservedFilePath { get; }
+    public string? PreservedFilePath { get; }
 }

@@ -17,13 +17,3 @@ public interface ISourceControlCommentPostingClient
         CommentPostingPlanItem item,
         CancellationToken cancellationToken);
 }
-
-public sealed record SourceControlCommentPostingResponse(
-    string? ProviderCommentId,
-    string? ProviderThreadId,
-    Uri? ProviderCommentUrl);
-
-public sealed record SourceControlPostCommentResponse(
-    string? CommentId,
-    string? ThreadId,
-    Uri? CommentUrl);

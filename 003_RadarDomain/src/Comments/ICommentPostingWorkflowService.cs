@@ -5,7 +5,7 @@ public interface ICommentPostingWorkflowService
     Task<CommentPostingPlan> BuildPlanAsync(
         CommentPostingRequest request,
         IReadOnlyList<CommentDraft> drafts,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 
     Task<CommentPostingResult> PostAsync(
         CommentPostingRequest request,

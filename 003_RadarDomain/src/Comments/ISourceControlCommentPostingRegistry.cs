@@ -7,7 +7,7 @@ public interface ISourceControlCommentPostingRegistry
     Task<CommentPostingCapability> GetCapabilityAsync(
         PullRequestRef pullRequest,
         CommentPostingSettings settings,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 
     ISourceControlCommentPostingClient? TryGetClient(PullRequestRef pullRequest);
 }

@@ -6,5 +6,5 @@ public sealed record StoreCorruptionNotice(
     string Code,
     string StoreName,
     string FilePath,
-    string PreservedFilePath,
+    string? PreservedFilePath,
     DateTimeOffset OccurredAt);

@@ -9,14 +9,3 @@ public static class GenAiDefaults
     public const int LocalContextWindow = 65_536;
     public const int FallbackContextWindow = 65_536;
 }
-
-public sealed record GenAiProviderDescriptor(
-    GenAiProviderType ProviderType,
-    string DisplayName,
-    string Description,
-    bool SupportsLocalDiscovery,
-    bool RequiresApiKey,
-    bool SupportsCustomBaseUrl,
-    bool SupportsTokenUsageMetadata,
-    bool SupportsStreaming,
-    bool SupportsStructuredOutput);

@@ -2,5 +2,5 @@ namespace Radar.Domain.GenAI;
 
 public interface IGenAiProviderCatalogue
 {
-    Task<IReadOnlyList<GenAiProviderDescriptor>> GetAvailableProvidersAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<GenAiProviderDescriptor>> GetAvailableProvidersAsync(CancellationToken cancellationToken = default);
 }

@@ -6,7 +6,7 @@ public sealed record ReviewModelRequest(
     IReadOnlyList<ReviewModelMessage> Messages,
     int? MaxOutputTokens,
     decimal? Temperature,
-    bool PreferJson,
-    string? JsonSchemaName,
-    string? JsonSchema,
-    IReadOnlyDictionary<string, string>? Metadata);
+    bool PreferJson = false,
+    string? JsonSchemaName = null,
+    string? JsonSchema = null,
+    IReadOnlyDictionary<string, string>? Metadata = null);

@@ -2,6 +2,16 @@ using Radar.Domain.PullRequests;
 
 namespace Radar.Domain.Inbox;
 
+public enum InboxItemType
+{
+    ReviewReady,
+    ReviewInProgress,
+    NewPrDetected,
+    PrUpdated,
+    ReviewFailed,
+    PrClosed
+}
+
 public sealed record InboxItem(
     string Id,
     InboxItemType Type,
@@ -31,4 +41,5 @@ public sealed record InboxItem(
     string? ModelName = null,
     string? FailureReason = null,
     string? Note = null,
-    MyReviewVote? MyVote = null);
+    MyReviewVote? MyVote = null,
+    DateTimeOffset? ArchivedAt = null);

@@ -19,9 +19,9 @@ public interface ILicenseRepository
 
 public interface ILicenseStateService
 {
-    Task<LicenseStatus> GetStatusAsync(CancellationToken cancellationToken);
-    Task<LicenseValidationResult> ApplyLicenseKeyAsync(string licenseKey, CancellationToken cancellationToken);
-    Task RemoveLicenseAsync(CancellationToken cancellationToken);
+    Task<LicenseStatus> GetStatusAsync(CancellationToken cancellationToken = default);
+    Task<LicenseValidationResult> ApplyLicenseKeyAsync(string licenseKey, CancellationToken cancellationToken = default);
+    Task RemoveLicenseAsync(CancellationToken cancellationToken = default);
     event Action StatusChanged;
 }
 

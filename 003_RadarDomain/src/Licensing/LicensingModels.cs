@@ -10,7 +10,7 @@ public sealed record LicenseStatus(
     string? Message = null)
 {
     public static LicenseStatus LicensedForThisBuild(LicensePayload? payload, DateOnly? buildReleaseDate) => new(
-        LicenseStatusKind.Licensed,
+        LicenseStatusKind.LicensedForThisBuild,
         payload,
         BuildReleaseDate: buildReleaseDate);
 
@@ -38,7 +38,7 @@ public sealed record LicenseStatus(
         Message: message);
 
     public static LicenseStatus InvalidKey(string code, string message) => new(
-        LicenseStatusKind.Invalid,
+        LicenseStatusKind.InvalidKey,
         Code: code,
         Message: message);
 }

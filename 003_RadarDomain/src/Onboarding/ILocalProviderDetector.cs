@@ -2,5 +2,5 @@ namespace Radar.Domain.Onboarding;
 
 public interface ILocalProviderDetector
 {
-    Task<IReadOnlyList<LocalProviderProbeResult>> DetectAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<LocalProviderProbeResult>> DetectAsync(CancellationToken cancellationToken = default);
 }

@@ -2,7 +2,7 @@ namespace Radar.Domain.PullRequests;
 
 public interface IPullRequestRefreshService
 {
-    Task<PullRequestRefreshResult> RefreshAsync(PullRequestQuery query, CancellationToken cancellationToken);
+    Task<PullRequestRefreshResult> RefreshAsync(PullRequestQuery query, CancellationToken cancellationToken = default);
 }
 
 public interface ISourceControlPullRequestRefreshProvider

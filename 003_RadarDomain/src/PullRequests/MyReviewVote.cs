@@ -7,5 +7,6 @@ public enum MyReviewVote
     WaitingForAuthor,
     ChangesRequested,
     Rejected,
-    Commented
+    Commented,
+    UnreviewedWithNotice
 }

@@ -27,4 +27,10 @@ public sealed record PullRequestRefreshError(
     string? TechnicalMessage,
     bool IsAuthenticationError,
     bool IsPermissionError,
-    bool CanRetry);
+    bool CanRetry)
+{
+    public PullRequestRefreshError(string code, string userMessage, string? technicalMessage = null, bool isAuthentication = false, bool isTransient = false)
+        : this(code, userMessage, technicalMessage, isAuthentication, false, isTransient)
+    {
+    }
+}

@@ -2,6 +2,6 @@ namespace Radar.Domain.Reviews;
 
 public interface IReviewFileActionService
 {
-    Task<ReviewFileActionResult> OpenFileAsync(string reviewRunId, CancellationToken cancellationToken);
+    Task<ReviewFileActionResult> OpenFileAsync(string reviewRunId, CancellationToken cancellationToken = default);
     Task<ReviewFileActionResult> OpenFolderAsync(string reviewRunId, CancellationToken cancellationToken);
 }

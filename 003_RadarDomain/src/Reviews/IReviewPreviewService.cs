@@ -2,5 +2,5 @@ namespace Radar.Domain.Reviews;
 
 public interface IReviewPreviewService
 {
-    Task<ReviewPreviewResult> LoadAsync(string reviewRunId, CancellationToken cancellationToken);
+    Task<ReviewPreviewResult> LoadAsync(string reviewRunId, CancellationToken cancellationToken = default);
 }

@@ -2,5 +2,5 @@ namespace Radar.Domain.Reviews;
 
 public interface IReviewRerunService
 {
-    Task<ReviewRerunRequest> CreateRerunRequestAsync(string reviewRunId, CancellationToken cancellationToken);
+    Task<ReviewRerunRequest> CreateRerunRequestAsync(string reviewRunId, CancellationToken cancellationToken = default);
 }

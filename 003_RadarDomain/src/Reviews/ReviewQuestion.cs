@@ -1,4 +1,3 @@
-using Radar.Domain.Findings;
 
 namespace Radar.Domain.Reviews;
 

@@ -1,6 +1,6 @@
 namespace Radar.Domain.Settings;
 
 public sealed record OutputSettings(
-    string Folder,
+    string? Folder,
     string FileNamePattern,
     bool IncludePromptMetadata);

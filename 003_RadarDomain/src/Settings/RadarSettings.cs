@@ -27,34 +27,34 @@ public static class RadarSettingsDefaults
                 new GenAiProviderSettings(
                     Name: "Mock",
                     Type: GenAiProviderType.Mock,
-                    ApiKeyCredentialKey: null,
+                    BaseUrl: null,
                     Model: "mock-reviewer-v1",
-                    Endpoint: null,
-                    ResourceName: null,
-                    MaxInputTokens: 65_536,
+                    DeploymentName: null,
+                    ApiVersion: null,
+                    ContextWindow: 65_536,
                     MaxOutputTokens: 8_192,
                     Temperature: 0.2m,
-                    RequestTimeoutSeconds: 120,
-                    ProvideUnifiedDiff: false,
-                    ProvideChangeSetJson: true,
-                    EnableStreaming: false,
+                    TimeoutSeconds: 120,
+                    CodeMayLeaveMachine: false,
+                    IsEnabled: true,
+                    UseStreaming: false,
                     new Dictionary<string, string>(),
                     null)
             ]);
 
         var output = new OutputSettings(
-            OtherApplicationFolder: GetDefaultOutputFolder(),
-            MarkdownFileNamePattern: FileNamePattern,
-            OpenOutputFolderAfterExport: true);
+            Folder: GetDefaultOutputFolder(),
+            FileNamePattern: FileNamePattern,
+            IncludePromptMetadata: true);
 
         var reviewLimits = new ReviewLimitSettings(
-            MaxChangedFiles: 50,
-            MaxDiffCharacters: 20_000,
-            MaxPackCharacters: 120_000);
+            MaxFiles: 50,
+            MaxCharactersPerFileDiff: 20_000,
+            MaxTotalPromptCharacters: 120_000);
 
         var reviewPackContext = ReviewPackContextSettings.Default;
         var sourceControl = new SourceControlSettings(
-            SelectedProviderKey: null,
+            DefaultProviderName: null,
             Providers: []);
         var commentPosting = CommentPostingSettings.Default;
         MonitoringSettings monitoring = MonitoringSettings.Default;

@@ -1,18 +1,17 @@
-using Radar.Domain.Enums;
 
 namespace Radar.Domain.Settings;
 
 public sealed record SourceControlSettings(
-    string DefaultProviderName,
+    string? DefaultProviderName,
     IReadOnlyList<SourceControlProviderSettings> Providers);
 
 public sealed record SourceControlProviderSettings(
     string Name,
     SourceControlProviderType Type,
     bool IsEnabled,
-    string BaseUrl,
-    string OrganizationOrOwner,
-    string Project,
+    string? BaseUrl,
+    string? OrganizationOrOwner,
+    string? Project,
     IReadOnlyList<SourceRepositorySettings> Repositories,
     IReadOnlyList<string> DefaultTargetBranches,
     ReviewerMode ReviewerMode,

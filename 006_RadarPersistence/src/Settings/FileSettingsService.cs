@@ -108,11 +108,11 @@ public sealed class FileSettingsService : ISettingsService
                 ? settings.AzureDevOps.RequestTimeoutSeconds
                 : defaults.AzureDevOps.RequestTimeoutSeconds
         };
-        normalized.AzureDevOps = azureDevOps;
-        normalized.ReviewPackContext = NormalizeReviewPackContext(settings.ReviewPackContext, defaults.ReviewPackContext ?? ReviewPackContextSettings.Default);
-        normalized.SourceControl = NormalizeSourceControl(settings.SourceControl, defaults.SourceControl);
-        normalized.CommentPosting = NormalizeCommentPosting(settings.CommentPosting, defaults.CommentPosting ?? CommentPostingSettings.Default);
-        normalized.Monitoring = NormalizeMonitoring(settings.Monitoring);
+        normalized = normalized with { AzureDevOps = azureDevOps };
+        normalized = normalized with { ReviewPackContext = NormalizeReviewPackContext(settings.ReviewPackContext, defaults.ReviewPackContext ?? ReviewPackContextSettings.Default) };
+        normalized = normalized with { SourceControl = NormalizeSourceControl(settings.SourceControl, defaults.SourceControl) };
+        normalized = normalized with { CommentPosting = NormalizeCommentPosting(settings.CommentPosting, defaults.CommentPosting ?? CommentPostingSettings.Default) };
+        normalized = normalized with { Monitoring = NormalizeMonitoring(settings.Monitoring) };
         return normalized;
     }
 
@@ -160,11 +160,11 @@ public sealed class FileSettingsService : ISettingsService
     {
         settings ??= defaults;
         var normalized = settings with { };
-        normalized.Providers = settings.Providers?
+        normalized = normalized with { Providers = settings.Providers?
             .Select(NormalizeSourceProvider)
             .Where(provider => !string.IsNullOrWhiteSpace(provider.Name))
             .ToList()
-            ?? new List<SourceControlProviderSettings>();
+            ?? new List<SourceControlProviderSettings>() };
         return normalized;
     }
 
@@ -202,15 +202,15 @@ public sealed class FileSettingsService : ISettingsService
     private static SourceControlProviderSettings NormalizeSourceProvider(SourceControlProviderSettings provider)
     {
         var normalized = provider with { };
-        normalized.Name = provider.Name?.Trim() ?? "";
-        normalized.BaseUrl = string.IsNullOrWhiteSpace(provider.BaseUrl) ? null : provider.BaseUrl.Trim();
-        normalized.OrganizationOrOwner = string.IsNullOrWhiteSpace(provider.OrganizationOrOwner) ? null : provider.OrganizationOrOwner.Trim();
-        normalized.Project = string.IsNullOrWhiteSpace(provider.Project) ? null : provider.Project.Trim();
-        normalized.Repositories = provider.Repositories ?? Array.Empty<SourceRepositorySettings>();
-        normalized.DefaultTargetBranches = provider.DefaultTargetBranches is { Count: > 0 } ? provider.DefaultTargetBranches : new[] { "main", "master", "develop" };
-        normalized.PageSize = provider.PageSize is >= 1 and <= 100 ? provider.PageSize : 50;
-        normalized.RequestTimeoutSeconds = provider.RequestTimeoutSeconds is >= 5 and <= 300 ? provider.RequestTimeoutSeconds : 60;
-        normalized.ExtraParameters = provider.ExtraParameters ?? new Dictionary<string, string>();
+        normalized = normalized with { Name = provider.Name?.Trim() ?? "" };
+        normalized = normalized with { BaseUrl = string.IsNullOrWhiteSpace(provider.BaseUrl) ? null : provider.BaseUrl.Trim() };
+        normalized = normalized with { OrganizationOrOwner = string.IsNullOrWhiteSpace(provider.OrganizationOrOwner) ? null : provider.OrganizationOrOwner.Trim() };
+        normalized = normalized with { Project = string.IsNullOrWhiteSpace(provider.Project) ? null : provider.Project.Trim() };
+        normalized = normalized with { Repositories = provider.Repositories ?? Array.Empty<SourceRepositorySettings>() };
+        normalized = normalized with { DefaultTargetBranches = provider.DefaultTargetBranches is { Count: > 0 } ? provider.DefaultTargetBranches : new[] { "main", "master", "develop" } };
+        normalized = normalized with { PageSize = provider.PageSize is >= 1 and <= 100 ? provider.PageSize : 50 };
+        normalized = normalized with { RequestTimeoutSeconds = provider.RequestTimeoutSeconds is >= 5 and <= 300 ? provider.RequestTimeoutSeconds : 60 };
+        normalized = normalized with { ExtraParameters = provider.ExtraParameters ?? new Dictionary<string, string>() };
         return normalized;
     }
 
@@ -223,11 +223,11 @@ public sealed class FileSettingsService : ISettingsService
                 ? settings.PollIntervalMinutes
                 : MonitoringSettings.Default.PollIntervalMinutes
         };
-        normalized.RepositoryRules = settings.RepositoryRules
+        normalized = normalized with { RepositoryRules = settings.RepositoryRules
             ?.Where(rule => !string.IsNullOrWhiteSpace(rule.RepositoryName))
             .Select(rule => rule with { RepositoryName = rule.RepositoryName.Trim() })
             .DistinctBy(rule => rule.RepositoryName, StringComparer.OrdinalIgnoreCase)
-            .ToList() ?? new List<MonitoringRepositoryRule>();
+            .ToList() ?? new List<MonitoringRepositoryRule>() };
 
         return normalized;
     }

@@ -277,14 +277,14 @@ public partial class Providers
             $"{type} (not available)",
             "This provider type is not available in this build.",
             IsLocalProvider: false,
-            RequiresApiKey: false,
-            RequiresModelSelection: false,
             RequiresBaseUrl: false,
-            SupportsModelDiscovery: false,
-            EndpointKind: null,
-            Notes: null,
+            RequiresApiKey: false,
+            RequiresModel: false,
+            RequiresDeploymentName: false,
+            DefaultBaseUrl: null,
+            DefaultModel: null,
             DefaultContextWindow: null,
-            AvailableModels: []);
+            SupportedFeatures: []);
     }
 
     private string ProviderModelLabel(ProviderEditModel provider)

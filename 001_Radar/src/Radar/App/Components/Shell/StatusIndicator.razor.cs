@@ -103,7 +103,7 @@ public class StatusIndicator : ComponentBase, IDisposable
         var providers = settings.GenAi.Providers;
         if (!RadarEnvironment.IsDevelopment)
         {
-            providers = providers.Where(p => p.Type != GenAiProviderType.MockOnly).ToList();
+            providers = providers.Where(p => p.Type != GenAiProviderType.Mock).ToList();
         }
         var provider = providers.FirstOrDefault(p => p.Name == settings.GenAi.DefaultProviderName)
                        ?? providers.FirstOrDefault(p => p.IsEnabled)

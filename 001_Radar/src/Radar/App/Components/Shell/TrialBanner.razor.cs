@@ -34,7 +34,7 @@ public class TrialBanner : ComponentBase
             return;
         }
 
-        if (_status is { Kind: LicenseStatusKind.TrialExpired or LicenseStatusKind.Expired })
+        if (_status is { Kind: LicenseStatusKind.TrialExpired })
         {
             builder.AddMarkupContent(12, "<div class=\"trial-banner trial-banner-expired\" role=\"status\"><span>Your 14-day trial has ended. History, packs, and settings stay available.</span>\r\n        <span class=\"trial-banner-divider\">·</span>\r\n        <a href=\"/settings/license\">Enter license</a></div>");
         }

@@ -1,0 +1,10 @@
+namespace Radar.App.Components.Shell;
+
+public enum BannerVariant
+{
+    Info,
+    Success,
+    Warning,
+    Danger,
+    Notice
+}

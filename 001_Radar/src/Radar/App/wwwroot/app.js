@@ -1,0 +1,6 @@
+window.radarScrollToElement = function (id) {
+    var element = document.getElementById(id);
+    if (element) {
+        element.scrollIntoView({ behavior: "smooth", block: "start" });
+    }
+};
