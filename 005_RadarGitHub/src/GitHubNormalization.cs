@@ -199,7 +199,7 @@ public static class GitHubNormalization
     /// a caller sets it, as the missing-token check does.
     /// </summary>
     private static PullRequestRefreshError Error(string code, string userMessage, bool isAuthentication = false) =>
-        new(code, userMessage, isAuthentication: isAuthentication, isTransient: true);
+        new(code, userMessage, isAuthentication: isAuthentication);
 
     private static bool IsLocalDevelopmentUri(Uri uri) =>
         uri.Scheme == Uri.UriSchemeHttp
