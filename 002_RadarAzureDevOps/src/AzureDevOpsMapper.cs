@@ -28,7 +28,7 @@ public static class AzureDevOpsMapper
             pr.CreatedBy.DisplayName ?? "Unknown author", pr.CreatedBy.UniqueName,
             AzureDevOpsNormalization.ShortBranchName(pr.SourceRefName), AzureDevOpsNormalization.ShortBranchName(pr.TargetRefName),
             pr.CreationDate, pr.ClosedDate, pr.Reviewers.Select(ToReviewerSummary).ToList(), pr.ChangedFileCount,
-            SizeFromChangedFiles(pr.ChangedFileCount), pr.Status, webUrl, PullRequestProviderSource.Live, pr.Description,
+            SizeFromChangedFiles(pr.ChangedFileCount), pr.Status, webUrl, PullRequestProviderSource.AzureDevOps, pr.Description,
             null, null, "Azure DevOps", host, null, null,
             pr.LastMergeSourceCommitId,
             pr.IsDraft,

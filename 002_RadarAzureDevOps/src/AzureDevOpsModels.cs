@@ -24,5 +24,5 @@ public sealed record AzureDevOpsConnectionSettings(string OrganizationUrl, strin
     }
 }
 
-public sealed record AzureDevOpsConnectionTestResult(bool Succeeded, int RepositoryCount, PullRequestRefreshError? Error);
+public sealed record AzureDevOpsConnectionTestResult(bool Succeeded, int RepositoryCount, PullRequestRefreshError? Error = null);
 public sealed record AzureDevOpsRepository(string Id, string Name, bool IsDisabled = false);

@@ -55,5 +55,5 @@ public static class AzureDevOpsNormalization
         return null;
     }
 
-    private static PullRequestRefreshError Error(string code, string userMessage, bool isAuthentication = false) => new(code, userMessage, null, IsAuthentication: isAuthentication);
+    private static PullRequestRefreshError Error(string code, string userMessage, bool isAuthentication = false) => new(code, userMessage, null, isAuthentication: isAuthentication);
 }

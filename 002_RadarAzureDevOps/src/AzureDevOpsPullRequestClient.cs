@@ -174,7 +174,8 @@ public sealed class AzureDevOpsPullRequestClient : IAzureDevOpsPullRequestClient
                 reviewer.Vote,
                 reviewer.IsRequired.GetValueOrDefault(),
                 reviewer.IsContainer.GetValueOrDefault())).ToList() ?? [],
-            Links: dto.Links?.Web?.Href,
+            ChangedFileCount: null,
+            WebUrl: dto.Links?.Web?.Href ?? "",
             IsDraft: dto.IsDraft,
             LastMergeSourceCommitId: dto.LastMergeSourceCommit?.CommitId);
     }
@@ -260,15 +261,15 @@ public sealed class AzureDevOpsPullRequestClient : IAzureDevOpsPullRequestClient
                 client.IsAuthenticationError,
                 client.IsPermissionError,
                 client.StatusCode is HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable),
-            HttpRequestException => new PullRequestRefreshError("ADO-NETWORK", "Diffsift could not reach Azure DevOps. Check the organisation URL and network connection.", ex.Message, IsTransient: true),
-            TimeoutException => new PullRequestRefreshError("ADO-TIMEOUT", "Azure DevOps request timed out. Try again or increase the timeout in Settings → Connections.", ex.Message, IsTransient: true),
-            TaskCanceledException => new PullRequestRefreshError("ADO-TIMEOUT", "Azure DevOps request timed out. Try again or increase the timeout in Settings → Connections.", ex.Message, IsTransient: true),
-            JsonException => new PullRequestRefreshError("ADO-JSON", "Azure DevOps returned a response Diffsift could not parse. Check the organisation URL in Settings → Connections; the application log has the full response details.", ex.Message, IsTransient: false),
+            HttpRequestException => new PullRequestRefreshError("ADO-NETWORK", "Diffsift could not reach Azure DevOps. Check the organisation URL and network connection.", ex.Message, isTransient: true),
+            TimeoutException => new PullRequestRefreshError("ADO-TIMEOUT", "Azure DevOps request timed out. Try again or increase the timeout in Settings → Connections.", ex.Message, isTransient: true),
+            TaskCanceledException => new PullRequestRefreshError("ADO-TIMEOUT", "Azure DevOps request timed out. Try again or increase the timeout in Settings → Connections.", ex.Message, isTransient: true),
+            JsonException => new PullRequestRefreshError("ADO-JSON", "Azure DevOps returned a response Diffsift could not parse. Check the organisation URL in Settings → Connections; the application log has the full response details.", ex.Message, isTransient: false),
             _ => null
         };
     }
 
-    private static string FriendlyMessage(HttpStatusCode statusCode)
+    internal static string FriendlyMessage(HttpStatusCode statusCode)
     {
         return statusCode switch
         {

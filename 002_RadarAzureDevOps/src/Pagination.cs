@@ -7,7 +7,8 @@ internal sealed record IterationDto(
     [property: System.Text.Json.Serialization.JsonPropertyName("createdDate")] DateTimeOffset? CreatedDate,
     [property: System.Text.Json.Serialization.JsonPropertyName("sourceRefCommit")] CommitRefDto? SourceRefCommit,
     [property: System.Text.Json.Serialization.JsonPropertyName("targetRefCommit")] CommitRefDto? TargetRefCommit,
-    [property: System.Text.Json.Serialization.JsonPropertyName("commits")] IReadOnlyList<CommitRefDto>? Commits);
+    [property: System.Text.Json.Serialization.JsonPropertyName("commits")] IReadOnlyList<CommitRefDto>? Commits,
+    [property: System.Text.Json.Serialization.JsonPropertyName("commonRefCommit")] CommitRefDto? CommonRefCommit = null);
 
 internal sealed record CommitRefDto(
     [property: System.Text.Json.Serialization.JsonPropertyName("commitId")] string? CommitId);

@@ -1,0 +1,8 @@
+using System.Net.Http.Headers;
+
+namespace Radar.AzureDevOps;
+
+public interface IAzureDevOpsAuthenticator
+{
+    AuthenticationHeaderValue CreateHeader(string personalAccessToken);
+}
