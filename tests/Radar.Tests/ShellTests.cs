@@ -36,4 +36,14 @@ public sealed class ShellTests : IClassFixture<RadarAppFactory>
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Equal("/", new Uri(new Uri("http://localhost"), response.Headers.Location!).AbsolutePath);
     }
+
+    [Fact]
+    public async Task SettingsPageHostsProvidersAndRulesWithTheLocalProviderStatus()
+    {
+        var html = await _factory.CreateClient().GetStringAsync("/settings");
+
+        Assert.Contains("Local only", html);
+        Assert.Contains("Configured providers", html);
+        Assert.Contains("Save rules", html);
+    }
 }

@@ -26,7 +26,7 @@ public sealed record CommentDraft(
     ReviewFindingEvidence? Evidence = null,
     bool IncludeEvidenceInCopiedText = false)
 {
-    public bool IsPostable => !string.IsNullOrWhiteSpace(SuggestedComment) || !string.IsNullOrWhiteSpace(Body) && !SafetyMetadata.ContainsPotentialSecret;
+    public bool IsPostable => (!string.IsNullOrWhiteSpace(SuggestedComment) || !string.IsNullOrWhiteSpace(Body)) && !SafetyMetadata.ContainsPotentialSecret;
 
     public bool IsEligibleForPosting => IsCopyReady && !IsSpeculative && !SafetyMetadata.ContainsUnsupportedLineReference;
 }

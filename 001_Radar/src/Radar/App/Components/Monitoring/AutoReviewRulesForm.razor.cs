@@ -120,7 +120,7 @@ public class AutoReviewRulesForm : ComponentBase {
         // Set only by a failed save. A successful save leaves it null and raises OnSaved instead.
         if (_saveMessage is not null) {
             builder.OpenElement(23, "p");
-            builder.AddAttribute(24, "class", "notice success rules-notice");
+            builder.AddAttribute(24, "class", "notice warning rules-notice");
             builder.AddContent(25, _saveMessage);
             builder.CloseElement();
         }

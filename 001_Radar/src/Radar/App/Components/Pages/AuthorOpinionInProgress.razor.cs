@@ -19,18 +19,18 @@ public partial class AuthorOpinionInProgress
     private string? _providerModel;
     private bool _codeMayLeaveMachine;
     private ReviewDepth _depth = ReviewDepth.Deep;
-    private AuthorOpinionFocus _focus = AuthorOpinionFocus.Auto;
+    private AuthorOpinionFocus _focus = AuthorOpinionFocus.Balanced;
     private AuthorOpinionGenerationResult? _result;
     private CancellationTokenSource? _generationCancellation;
     private readonly List<ProgressStage> _stages =
     [
-        new(AuthorOpinionGenerationStage.Fetch, "Fetch PR details from source provider"),
-        new(AuthorOpinionGenerationStage.Collect, "Collect changed-file context"),
-        new(AuthorOpinionGenerationStage.Prompt, "Build author-facing prompt"),
-        new(AuthorOpinionGenerationStage.Model, "Send to model"),
-        new(AuthorOpinionGenerationStage.Parse, "Parse opinion"),
-        new(AuthorOpinionGenerationStage.Markdown, "Generate Markdown opinion pack"),
-        new(AuthorOpinionGenerationStage.Output, "Write local output")
+        new(AuthorOpinionGenerationStage.FetchPullRequestDetails, "Fetch PR details from source provider"),
+        new(AuthorOpinionGenerationStage.CollectChanges, "Collect changed-file context"),
+        new(AuthorOpinionGenerationStage.BuildContextWindow, "Build author-facing prompt"),
+        new(AuthorOpinionGenerationStage.SendToModel, "Send to model"),
+        new(AuthorOpinionGenerationStage.ParseResponse, "Parse opinion"),
+        new(AuthorOpinionGenerationStage.GenerateMarkdown, "Generate Markdown opinion pack"),
+        new(AuthorOpinionGenerationStage.WriteOutput, "Write local output")
     ];
 
     [Parameter] public int PullRequestId { get; set; }
@@ -69,7 +69,7 @@ public partial class AuthorOpinionInProgress
         _providerModel = provider?.DeploymentName ?? provider?.Model ?? provider?.Type.ToString();
         _codeMayLeaveMachine = provider?.CodeMayLeaveMachine ?? false;
         _depth = Enum.TryParse<ReviewDepth>(Depth, ignoreCase: true, out var parsedDepth) ? parsedDepth : ReviewDepth.Deep;
-        _focus = Enum.TryParse<AuthorOpinionFocus>(Focus, ignoreCase: true, out var parsedFocus) ? parsedFocus : AuthorOpinionFocus.Auto;
+        _focus = Enum.TryParse<AuthorOpinionFocus>(Focus, ignoreCase: true, out var parsedFocus) ? parsedFocus : AuthorOpinionFocus.Balanced;
 
         var refresh = await PullRequestRefreshService.RefreshAsync(new PullRequestQuery());
         _pullRequest = refresh.PullRequests.FirstOrDefault(pr => pr.PullRequestId == PullRequestId);
@@ -108,8 +108,8 @@ public partial class AuthorOpinionInProgress
             _result = await AuthorOpinionWorkflow.GenerateAsync(new AuthorOpinionGenerationRequest(
                 _pullRequest,
                 _providerName!,
-                ConfirmedExternalProvider: true,
-                AllowExternalProvider: External,
+                RefreshContext: true,
+                ConfirmExternalProvider: External,
                 _depth,
                 _focus,
                 ReviewRunId,
@@ -147,7 +147,7 @@ public partial class AuthorOpinionInProgress
             return;
         }
 
-        if (progress.Stage == AuthorOpinionGenerationStage.Succeeded)
+        if (progress.Stage == AuthorOpinionGenerationStage.Completed)
         {
             foreach (var stage in _stages)
             {
@@ -192,7 +192,7 @@ public partial class AuthorOpinionInProgress
         return index == -1
             ? stage switch
             {
-                AuthorOpinionGenerationStage.Output => _stages.Count - 1,
+                AuthorOpinionGenerationStage.WriteOutput => _stages.Count - 1,
                 _ => 0
             }
             : index;

@@ -121,8 +121,7 @@ public partial class Providers
 
     private static bool SupportsJsonPreference(GenAiProviderType type)
         => type is GenAiProviderType.OpenAiCompatible or GenAiProviderType.OpenAi
-            or GenAiProviderType.AzureOpenAi or GenAiProviderType.AnthropicCompatible
-            or GenAiProviderType.Gemini;
+            or GenAiProviderType.AzureOpenAi or GenAiProviderType.Anthropic;
 
     private async Task SaveAsync()
     {
@@ -141,6 +140,7 @@ public partial class Providers
             var result = await SettingsService.SaveAsync(updated);
             _validation = result.Validation.Messages
                 .Concat(ProviderValidator.Validate(updated))
+                .Distinct()
                 .ToArray();
 
             if (result.Succeeded && !_validation.Any(message => message.Severity == "Error"))

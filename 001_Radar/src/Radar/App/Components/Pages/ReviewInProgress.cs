@@ -259,20 +259,7 @@ public class ReviewInProgress : ComponentBase
         _profileId = string.IsNullOrWhiteSpace(Profile) ? _profileId : Profile;
         _depth = Enum.TryParse<ReviewDepth>(Depth, true, out var parsedDepth) ? parsedDepth : ReviewDepth.Standard;
 
-        var refreshResult = await PullRequestRefreshService.RefreshAsync(new PullRequestQuery(
-            State: null,
-            IsDraft: null,
-            Search: null,
-            Source: null,
-            ReviewerMode: null,
-            Repository: null,
-            RepositoryId: null,
-            Page: null,
-            PageSize: null,
-            SizeBucket: null,
-            IncludeUserReactions: true,
-            ProviderSource: null,
-            ExternalId: null), CancellationToken.None);
+        var refreshResult = await PullRequestRefreshService.RefreshAsync(new PullRequestQuery(), CancellationToken.None);
         _pullRequest = refreshResult.PullRequests.FirstOrDefault(pr => pr.PullRequestId == PullRequestId);
         _loading = false;
 
@@ -314,10 +301,10 @@ public class ReviewInProgress : ComponentBase
                 new ReviewGenerationRequest(
                     PullRequest: _pullRequest,
                     ProviderName: _providerName,
-                    ProfileId: _profileId,
-                    IncludeAdditionalChecks: true,
-                    IncludeSessionMemories: true,
-                    ExternalReviewAllowed: External,
+                    ReviewProfileId: _profileId,
+                    RefreshContext: true,
+                    IncludePromptMetadata: true,
+                    ConfirmExternalProvider: External,
                     Depth: _depth,
                     Progress: progress,
                     Trigger: ReviewTrigger.Manual),

@@ -59,7 +59,7 @@ public partial class ReviewPreview
     {
         _expandedEvidence.Clear();
         var anchors = new List<string>();
-        void Index(string section, string id, string label, ReviewPackEvidence? evidence)
+        void Index(string section, string id, string label, EvidenceDisplayModel? evidence)
         {
             var anchor = EvidenceAnchor(section, id, label);
             if (InlineEvidenceRail.HasEvidence(evidence)) anchors.Add(anchor);
@@ -238,85 +238,6 @@ public partial class ReviewPreview
     private static string DraftCopyKey(CommentDraft draft) =>
         "copy-draft-" + draft.Id;
 
-    private RenderFragment<CommentDraft> CommentDraftControls => draft => builder =>
-    {
-        builder.OpenElement(0, "div");
-        builder.AddAttribute(1, "class", "comment-actions");
-
-        builder.OpenElement(2, "button");
-        builder.AddAttribute(3, "class", "button secondary");
-        builder.AddAttribute(4, "disabled", _postingBusy);
-        builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CopyTextAsync(DraftBodyFor(draft), DraftCopyKey(draft))));
-        builder.AddContent(6, CopyButtonLabel(DraftCopyKey(draft), "Copy"));
-        builder.CloseElement();
-
-        if (IsEditingDraft(draft))
-        {
-            builder.OpenElement(7, "button");
-            builder.AddAttribute(8, "class", "button secondary");
-            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ResetDraftEdit(draft)));
-            builder.AddContent(10, "Reset draft text");
-            builder.CloseElement();
-
-            builder.OpenElement(11, "button");
-            builder.AddAttribute(12, "class", "button secondary");
-            builder.AddAttribute(13, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => StopEditingDraft(draft)));
-            builder.AddContent(14, "Preview text");
-            builder.CloseElement();
-        }
-        else
-        {
-            builder.OpenElement(15, "button");
-            builder.AddAttribute(16, "class", "button secondary");
-            builder.AddAttribute(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => StartEditingDraft(draft)));
-            builder.AddContent(18, "Edit comment text");
-            builder.CloseElement();
-        }
-
-        builder.OpenElement(19, "button");
-        builder.AddAttribute(20, "class", "button");
-        builder.AddAttribute(21, "disabled", _postingBusy || !draft.IsPostable || !draft.IsEligibleForPosting);
-        builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => PrepareIndividualPostAsync(draft)));
-        builder.AddContent(23, "Post this comment…");
-        builder.CloseElement();
-
-        if (!draft.IsEligibleForPosting)
-        {
-            builder.OpenElement(24, "span");
-            builder.AddAttribute(25, "class", "muted");
-            builder.AddContent(26, "Unavailable for posting");
-            builder.CloseElement();
-        }
-
-        builder.CloseElement();
-
-        if (IsEditingDraft(draft))
-        {
-            builder.OpenComponent<OverlayEditor>(27);
-            builder.AddComponentParameter(28, "Text", DraftBodyFor(draft));
-            builder.AddComponentParameter(29, "Label", "Edit the comment that will be copied or posted.");
-            builder.AddComponentParameter(30, "TextChanged", EventCallback.Factory.Create<string>(this, value => UpdateDraftEdit(draft, value)));
-            builder.CloseComponent();
-        }
-        else
-        {
-            builder.OpenElement(31, "div");
-            builder.AddAttribute(32, "class", "comment-draft-preview");
-            builder.OpenComponent<InlineRichText>(33);
-            builder.AddComponentParameter(34, "Markdown", DraftBodyFor(draft));
-            builder.CloseComponent();
-            builder.CloseElement();
-        }
-
-        if (IsDraftEdited(draft))
-        {
-            builder.OpenElement(35, "span");
-            builder.AddAttribute(36, "class", "pill");
-            builder.AddContent(37, "Edited copy/post text");
-            builder.CloseElement();
-        }
-    };
-
     private string DraftBodyFor(CommentDraft draft) =>
         _draftEdits.TryGetValue(draft.Id, out var edited) ? edited : draft.Body;
 
@@ -357,7 +278,7 @@ public partial class ReviewPreview
         var body = DraftBodyFor(draft).Trim();
         return string.Equals(body, draft.Body, StringComparison.Ordinal)
             ? draft
-            : draft with { Body = body, SuggestedComment = body, Source = CommentDraftSource.UserEdited };
+            : draft with { Body = body, SuggestedComment = body, Source = CommentDraftSource.UserEditedDraft };
     }
 
     private IReadOnlyList<CommentDraft> EffectiveDrafts() =>
@@ -425,7 +346,7 @@ public partial class ReviewPreview
         var depth = Uri.EscapeDataString(run.Depth.ToString());
         var external = run.CodeMayHaveLeftMachine ? "&external=true" : string.Empty;
         var reviewRunId = Uri.EscapeDataString(run.Id);
-        Navigation.NavigateTo($"/pull-requests/{run.PullRequestId}/author-opinion?provider={provider}&depth={depth}&focus={AuthorOpinionFocus.Dispute}{external}&reviewRunId={reviewRunId}");
+        Navigation.NavigateTo($"/pull-requests/{run.PullRequestId}/author-opinion?provider={provider}&depth={depth}&focus={AuthorOpinionFocus.RiskFirst}{external}&reviewRunId={reviewRunId}");
     }
 
     private bool CanConfirmIndividualPost =>
@@ -514,7 +435,7 @@ public partial class ReviewPreview
     private static string AvailabilityClass(ReviewFileAvailability availability) => availability switch
     {
         ReviewFileAvailability.Available => "status-ok",
-        ReviewFileAvailability.Missing or ReviewFileAvailability.AccessDenied => "status-bad",
+        ReviewFileAvailability.Missing or ReviewFileAvailability.Unreadable => "status-bad",
         _ => "status-warning"
     };
 
@@ -556,7 +477,7 @@ public partial class ReviewPreview
     {
         var drafts = _commentDrafts
             .Select(item => item.Draft)
-            .Where(draft => draft.Kind == CommentDraftKind.InlineComment)
+            .Where(draft => draft.Kind == CommentDraftKind.Finding)
             .ToArray();
         if (!string.IsNullOrWhiteSpace(finding.Id))
         {

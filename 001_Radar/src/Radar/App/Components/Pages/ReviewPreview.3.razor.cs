@@ -25,11 +25,6 @@ public partial class ReviewPreview
     [Inject] private IReviewFileActionService FileActions { get; set; } = null!;
     [Inject] private IReviewHistoryQueryService HistoryQuery { get; set; } = null!;
     [Inject] private IReviewPreviewService PreviewService { get; set; } = null!;
-    private CommentPostingCapability? _postingCapability;
-    private bool _postingBusy;
-    private bool _confirmExternalMutation;
-    private bool _confirmFinalPost;
-    private bool _confirmRepost;
 
     private bool _loading = true;
     private ReviewPackViewModel _pack = ReviewPackViewModel.Empty;
@@ -53,7 +48,7 @@ public partial class ReviewPreview
     {
         var drafts = _commentDrafts
             .Select(item => item.Draft)
-            .Where(draft => draft.Kind == CommentDraftKind.QuestionForAuthor)
+            .Where(draft => draft.Kind == CommentDraftKind.Question)
             .ToArray();
         if (!string.IsNullOrWhiteSpace(question.Id))
         {
@@ -149,23 +144,23 @@ public partial class ReviewPreview
 
     private static string PostingTargetLabel(CommentPostingPlanItem item) => item.Target.Kind switch
     {
-        CommentPostingTargetKind.PullRequest => item.Target.FilePath is null ? "PR-level comment" : $"PR-level fallback for {item.Target.FilePath}",
-        CommentPostingTargetKind.File => $"File-level comment: {item.Target.FilePath}",
-        CommentPostingTargetKind.Line => $"{item.Target.FilePath} line {item.Target.LineNumber}",
+        CommentPostingTargetKind.PullRequestLevel => item.Target.FilePath is null ? "PR-level comment" : $"PR-level fallback for {item.Target.FilePath}",
+        CommentPostingTargetKind.FileLevel => $"File-level comment: {item.Target.FilePath}",
+        CommentPostingTargetKind.LineLevel => $"{item.Target.FilePath} line {item.Target.LineNumber}",
         _ => "Unsupported target"
     };
 
     private static string PostingResultNoticeClass(CommentPostingResultItem item) => item.Status switch
     {
-        CommentPostingStatus.Prepared => "notice success",
+        CommentPostingStatus.Posted => "notice success",
         CommentPostingStatus.Blocked => "notice danger",
         _ => "notice warning"
     };
 
     private static string PostingStatusClass(CommentPostingStatus status) => status switch
     {
-        CommentPostingStatus.Prepared => "comment-coverage-badge deep",
-        CommentPostingStatus.SkippedDuplicate or CommentPostingStatus.Blocked or CommentPostingStatus.Failed => "comment-coverage-badge warning",
+        CommentPostingStatus.Posted => "comment-coverage-badge deep",
+        CommentPostingStatus.DuplicatePrevented or CommentPostingStatus.Blocked or CommentPostingStatus.Failed => "comment-coverage-badge warning",
         _ => "comment-coverage-badge"
     };
 

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 
 namespace Radar.App.Components.Pages;
 
-[Route("/reviews/{ReviewRunId}")]
 public partial class ReviewPreview : ComponentBase
 {
     private sealed partial record ReviewPackViewModel
@@ -147,12 +146,12 @@ public partial class ReviewPreview : ComponentBase
         string Explanation,
         string SuggestedComment,
         string EvidenceStatus,
-        Radar.App.Components.Shared.EvidenceDisplayModel Evidence,
+        Radar.App.Components.Shared.EvidenceDisplayModel? Evidence,
         VerificationDisplayModel? Verification = null);
 
     private sealed record VerificationDisplayModel(
         string Label,
-        string Reason,
+        string? Reason,
         string BadgeClass,
         bool IsConfirmed,
         bool IsRefuted = false);
@@ -163,5 +162,9 @@ public partial class ReviewPreview : ComponentBase
         string Location,
         string Reason,
         string EvidenceStatus,
-        Radar.App.Components.Shared.EvidenceDisplayModel Evidence);
+        Radar.App.Components.Shared.EvidenceDisplayModel? Evidence);
+
+    private sealed record FileNoteViewModel(
+        string Path,
+        string Summary);
 }

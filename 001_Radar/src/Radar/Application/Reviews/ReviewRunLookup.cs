@@ -1,0 +1,46 @@
+using Radar.Domain.Reviews;
+
+namespace Radar.Application.Reviews;
+
+/// <summary>
+/// Finds one saved review run and tells whether its Markdown pack file can be read.
+/// </summary>
+public static class ReviewRunLookup
+{
+    /// <summary>The history store keeps at most this many runs.</summary>
+    internal const int MaxHistoryEntries = 250;
+
+    public static async Task<ReviewHistoryEntry?> FindAsync(IReviewHistoryStore store, string reviewRunId, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(reviewRunId))
+        {
+            return null;
+        }
+
+        var entries = await store.LoadRecentAsync(MaxHistoryEntries, cancellationToken);
+        return entries.FirstOrDefault(entry => string.Equals(entry.Run.Id, reviewRunId, StringComparison.OrdinalIgnoreCase));
+    }
+
+    public static ReviewFileAvailability FileAvailability(ReviewRun run)
+    {
+        if (string.IsNullOrWhiteSpace(run.OutputFilePath))
+        {
+            return run.Status == ReviewRunStatus.Completed ? ReviewFileAvailability.PathNotRecorded : ReviewFileAvailability.NotGenerated;
+        }
+
+        if (!File.Exists(run.OutputFilePath))
+        {
+            return ReviewFileAvailability.Missing;
+        }
+
+        try
+        {
+            using var stream = new FileStream(run.OutputFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return ReviewFileAvailability.Available;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return ReviewFileAvailability.Unreadable;
+        }
+    }
+}
