@@ -54,7 +54,8 @@ public partial class AuthorOpinionInProgress
             return;
         }
 
-        if (_started)
+        // The global interactive router prerenders this page too; only the interactive pass starts an opinion.
+        if (_started || !RendererInfo.IsInteractive)
         {
             return;
         }

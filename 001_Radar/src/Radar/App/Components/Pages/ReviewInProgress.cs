@@ -243,7 +243,8 @@ public class ReviewInProgress : ComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
-        if (_started)
+        // The global interactive router prerenders this page too; only the interactive pass starts a review.
+        if (_started || !RendererInfo.IsInteractive)
         {
             return;
         }

@@ -1,3 +1,4 @@
+#nullable disable
 /*
  * Renders the wizard's closing summary and handles its actions. On initialisation it loads
  * settings once and derives display strings and configured flags for the source, the model and the
