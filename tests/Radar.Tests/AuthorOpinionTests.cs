@@ -50,12 +50,13 @@ public sealed class AuthorOpinionTests : IClassFixture<RadarAppFactory>
     }
 
     [Fact]
-    public async Task FailingProviderGivesItsReasonAndTheRunIsSaved()
+    public async Task FailingOrCancelledRunsGiveTheirReasonAndAreSaved()
     {
         await using var stub = await StubServer.StartAsync(StubServer.DefaultDataDirectory);
         await ConfigureAsync(stub);
 
         var result = await GenerateAsync("Broken");
+        var cancelled = await GenerateAsync("Mock", cancellationToken: new CancellationToken(canceled: true));
 
         Assert.False(result.IsSuccess);
         Assert.Contains("no-such-model", result.ErrorMessage);
@@ -63,6 +64,7 @@ public sealed class AuthorOpinionTests : IClassFixture<RadarAppFactory>
         Assert.Equal((AuthorOpinionRunStatus.Failed, result.ErrorMessage), (saved.Status, saved.ErrorMessage));
         var preview = await _factory.Service<IAuthorOpinionPreviewService>().LoadAsync(saved.OpinionId, default);
         Assert.Equal(ReviewFileAvailability.NotGenerated, preview.Preview!.FileAvailability);
+        Assert.Equal((AuthorOpinionRunStatus.Cancelled, "Author opinion generation was cancelled."), (cancelled.HistoryEntry!.Status, cancelled.ErrorMessage));
     }
 
     [Fact]
@@ -97,13 +99,13 @@ public sealed class AuthorOpinionTests : IClassFixture<RadarAppFactory>
         Assert.Contains("no-such-opinion", preview.Messages.Single().Message);
     }
 
-    private async Task<AuthorOpinionGenerationResult> GenerateAsync(string provider, IProgress<AuthorOpinionGenerationProgress>? progress = null)
+    private async Task<AuthorOpinionGenerationResult> GenerateAsync(string provider, IProgress<AuthorOpinionGenerationProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         using var scope = _factory.Services.CreateScope();
         var pullRequests = await scope.ServiceProvider.GetRequiredService<IPullRequestRefreshService>().RefreshAsync(new PullRequestQuery());
         var catalog = pullRequests.PullRequests.Single(pr => pr.PullRequestId == 148217);
         return await scope.ServiceProvider.GetRequiredService<IAuthorOpinionWorkflowService>().GenerateAsync(
-            new AuthorOpinionGenerationRequest(catalog, provider, RefreshContext: true, ConfirmExternalProvider: false, Progress: progress), default);
+            new AuthorOpinionGenerationRequest(catalog, provider, RefreshContext: true, ConfirmExternalProvider: false, Progress: progress), cancellationToken);
     }
 
     private async Task<string> ConfigureAsync(StubServerHandle stub)

@@ -112,6 +112,9 @@ builder.Services.AddSingleton<IAuthorOpinionMarkdownRenderer, AuthorOpinionMarkd
 builder.Services.AddSingleton<IAuthorOpinionOutputWriter, AuthorOpinionOutputWriter>();
 builder.Services.AddScoped<IAuthorOpinionWorkflowService, AuthorOpinionWorkflowService>();
 builder.Services.AddSingleton<IAuthorOpinionPreviewService, AuthorOpinionPreviewService>();
+builder.Services.AddSingleton<IAuthorOpinionHistoryQueryService, AuthorOpinionHistoryQueryService>();
+builder.Services.AddSingleton<IAuthorOpinionRerunService, AuthorOpinionRerunService>();
+builder.Services.AddSingleton<IAuthorOpinionFileActionService, AuthorOpinionFileActionService>();
 
 var app = builder.Build();
 

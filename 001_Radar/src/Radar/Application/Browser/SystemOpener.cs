@@ -8,12 +8,14 @@ namespace Radar.Application.Browser;
 /// </summary>
 public static class SystemOpener
 {
-    public static void Open(string target)
+    /// <returns>The opener that was started.</returns>
+    public static string Open(string target)
     {
         var executable = OperatingSystem.IsWindows() ? "explorer" : OperatingSystem.IsMacOS() ? "open" : "xdg-open";
         var startInfo = new ProcessStartInfo(executable) { UseShellExecute = false };
         startInfo.ArgumentList.Add(target);
         using var process = Process.Start(startInfo)
             ?? throw new InvalidOperationException($"{executable} did not start.");
+        return executable;
     }
 }

@@ -41,7 +41,7 @@ public class AuthorOpinionHistory : ComponentBase
     private string? _focus;
     /// <summary>
     /// Starts at the enum's zero value, so the first filtered query uses that member, while the
-    /// unfiltered query always sorts by Newest.
+    /// unfiltered query always sorts by NewestFirst.
     /// </summary>
     private AuthorOpinionHistorySort _sort;
     /// <summary>
@@ -370,9 +370,9 @@ public class AuthorOpinionHistory : ComponentBase
         builder.OpenElement(36, "td");
         builder.OpenComponent<HistoryActionSet>(37);
         // The file and folder actions appear only in the desktop shell, and only for items whose
-        // availability isn't NotApplicable.
+        // availability isn't NotGenerated.
         builder.AddComponentParameter(38, "ShowOverflow",
-            HostRuntime.IsDesktopShell && item.FileAvailability != ReviewFileAvailability.NotApplicable);
+            HostRuntime.IsDesktopShell && item.FileAvailability != ReviewFileAvailability.NotGenerated);
         builder.AddAttribute(39, "ChildContent", (RenderFragment)(actions =>
         {
             actions.OpenElement(0, "button");
@@ -440,7 +440,7 @@ public class AuthorOpinionHistory : ComponentBase
             Status: null,
             FileAvailable: null,
             Limit: 250,
-            Sort: AuthorOpinionHistorySort.Newest), CancellationToken.None);
+            Sort: AuthorOpinionHistorySort.NewestFirst), CancellationToken.None);
         // Repository names are deduplicated and sorted case-insensitively; for "Api", "api", "Web"
         // the list is "Api", "Web", because Distinct keeps the first one it meets.
         _repositories = _allItems
@@ -582,20 +582,20 @@ public class AuthorOpinionHistory : ComponentBase
     /// </summary>
     private static string ReadinessClass(AuthorOpinionReadiness readiness) => readiness switch
     {
-        AuthorOpinionReadiness.ReadyForAuthorReview => "status-ok",
-        AuthorOpinionReadiness.LocalChangesWorthConsidering => "status-warning",
-        AuthorOpinionReadiness.NeedsWorkBeforeReviewerFeedback => "status-bad",
+        AuthorOpinionReadiness.LooksReadyForHumanReview => "status-ok",
+        AuthorOpinionReadiness.WorthRevisingBeforeReview => "status-warning",
+        AuthorOpinionReadiness.NeedsAttentionBeforeReview => "status-bad",
         _ => "status-warning"
     };
 
     /// <summary>
-    /// Missing and PathUnavailable are bad; anything else that isn't Available, NotApplicable
+    /// Missing and PathNotRecorded are bad; anything else that isn't Available, NotGenerated
     /// included, gets the warning style.
     /// </summary>
     private static string AvailabilityClass(ReviewFileAvailability availability) => availability switch
     {
         ReviewFileAvailability.Available => "status-ok",
-        ReviewFileAvailability.Missing or ReviewFileAvailability.PathUnavailable => "status-bad",
+        ReviewFileAvailability.Missing or ReviewFileAvailability.PathNotRecorded => "status-bad",
         _ => "status-warning"
     };
 
@@ -604,8 +604,8 @@ public class AuthorOpinionHistory : ComponentBase
     /// two figures in NeedsWorkDetail.
     /// </summary>
     private int NeedsWorkCount => _allItems.Count(item =>
-        item.Readiness is AuthorOpinionReadiness.NeedsWorkBeforeReviewerFeedback
-            or AuthorOpinionReadiness.LocalChangesWorthConsidering);
+        item.Readiness is AuthorOpinionReadiness.NeedsAttentionBeforeReview
+            or AuthorOpinionReadiness.WorthRevisingBeforeReview);
 
     /// <summary>
     /// Builds the card's detail line from whichever counts are non-zero; 2 and 0 gives "2 needs
@@ -616,9 +616,9 @@ public class AuthorOpinionHistory : ComponentBase
         get
         {
             var hold = _allItems.Count(item =>
-                item.Readiness == AuthorOpinionReadiness.NeedsWorkBeforeReviewerFeedback);
+                item.Readiness == AuthorOpinionReadiness.NeedsAttentionBeforeReview);
             var polish = _allItems.Count(item =>
-                item.Readiness == AuthorOpinionReadiness.LocalChangesWorthConsidering);
+                item.Readiness == AuthorOpinionReadiness.WorthRevisingBeforeReview);
             List<string> parts = [];
             if (hold > 0) parts.Add($"{hold} needs attention");
             if (polish > 0) parts.Add($"{polish} worth revising");
