@@ -24,7 +24,7 @@ public sealed class AuthorOpinionTests : IClassFixture<RadarAppFactory>
         var packs = await ConfigureAsync(stub);
         var stages = new List<AuthorOpinionGenerationStage>();
 
-        var result = await GenerateAsync("Mock", new SyncProgress(progress => stages.Add(progress.Stage)));
+        var result = await GenerateAsync("Mock", new SyncProgress<AuthorOpinionGenerationProgress>(progress => stages.Add(progress.Stage)));
 
         Assert.True(result.IsSuccess, result.ErrorMessage);
         Assert.Equal(Enum.GetValues<AuthorOpinionGenerationStage>()[..9], stages);
@@ -111,23 +111,15 @@ public sealed class AuthorOpinionTests : IClassFixture<RadarAppFactory>
     private async Task<string> ConfigureAsync(StubServerHandle stub)
     {
         var packs = Path.Combine(_factory.DataDirectory, "packs");
-        var settingsService = _factory.Service<ISettingsService>();
-        var settings = await settingsService.LoadAsync();
         var mock = RadarSettingsDefaults.Create().GenAi.Providers.Single(provider => provider.Type == GenAiProviderType.Mock);
         var broken = new GenAiProviderSettings("Broken", GenAiProviderType.Ollama, stub.HttpBaseUrl, "no-such-model", null, null, 8192, 2048, 0.1m, 30, false, true, false, new Dictionary<string, string>());
-        var saved = await settingsService.SaveAsync(settings with
+        await _factory.Services.UpdateSettingsAsync(settings => settings with
         {
             GenAi = new GenAiSettings(mock.Name, [mock, broken]),
             Output = settings.Output with { Folder = packs },
             AzureDevOps = settings.AzureDevOps with { OrganizationUrl = stub.AzureDevOpsOrganizationUrl, Project = stub.AzureDevOpsProject, ReviewerMode = ReviewerMode.RepositoryScope }
         });
-        Assert.True(saved.Succeeded, saved.Message);
         await _factory.Service<ISecretStore>().SetSecretAsync(SecretKeys.AzureDevOpsPersonalAccessToken, stub.AzureDevOpsPersonalAccessToken!);
         return packs;
-    }
-
-    private sealed class SyncProgress(Action<AuthorOpinionGenerationProgress> report) : IProgress<AuthorOpinionGenerationProgress>
-    {
-        public void Report(AuthorOpinionGenerationProgress value) => report(value);
     }
 }

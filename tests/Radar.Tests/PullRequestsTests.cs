@@ -144,19 +144,16 @@ public sealed class PullRequestsTests : IClassFixture<RadarAppFactory>
 
     private async Task ConfigureBothSourcesAsync(StubServerHandle stub, params string[] extraGitHubRepositories)
     {
-        var settingsService = _factory.Service<ISettingsService>();
-        var settings = await settingsService.LoadAsync();
         IReadOnlyList<SourceRepositorySettings> repositories = new[] { "inventory-api", "docs-site" }.Concat(extraGitHubRepositories)
             .Select(name => new SourceRepositorySettings(name, null, null, true, [], []))
             .ToList();
         var gitHub = new SourceControlProviderSettings("GitHub", SourceControlProviderType.GitHub, true, stub.HttpBaseUrl, stub.GitHubOwner, null,
             repositories, [], ReviewerMode.RepositoryScope, "", "", 50, 30, new Dictionary<string, string>());
-        var saved = await settingsService.SaveAsync(settings with
+        await _factory.Services.UpdateSettingsAsync(settings => settings with
         {
             AzureDevOps = settings.AzureDevOps with { OrganizationUrl = stub.AzureDevOpsOrganizationUrl, Project = stub.AzureDevOpsProject, ReviewerMode = ReviewerMode.RepositoryScope },
             SourceControl = new SourceControlSettings("GitHub", [gitHub])
         });
-        Assert.True(saved.Succeeded, saved.Message);
         var secrets = _factory.Service<ISecretStore>();
         await secrets.SetSecretAsync(SecretKeys.AzureDevOpsPersonalAccessToken, stub.AzureDevOpsPersonalAccessToken!);
         await secrets.SetSecretAsync(SecretKeys.SourceControlToken(gitHub.Name), stub.GitHubToken!);

@@ -51,7 +51,7 @@ public sealed class ReviewGenerationTests : IClassFixture<RadarAppFactory>
         var packs = await UseProvidersAsync(MockProvider());
         var stages = new List<ReviewGenerationStage>();
 
-        var result = await GenerateAsync("Mock", new SyncProgress(progress => stages.Add(progress.Stage)));
+        var result = await GenerateAsync("Mock", new SyncProgress<ReviewGenerationProgress>(progress => stages.Add(progress.Stage)));
 
         Assert.True(result.IsSuccess, result.ErrorMessage);
         Assert.Equal(
@@ -196,14 +196,11 @@ public sealed class ReviewGenerationTests : IClassFixture<RadarAppFactory>
     {
         var packs = Path.Combine(_factory.DataDirectory, "packs");
         Directory.CreateDirectory(packs);
-        var settingsService = _app.Services.GetRequiredService<ISettingsService>();
-        var settings = await settingsService.LoadAsync();
-        var saved = await settingsService.SaveAsync(settings with
+        await _app.Services.UpdateSettingsAsync(settings => settings with
         {
             GenAi = new GenAiSettings(providers[0].Name, providers),
             Output = settings.Output with { Folder = packs }
         });
-        Assert.True(saved.Succeeded, saved.Message);
         return packs;
     }
 
@@ -223,11 +220,6 @@ public sealed class ReviewGenerationTests : IClassFixture<RadarAppFactory>
             null, "Priya Shah", "feature/cache", "main", DateTimeOffset.UtcNow, null, "active", null, null, true, []);
         return new PullRequestReviewContext(details, [], [], 1, null, [file], [],
             new ReviewContextMetrics(1, 1, 0, 0, 1, CatalogDiff.Length, 0, 5, 1, false, false, "Small"), [], DateTimeOffset.UtcNow);
-    }
-
-    private sealed class SyncProgress(Action<ReviewGenerationProgress> report) : IProgress<ReviewGenerationProgress>
-    {
-        public void Report(ReviewGenerationProgress value) => report(value);
     }
 
     /// <summary>Serves the catalog pull request for the Mock source (the Mock review answers PR 148217 with catalog findings).</summary>

@@ -1,7 +1,6 @@
 using Radar.Domain.Comments;
 using Radar.Domain.PullRequests;
 using Radar.Domain.Reviews;
-using Radar.Domain.Settings;
 
 namespace Radar.Tests;
 
@@ -77,10 +76,7 @@ public sealed class ReviewPreviewTests : IClassFixture<RadarAppFactory>
     /// <summary>Renders, writes and records a review of the stub's catalog PR through the app's own services.</summary>
     internal static async Task<ReviewRun> SaveReviewAsync(RadarAppFactory factory, string id)
     {
-        var settingsService = factory.Service<ISettingsService>();
-        var settings = await settingsService.LoadAsync();
-        var saved = await settingsService.SaveAsync(settings with { Output = settings.Output with { Folder = Path.Combine(factory.DataDirectory, "packs") } });
-        Assert.True(saved.Succeeded, saved.Message);
+        await factory.Services.UpdateSettingsAsync(settings => settings with { Output = settings.Output with { Folder = Path.Combine(factory.DataDirectory, "packs") } });
 
         // Organization and project come from the saved Azure DevOps settings, as for a PR listed by name.
         var pullRequest = new PullRequestRef("contoso", "", CatalogRepositoryId, "catalog-service", 148217);

@@ -1,3 +1,4 @@
+using Radar.Application.Reviews;
 using Radar.Domain.AuthorOpinion;
 using Radar.Domain.Reviews;
 
@@ -23,25 +24,5 @@ public static class AuthorOpinionLookup
     }
 
     public static ReviewFileAvailability FileAvailability(AuthorOpinionHistoryEntry entry)
-    {
-        if (string.IsNullOrWhiteSpace(entry.OutputFilePath))
-        {
-            return entry.Status == AuthorOpinionRunStatus.Completed ? ReviewFileAvailability.PathNotRecorded : ReviewFileAvailability.NotGenerated;
-        }
-
-        if (!File.Exists(entry.OutputFilePath))
-        {
-            return ReviewFileAvailability.Missing;
-        }
-
-        try
-        {
-            using var stream = new FileStream(entry.OutputFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return ReviewFileAvailability.Available;
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            return ReviewFileAvailability.Unreadable;
-        }
-    }
+        => ReviewRunLookup.FileAvailability(entry.OutputFilePath, entry.Status == AuthorOpinionRunStatus.Completed);
 }

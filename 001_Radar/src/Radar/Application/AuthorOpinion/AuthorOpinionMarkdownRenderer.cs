@@ -3,6 +3,7 @@ using System.Text;
 using Radar.Application.Reviews;
 using Radar.Domain.AuthorOpinion;
 using Radar.Domain.PullRequests;
+using static Radar.Application.Reviews.ReviewMarkdownText;
 
 namespace Radar.Application.AuthorOpinion;
 
@@ -16,25 +17,7 @@ public sealed class AuthorOpinionMarkdownRenderer : IAuthorOpinionMarkdownRender
     public string Render(AuthorOpinionPack opinion, PullRequestReviewContext context)
     {
         var md = new StringBuilder();
-        var details = context.Details;
-        md.AppendLine($"# Author opinion: {ReviewDisplayFormat.PullRequestIdLabel(details.Ref.Source, details.Ref.PullRequestId)} · {Inline(details.Title)}");
-        md.AppendLine();
-        md.AppendLine($"- Repository: {details.Ref.RepositoryName}");
-        if (!string.IsNullOrWhiteSpace(details.SourceBranch) || !string.IsNullOrWhiteSpace(details.TargetBranch))
-        {
-            md.AppendLine($"- Branches: `{details.SourceBranch}` → `{details.TargetBranch}`");
-        }
-
-        if (!string.IsNullOrWhiteSpace(opinion.PullRequestAuthor))
-        {
-            md.AppendLine($"- Author: {opinion.PullRequestAuthor}");
-        }
-
-        if (!string.IsNullOrWhiteSpace(details.WebUrl))
-        {
-            md.AppendLine($"- Link: {details.WebUrl}");
-        }
-
+        AppendHeader(md, "Author opinion", context.Details, opinion.PullRequestAuthor);
         md.AppendLine($"- Generated: {opinion.GeneratedAtUtc.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)} UTC with {opinion.ProviderId} ({opinion.ModelName})");
         md.AppendLine($"- Focus: {Words(opinion.Focus.ToString())} · depth {opinion.Depth}");
         md.AppendLine();
@@ -93,15 +76,7 @@ public sealed class AuthorOpinionMarkdownRenderer : IAuthorOpinionMarkdownRender
             if (!string.IsNullOrWhiteSpace(example.Content))
             {
                 md.AppendLine($"Example ({Words(example.Type.ToString())}{(example.IsIllustrative ? ", illustrative" : string.Empty)}):");
-                var fence = example.Content.Contains("```", StringComparison.Ordinal) ? "````" : "```";
-                md.AppendLine($"{fence}{example.Language}");
-                foreach (var line in example.Content.Replace("\r\n", "\n").Split('\n'))
-                {
-                    // A "## " line would start a new section when the pack is read back.
-                    md.AppendLine(line.StartsWith("## ", StringComparison.Ordinal) || line.StartsWith("### ", StringComparison.Ordinal) ? " " + line : line);
-                }
-
-                md.AppendLine(fence);
+                AppendFenced(md, example.Content, example.Language);
                 md.AppendLine();
             }
 
@@ -130,19 +105,7 @@ public sealed class AuthorOpinionMarkdownRenderer : IAuthorOpinionMarkdownRender
         md.AppendLine();
         AppendList(md, opinion.Limitations);
 
-        md.AppendLine("## Excluded Files");
-        md.AppendLine();
-        if (context.ExcludedFiles.Count == 0)
-        {
-            md.AppendLine("None.");
-        }
-
-        foreach (var file in context.ExcludedFiles)
-        {
-            md.AppendLine($"- `{file.Path}` — {file.ExclusionDetail ?? file.ExclusionReason?.ToString() ?? "excluded"}");
-        }
-
-        md.AppendLine();
+        AppendExcludedFiles(md, context.ExcludedFiles);
 
         var model = opinion.ModelMetadata;
         var prompt = opinion.PromptMetadata;
@@ -162,35 +125,9 @@ public sealed class AuthorOpinionMarkdownRenderer : IAuthorOpinionMarkdownRender
         md.AppendLine($"- Files: {prompt.IncludedFileCount} included, {prompt.ExcludedFileCount} excluded, {prompt.TotalIncludedCharacters} characters");
         md.AppendLine($"- Truncated: {(prompt.WasAnyFileTruncated ? "some files" : "no files")}{(prompt.WasTotalContextTruncated ? ", total context" : string.Empty)}");
         md.AppendLine($"- Code may have left this machine: {(opinion.CodeMayHaveLeftMachine ? "yes" : "no")}");
-        foreach (var warning in prompt.ContextWarnings)
-        {
-            md.AppendLine($"- Context warning: {warning}");
-        }
+        AppendContextWarnings(md, prompt.ContextWarnings);
 
         md.AppendLine();
         return md.ToString();
     }
-
-    private static void AppendList(StringBuilder md, IReadOnlyList<string> items)
-    {
-        if (items.Count == 0)
-        {
-            md.AppendLine("None.");
-        }
-
-        foreach (var item in items)
-        {
-            md.AppendLine($"- {Inline(item)}");
-        }
-
-        md.AppendLine();
-    }
-
-    private static string Count(int? value) => value?.ToString(CultureInfo.InvariantCulture) ?? "n/a";
-
-    private static string Inline(string? text)
-        => (text ?? string.Empty).Replace("\r\n", " ").Replace('\n', ' ').Trim();
-
-    private static string Words(string value)
-        => string.Concat(value.Select((ch, index) => index > 0 && char.IsUpper(ch) ? " " + char.ToLowerInvariant(ch) : ch.ToString()));
 }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using Radar.Application.Reviews;
 using Radar.Domain.AuthorOpinion;
@@ -27,33 +26,10 @@ public sealed class AuthorOpinionOutputWriter : IAuthorOpinionOutputWriter
         AuthorOpinionPack opinion,
         CancellationToken cancellationToken)
     {
-        var output = (await _settingsService.LoadAsync(cancellationToken)).Output;
-        var folder = string.IsNullOrWhiteSpace(output.Folder) ? RadarSettingsDefaults.GetDefaultOutputFolder() : output.Folder;
-        var pattern = string.IsNullOrWhiteSpace(output.FileNamePattern) ? RadarSettingsDefaults.FileNamePattern : output.FileNamePattern;
-        var name = pattern
-            .Replace("{repository}", ReviewOutputWriter.Slug(opinion.RepositoryName, 60), StringComparison.OrdinalIgnoreCase)
-            .Replace("{prId}", opinion.PullRequestId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-            .Replace("{slug}", ReviewOutputWriter.Slug(opinion.PullRequestTitle, 60), StringComparison.OrdinalIgnoreCase);
-        name = string.Concat(name.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch));
+        var (folder, name) = await ReviewOutputWriter.FolderAndNameAsync(_settingsService, opinion.RepositoryName, opinion.PullRequestId, opinion.PullRequestTitle, cancellationToken);
         var stem = (name.EndsWith(".md", StringComparison.OrdinalIgnoreCase) ? name[..^3] : name) + "-author-opinion";
-
-        Directory.CreateDirectory(folder);
-        var path = Path.Combine(folder, stem + ".md");
         var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(markdown);
-        for (var attempt = 2; ; attempt++)
-        {
-            try
-            {
-                await using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                await stream.WriteAsync(bytes, cancellationToken);
-                break;
-            }
-            catch (IOException) when (File.Exists(path) && attempt < 1000)
-            {
-                path = Path.Combine(folder, $"{stem}-{attempt}.md");
-            }
-        }
-
+        var path = await ReviewOutputWriter.WriteNewFileAsync(folder, stem + ".md", stem, bytes, cancellationToken);
         return new AuthorOpinionOutputFile(path, Path.GetFileName(path), bytes.Length, DateTimeOffset.UtcNow);
     }
 }

@@ -56,30 +56,11 @@ public sealed class AuthorOpinionPromptBuilder : IAuthorOpinionPromptBuilder
         system.AppendLine("- Line numbers are new-file line numbers from the hunk headers of the unified diff.");
         system.AppendLine("- Mark examples that only illustrate the change with isIllustrative: true.");
         system.AppendLine("- Say in limitations what you could not see; do not invent files.");
-        system.AppendLine(options.PreferJson
-            ? "Answer with one JSON object only, no prose and no code fence, in this shape:"
-            : "Answer with one JSON object in this shape (a ```json fence is fine):");
+        system.AppendLine(ReviewPromptText.AnswerShapeRule(options.PreferJson));
         system.AppendLine(JsonShape);
 
         var user = new StringBuilder();
-        user.AppendLine($"Pull request: {details.Ref.PullRequestId}");
-        user.AppendLine($"Title: {details.Title}");
-        user.AppendLine($"Repository: {details.Ref.RepositoryName}");
-        if (!string.IsNullOrWhiteSpace(details.AuthorDisplayName))
-        {
-            user.AppendLine($"Author: {details.AuthorDisplayName}");
-        }
-
-        if (!string.IsNullOrWhiteSpace(details.SourceBranch) || !string.IsNullOrWhiteSpace(details.TargetBranch))
-        {
-            user.AppendLine($"Branches: {details.SourceBranch} -> {details.TargetBranch}");
-        }
-
-        if (!string.IsNullOrWhiteSpace(details.Description))
-        {
-            user.AppendLine("Description:");
-            user.AppendLine(details.Description.Trim());
-        }
+        ReviewPromptText.AppendPullRequest(user, details);
 
         user.AppendLine();
         user.AppendLine($"Changed files ({context.IncludedFiles.Count} included):");
@@ -93,11 +74,7 @@ public sealed class AuthorOpinionPromptBuilder : IAuthorOpinionPromptBuilder
 
         if (options.IncludeExcludedFilesSummary && context.ExcludedFiles.Count > 0)
         {
-            user.AppendLine("Files left out of this author opinion (not shown):");
-            foreach (var file in context.ExcludedFiles)
-            {
-                user.AppendLine($"- {file.Path}: {file.ExclusionDetail ?? file.ExclusionReason?.ToString() ?? "excluded"}");
-            }
+            ReviewPromptText.AppendExcludedFiles(user, "Files left out of this author opinion (not shown):", context.ExcludedFiles);
         }
 
         var request = new ReviewModelRequest(

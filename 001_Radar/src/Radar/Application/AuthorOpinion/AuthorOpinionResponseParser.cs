@@ -3,6 +3,7 @@ using Radar.Domain.AuthorOpinion;
 using Radar.Domain.GenAI;
 using Radar.Domain.PullRequests;
 using Radar.Domain.Reviews;
+using static Radar.Application.Reviews.ReviewJson;
 
 namespace Radar.Application.AuthorOpinion;
 
@@ -13,12 +14,6 @@ namespace Radar.Application.AuthorOpinion;
 /// </summary>
 public sealed class AuthorOpinionResponseParser : IAuthorOpinionResponseParser
 {
-    private static readonly JsonDocumentOptions DocumentOptions = new()
-    {
-        AllowTrailingCommas = true,
-        CommentHandling = JsonCommentHandling.Skip
-    };
-
     public AuthorOpinionParseResult Parse(
         ReviewModelResponse response,
         PullRequestReviewContext context,
@@ -26,7 +21,8 @@ public sealed class AuthorOpinionResponseParser : IAuthorOpinionResponseParser
         ReviewModelMetadata modelMetadata,
         AuthorOpinionPromptMetadata promptMetadata)
     {
-        using var document = TryReadJson(response.Content ?? string.Empty);
+        using var document = TryReadObject(response.Content ?? string.Empty,
+            element => Property(element, "readiness") is not null || Property(element, "recommendations") is not null);
         if (document is null)
         {
             return new AuthorOpinionParseResult(false, null, [],
@@ -84,33 +80,6 @@ public sealed class AuthorOpinionResponseParser : IAuthorOpinionResponseParser
         return new AuthorOpinionParseResult(true, opinion, messages, null);
     }
 
-    private static JsonDocument? TryReadJson(string text)
-    {
-        var start = text.IndexOf('{');
-        var end = text.LastIndexOf('}');
-        if (start < 0 || end <= start)
-        {
-            return null;
-        }
-
-        try
-        {
-            var document = JsonDocument.Parse(text[start..(end + 1)], DocumentOptions);
-            if (document.RootElement.ValueKind == JsonValueKind.Object
-                && (Property(document.RootElement, "readiness") is not null || Property(document.RootElement, "recommendations") is not null))
-            {
-                return document;
-            }
-
-            document.Dispose();
-        }
-        catch (JsonException)
-        {
-        }
-
-        return null;
-    }
-
     private static TEnum EnumValue<TEnum>(JsonElement element, string name, TEnum fallback, List<AuthorOpinionGenerationMessage> messages)
         where TEnum : struct, Enum
     {
@@ -125,29 +94,6 @@ public sealed class AuthorOpinionResponseParser : IAuthorOpinionResponseParser
         return fallback;
     }
 
-    private static JsonElement? Property(JsonElement element, string name)
-    {
-        if (element.ValueKind != JsonValueKind.Object)
-        {
-            return null;
-        }
-
-        foreach (var property in element.EnumerateObject())
-        {
-            if (string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase) && property.Value.ValueKind != JsonValueKind.Null)
-            {
-                return property.Value;
-            }
-        }
-
-        return null;
-    }
-
-    private static IEnumerable<JsonElement> Items(JsonElement element, string name)
-        => Property(element, name) is { ValueKind: JsonValueKind.Array } array
-            ? array.EnumerateArray().Where(item => item.ValueKind == JsonValueKind.Object).ToArray()
-            : [];
-
     /// <summary>An array of strings, or one string as a one-item list.</summary>
     private static IReadOnlyList<string> Strings(JsonElement element, string name)
         => Property(element, name) switch
@@ -155,16 +101,5 @@ public sealed class AuthorOpinionResponseParser : IAuthorOpinionResponseParser
             { ValueKind: JsonValueKind.Array } array => array.EnumerateArray().Select(AsString).OfType<string>().Where(value => value.Length > 0).ToArray(),
             { } single when AsString(single) is { Length: > 0 } text => [text],
             _ => []
-        };
-
-    private static string? String(JsonElement element, string name)
-        => Property(element, name) is { } value ? AsString(value) : null;
-
-    private static string? AsString(JsonElement value)
-        => value.ValueKind switch
-        {
-            JsonValueKind.String => value.GetString()?.Trim(),
-            JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => value.GetRawText(),
-            _ => null
         };
 }

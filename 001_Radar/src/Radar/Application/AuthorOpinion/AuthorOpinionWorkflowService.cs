@@ -163,15 +163,7 @@ public sealed class AuthorOpinionWorkflowService : IAuthorOpinionWorkflowService
                     response.Error?.Message ?? "The model returned no answer.");
             }
 
-            var modelMetadata = new ReviewModelMetadata(
-                provider.Name,
-                provider.Type.ToString(),
-                string.IsNullOrWhiteSpace(response.Model) ? model : response.Model,
-                response.Usage?.PromptTokens,
-                response.Usage?.CompletionTokens,
-                response.Usage?.TotalTokens,
-                response.FinishReason,
-                response.Duration);
+            var modelMetadata = ReviewOrchestrator.ModelMetadata(provider, model, response);
 
             entry = entry with { Status = AuthorOpinionRunStatus.ParsingResponse };
             Report(request, AuthorOpinionGenerationStage.ParseResponse, entry.Status, "Parsing the opinion", ReviewDisplayFormat.LatencyLabel(response.Duration));

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using Radar.Domain.PullRequests;
 using Radar.Domain.Reviews;
+using static Radar.Application.Reviews.ReviewMarkdownText;
 
 namespace Radar.Application.Reviews;
 
@@ -15,25 +16,7 @@ public sealed class ReviewMarkdownRenderer : IReviewMarkdownRenderer
     public string Render(ReviewResult result, PullRequestReviewContext context, ReviewRun run, bool includePromptMetadata)
     {
         var md = new StringBuilder();
-        var details = context.Details;
-        md.AppendLine($"# Review pack: {ReviewDisplayFormat.PullRequestIdLabel(details.Ref.Source, details.Ref.PullRequestId)} · {Inline(details.Title)}");
-        md.AppendLine();
-        md.AppendLine($"- Repository: {details.Ref.RepositoryName}");
-        if (!string.IsNullOrWhiteSpace(details.SourceBranch) || !string.IsNullOrWhiteSpace(details.TargetBranch))
-        {
-            md.AppendLine($"- Branches: `{details.SourceBranch}` → `{details.TargetBranch}`");
-        }
-
-        if (!string.IsNullOrWhiteSpace(details.AuthorDisplayName))
-        {
-            md.AppendLine($"- Author: {details.AuthorDisplayName}");
-        }
-
-        if (!string.IsNullOrWhiteSpace(details.WebUrl))
-        {
-            md.AppendLine($"- Link: {details.WebUrl}");
-        }
-
+        AppendHeader(md, "Review pack", context.Details, context.Details.AuthorDisplayName);
         md.AppendLine($"- Generated: {run.StartedAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)} UTC with {run.ProviderName} ({run.Model})");
         md.AppendLine();
 
@@ -122,19 +105,7 @@ public sealed class ReviewMarkdownRenderer : IReviewMarkdownRenderer
             md.AppendLine();
         }
 
-        md.AppendLine("## Excluded Files");
-        md.AppendLine();
-        if (context.ExcludedFiles.Count == 0)
-        {
-            md.AppendLine("None.");
-        }
-
-        foreach (var file in context.ExcludedFiles)
-        {
-            md.AppendLine($"- `{file.Path}` — {file.ExclusionDetail ?? file.ExclusionReason?.ToString() ?? "excluded"}");
-        }
-
-        md.AppendLine();
+        AppendExcludedFiles(md, context.ExcludedFiles);
 
         if (result.ModelLimitations.Count > 0)
         {
@@ -160,10 +131,7 @@ public sealed class ReviewMarkdownRenderer : IReviewMarkdownRenderer
             md.AppendLine($"- Truncated: {(prompt.WasAnyFileTruncated ? "some files" : "no files")}{(prompt.WasTotalContextTruncated ? ", total context" : string.Empty)}");
             md.AppendLine($"- Parse: {result.ParseOutcome}");
             md.AppendLine($"- Code may have left this machine: {(run.CodeMayHaveLeftMachine ? "yes" : "no")}");
-            foreach (var warning in prompt.ContextWarnings)
-            {
-                md.AppendLine($"- Context warning: {warning}");
-            }
+            AppendContextWarnings(md, prompt.ContextWarnings);
 
             md.AppendLine();
         }
@@ -227,15 +195,7 @@ public sealed class ReviewMarkdownRenderer : IReviewMarkdownRenderer
             md.AppendLine($"Context from PR: {evidence.ContextSummary}");
             foreach (var snippet in evidence.Snippets)
             {
-                var fence = snippet.Content.Contains("```", StringComparison.Ordinal) ? "````" : "```";
-                md.AppendLine($"{fence}{(snippet.Kind == ReviewEvidenceSnippetKind.UnifiedDiff ? "diff" : snippet.Language ?? string.Empty)}");
-                foreach (var line in snippet.Content.Replace("\r\n", "\n").Split('\n'))
-                {
-                    // A "## " line would start a new section when the pack is read back.
-                    md.AppendLine(line.StartsWith("## ", StringComparison.Ordinal) || line.StartsWith("### ", StringComparison.Ordinal) ? " " + line : line);
-                }
-
-                md.AppendLine(fence);
+                AppendFenced(md, snippet.Content, snippet.Kind == ReviewEvidenceSnippetKind.UnifiedDiff ? "diff" : snippet.Language ?? string.Empty);
             }
 
             md.AppendLine();
@@ -248,21 +208,6 @@ public sealed class ReviewMarkdownRenderer : IReviewMarkdownRenderer
         }
     }
 
-    private static void AppendList(StringBuilder md, IReadOnlyList<string> items)
-    {
-        if (items.Count == 0)
-        {
-            md.AppendLine("None.");
-        }
-
-        foreach (var item in items)
-        {
-            md.AppendLine($"- {Inline(item)}");
-        }
-
-        md.AppendLine();
-    }
-
     private static string EvidenceLabel(ReviewFindingEvidence? evidence)
         => evidence is null ? "Evidence not attached" : $"{Words(evidence.Availability.ToString())}, {evidence.EvidenceConfidence} confidence";
 
@@ -271,14 +216,6 @@ public sealed class ReviewMarkdownRenderer : IReviewMarkdownRenderer
             ? "Location not specified"
             : !string.IsNullOrWhiteSpace(hunk) ? $"`{filePath}` {hunk}" : line is { } number ? $"`{filePath}` line {number}" : $"`{filePath}`";
 
-    private static string Count(int? value) => value?.ToString(CultureInfo.InvariantCulture) ?? "n/a";
-
     private static string Block(string? text, string fallback)
         => string.IsNullOrWhiteSpace(text) ? fallback : ("\n" + text.Trim().Replace("\r\n", "\n")).Replace("\n#", "\n\\#")[1..];
-
-    private static string Inline(string? text)
-        => (text ?? string.Empty).Replace("\r\n", " ").Replace('\n', ' ').Trim();
-
-    private static string Words(string value)
-        => string.Concat(value.Select((ch, index) => index > 0 && char.IsUpper(ch) ? " " + char.ToLowerInvariant(ch) : ch.ToString()));
 }

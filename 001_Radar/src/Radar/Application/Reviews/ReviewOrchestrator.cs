@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Radar.Application.PullRequests;
+using Radar.Domain.GenAI;
 using Radar.Domain.Licensing;
 using Radar.Domain.PullRequests;
 using Radar.Domain.Reviews;
@@ -166,15 +167,7 @@ public sealed class ReviewOrchestrator : IReviewOrchestrator
                     response.Error?.Message ?? "The model returned no answer.");
             }
 
-            var modelMetadata = new ReviewModelMetadata(
-                provider.Name,
-                provider.Type.ToString(),
-                string.IsNullOrWhiteSpace(response.Model) ? model : response.Model,
-                response.Usage?.PromptTokens,
-                response.Usage?.CompletionTokens,
-                response.Usage?.TotalTokens,
-                response.FinishReason,
-                response.Duration);
+            var modelMetadata = ModelMetadata(provider, model, response);
 
             run = run with { Status = ReviewRunStatus.ParsingResponse };
             Report(request, ReviewGenerationStage.ParseResponse, run.Status, "Parsing the review", $"Model answered in {ReviewDisplayFormat.LatencyLabel(response.Duration)}");
@@ -284,6 +277,18 @@ public sealed class ReviewOrchestrator : IReviewOrchestrator
             status == ReviewRunStatus.Cancelled ? "Cancelled" : "Review generation failed", errorMessage);
         return new ReviewGenerationResult(false, run, null, new ReviewOutputFile(string.Empty, string.Empty, 0, completedAt), messages, errorMessage);
     }
+
+    /// <summary>The provider and model that answered, with the usage the response reports.</summary>
+    internal static ReviewModelMetadata ModelMetadata(GenAiProviderSettings provider, string model, ReviewModelResponse response)
+        => new(
+            provider.Name,
+            provider.Type.ToString(),
+            string.IsNullOrWhiteSpace(response.Model) ? model : response.Model,
+            response.Usage?.PromptTokens,
+            response.Usage?.CompletionTokens,
+            response.Usage?.TotalTokens,
+            response.FinishReason,
+            response.Duration);
 
     private static void Report(
         ReviewGenerationRequest request,

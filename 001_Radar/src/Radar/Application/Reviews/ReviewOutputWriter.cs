@@ -27,38 +27,53 @@ public sealed class ReviewOutputWriter : IReviewOutputWriter
         ReviewProfile profile,
         CancellationToken cancellationToken)
     {
-        var output = (await _settingsService.LoadAsync(cancellationToken)).Output;
-        var folder = string.IsNullOrWhiteSpace(output.Folder) ? RadarSettingsDefaults.GetDefaultOutputFolder() : output.Folder;
-        var pattern = string.IsNullOrWhiteSpace(output.FileNamePattern) ? RadarSettingsDefaults.FileNamePattern : output.FileNamePattern;
-        var name = pattern
-            .Replace("{repository}", Slug(run.RepositoryName, 60), StringComparison.OrdinalIgnoreCase)
-            .Replace("{prId}", run.PullRequestId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-            .Replace("{slug}", Slug(run.PullRequestTitle, 60), StringComparison.OrdinalIgnoreCase);
-        name = string.Concat(name.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch));
+        var (folder, name) = await FolderAndNameAsync(_settingsService, run.RepositoryName, run.PullRequestId, run.PullRequestTitle, cancellationToken);
         if (!name.EndsWith(".md", StringComparison.OrdinalIgnoreCase))
         {
             name += ".md";
         }
 
-        Directory.CreateDirectory(folder);
-        var stem = Path.GetFileNameWithoutExtension(name);
-        var path = Path.Combine(folder, name);
         var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(markdown);
+        var path = await WriteNewFileAsync(folder, name, Path.GetFileNameWithoutExtension(name), bytes, cancellationToken);
+        return new ReviewOutputFile(path, Path.GetFileName(path), bytes.Length, DateTimeOffset.UtcNow);
+    }
+
+    /// <summary>The output folder and the file name from <c>Output.FileNamePattern</c>, with characters a file name cannot hold replaced.</summary>
+    internal static async Task<(string Folder, string Name)> FolderAndNameAsync(
+        ISettingsService settingsService,
+        string repositoryName,
+        int pullRequestId,
+        string pullRequestTitle,
+        CancellationToken cancellationToken)
+    {
+        var output = (await settingsService.LoadAsync(cancellationToken)).Output;
+        var folder = string.IsNullOrWhiteSpace(output.Folder) ? RadarSettingsDefaults.GetDefaultOutputFolder() : output.Folder;
+        var pattern = string.IsNullOrWhiteSpace(output.FileNamePattern) ? RadarSettingsDefaults.FileNamePattern : output.FileNamePattern;
+        var name = pattern
+            .Replace("{repository}", Slug(repositoryName, 60), StringComparison.OrdinalIgnoreCase)
+            .Replace("{prId}", pullRequestId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
+            .Replace("{slug}", Slug(pullRequestTitle, 60), StringComparison.OrdinalIgnoreCase);
+        return (folder, string.Concat(name.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch)));
+    }
+
+    /// <summary>Writes <paramref name="bytes"/> to a new file; when the name is taken, "{stem}-2.md", "{stem}-3.md"... Returns the path written.</summary>
+    internal static async Task<string> WriteNewFileAsync(string folder, string name, string stem, byte[] bytes, CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, name);
         for (var attempt = 2; ; attempt++)
         {
             try
             {
                 await using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 await stream.WriteAsync(bytes, cancellationToken);
-                break;
+                return path;
             }
             catch (IOException) when (File.Exists(path) && attempt < 1000)
             {
                 path = Path.Combine(folder, $"{stem}-{attempt}.md");
             }
         }
-
-        return new ReviewOutputFile(path, Path.GetFileName(path), bytes.Length, DateTimeOffset.UtcNow);
     }
 
     internal static string Slug(string? text, int maxLength)

@@ -3,6 +3,7 @@ using System.Text.Json;
 using Radar.Domain.GenAI;
 using Radar.Domain.PullRequests;
 using Radar.Domain.Reviews;
+using static Radar.Application.Reviews.ReviewJson;
 
 namespace Radar.Application.Reviews;
 
@@ -12,12 +13,6 @@ namespace Radar.Application.Reviews;
 /// </summary>
 public sealed class ReviewResponseParser : IReviewResponseParser
 {
-    private static readonly JsonDocumentOptions DocumentOptions = new()
-    {
-        AllowTrailingCommas = true,
-        CommentHandling = JsonCommentHandling.Skip
-    };
-
     public ReviewResult Parse(
         ReviewModelResponse response,
         PullRequestReviewContext context,
@@ -27,7 +22,7 @@ public sealed class ReviewResponseParser : IReviewResponseParser
         ICollection<ReviewGenerationMessage> messages)
     {
         var text = response.Content ?? string.Empty;
-        if (TryReadJson(text) is { } root)
+        if (TryReadObject(text, element => element.TryGetProperty("summary", out _) || element.TryGetProperty("findings", out _)) is { } root)
         {
             using (root)
             {
@@ -41,33 +36,6 @@ public sealed class ReviewResponseParser : IReviewResponseParser
             "The model did not answer with review JSON; its text was kept as the summary.",
             string.Empty));
         return FromMarkdown(text, modelMetadata, promptMetadata);
-    }
-
-    private static JsonDocument? TryReadJson(string text)
-    {
-        var start = text.IndexOf('{');
-        var end = text.LastIndexOf('}');
-        if (start < 0 || end <= start)
-        {
-            return null;
-        }
-
-        try
-        {
-            var document = JsonDocument.Parse(text[start..(end + 1)], DocumentOptions);
-            if (document.RootElement.ValueKind == JsonValueKind.Object
-                && (document.RootElement.TryGetProperty("summary", out _) || document.RootElement.TryGetProperty("findings", out _)))
-            {
-                return document;
-            }
-
-            document.Dispose();
-        }
-        catch (JsonException)
-        {
-        }
-
-        return null;
     }
 
     private static ReviewResult FromJson(JsonElement root, ReviewModelMetadata modelMetadata, ReviewPromptMetadata promptMetadata)
@@ -167,44 +135,10 @@ public sealed class ReviewResponseParser : IReviewResponseParser
     private static ReviewRiskLevel Risk(string? value)
         => Enum.TryParse<ReviewRiskLevel>(value?.Trim(), ignoreCase: true, out var risk) && Enum.IsDefined(risk) ? risk : ReviewRiskLevel.Unknown;
 
-    private static JsonElement? Property(JsonElement element, string name)
-    {
-        if (element.ValueKind != JsonValueKind.Object)
-        {
-            return null;
-        }
-
-        foreach (var property in element.EnumerateObject())
-        {
-            if (string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase) && property.Value.ValueKind != JsonValueKind.Null)
-            {
-                return property.Value;
-            }
-        }
-
-        return null;
-    }
-
-    private static IEnumerable<JsonElement> Items(JsonElement element, string name)
-        => Property(element, name) is { ValueKind: JsonValueKind.Array } array
-            ? array.EnumerateArray().Where(item => item.ValueKind == JsonValueKind.Object).ToArray()
-            : [];
-
     private static IReadOnlyList<string> Strings(JsonElement element, string name)
         => Property(element, name) is { ValueKind: JsonValueKind.Array } array
             ? array.EnumerateArray().Select(AsString).OfType<string>().Where(value => value.Length > 0).ToArray()
             : [];
-
-    private static string? String(JsonElement element, string name)
-        => Property(element, name) is { } value ? AsString(value) : null;
-
-    private static string? AsString(JsonElement value)
-        => value.ValueKind switch
-        {
-            JsonValueKind.String => value.GetString()?.Trim(),
-            JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => value.GetRawText(),
-            _ => null
-        };
 
     private static int? Int(JsonElement element, string name)
     {

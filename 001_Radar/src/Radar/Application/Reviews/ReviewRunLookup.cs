@@ -22,20 +22,24 @@ public static class ReviewRunLookup
     }
 
     public static ReviewFileAvailability FileAvailability(ReviewRun run)
+        => FileAvailability(run.OutputFilePath, run.Status == ReviewRunStatus.Completed);
+
+    /// <summary>Whether the pack at <paramref name="outputFilePath"/> can be read; a completed run without a path has none recorded.</summary>
+    internal static ReviewFileAvailability FileAvailability(string? outputFilePath, bool completed)
     {
-        if (string.IsNullOrWhiteSpace(run.OutputFilePath))
+        if (string.IsNullOrWhiteSpace(outputFilePath))
         {
-            return run.Status == ReviewRunStatus.Completed ? ReviewFileAvailability.PathNotRecorded : ReviewFileAvailability.NotGenerated;
+            return completed ? ReviewFileAvailability.PathNotRecorded : ReviewFileAvailability.NotGenerated;
         }
 
-        if (!File.Exists(run.OutputFilePath))
+        if (!File.Exists(outputFilePath))
         {
             return ReviewFileAvailability.Missing;
         }
 
         try
         {
-            using var stream = new FileStream(run.OutputFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var stream = new FileStream(outputFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             return ReviewFileAvailability.Available;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
