@@ -149,7 +149,7 @@ public sealed class AzureDevOpsPullRequestClient : IAzureDevOpsPullRequestClient
         return response.Headers.TryGetValues("x-ms-continuationtoken", out var values) ? values.FirstOrDefault() : null;
     }
 
-    private static AzureDevOpsPullRequest ToPullRequest(PullRequestDto dto, AzureDevOpsRepository repository)
+    internal static AzureDevOpsPullRequest ToPullRequest(PullRequestDto dto, AzureDevOpsRepository repository)
     {
         var repositoryRef = dto.Repository is { Id: not null, Name: not null }
             ? new AzureDevOpsRepository(dto.Repository.Id, dto.Repository.Name)
@@ -205,7 +205,7 @@ public sealed class AzureDevOpsPullRequestClient : IAzureDevOpsPullRequestClient
         }
     }
 
-    private static Uri BuildUri(AzureDevOpsConnectionSettings settings, string path, IReadOnlyDictionary<string, string?>? query = null)
+    internal static Uri BuildUri(AzureDevOpsConnectionSettings settings, string path, IReadOnlyDictionary<string, string?>? query = null)
     {
         var organizationUrl = AzureDevOpsNormalization.NormalizeOrganizationUrl(settings.OrganizationUrl).ToString().TrimEnd('/');
         var builder = new UriBuilder($"{organizationUrl}/{Uri.EscapeDataString(settings.Project)}/{path}");

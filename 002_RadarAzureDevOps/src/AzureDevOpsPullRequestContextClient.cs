@@ -39,16 +39,14 @@ public sealed class AzureDevOpsPullRequestContextClient : IAzureDevOpsPullReques
         var connection = await AzureDevOpsRest.ResolveConnectionAsync(pullRequest, _settingsService, _secretStore, cancellationToken);
         var dto = await GetJsonAsync<PullRequestDto>(connection, AzureDevOpsRest.PullRequestUri(connection, pullRequest, $"pullRequests/{pullRequest.PullRequestId}"), cancellationToken)
             ?? throw new JsonException("Azure DevOps returned an empty pull request.");
+        var pr = AzureDevOpsPullRequestClient.ToPullRequest(dto, new AzureDevOpsRepository(pullRequest.RepositoryId, pullRequest.RepositoryName));
         var webUrl = dto.Links?.Web?.Href ?? pullRequest.WebUrl
-            ?? $"{connection.OrganizationUrl.TrimEnd('/')}/{Uri.EscapeDataString(connection.Project)}/_git/{Uri.EscapeDataString(dto.Repository?.Name ?? pullRequest.RepositoryName)}/pullrequest/{pullRequest.PullRequestId}";
-        var reviewers = dto.Reviewers?
-            .Select(reviewer => AzureDevOpsMapper.ToReviewerSummary(new AzureDevOpsReviewer(reviewer.DisplayName, reviewer.UniqueName, reviewer.Id, reviewer.Vote, reviewer.IsRequired.GetValueOrDefault(), reviewer.IsContainer.GetValueOrDefault())))
-            .ToList() ?? [];
+            ?? $"{connection.OrganizationUrl.TrimEnd('/')}/{Uri.EscapeDataString(connection.Project)}/_git/{Uri.EscapeDataString(pr.RepositoryName)}/pullrequest/{pullRequest.PullRequestId}";
 
         return new PullRequestDetails(
-            pullRequest, dto.Title ?? "(untitled)", dto.Description, dto.CreatedBy?.DisplayName,
-            AzureDevOpsNormalization.ShortBranchName(dto.SourceRefName ?? ""), AzureDevOpsNormalization.ShortBranchName(dto.TargetRefName ?? ""),
-            dto.CreationDate, dto.ClosedDate, dto.Status, dto.MergeStatus, webUrl, true, reviewers);
+            pullRequest, pr.Title, pr.Description, pr.CreatedBy.DisplayName,
+            AzureDevOpsNormalization.ShortBranchName(pr.SourceRefName), AzureDevOpsNormalization.ShortBranchName(pr.TargetRefName),
+            pr.CreationDate, pr.ClosedDate, pr.Status, dto.MergeStatus, webUrl, true, pr.Reviewers.Select(AzureDevOpsMapper.ToReviewerSummary).ToList());
     }
 
     public async Task<IReadOnlyList<CommitSummary>> GetPullRequestCommitsAsync(PullRequestRef pullRequest, CancellationToken cancellationToken)
@@ -92,7 +90,7 @@ public sealed class AzureDevOpsPullRequestContextClient : IAzureDevOpsPullReques
         var skip = 0;
         while (true)
         {
-            var query = $"$top={connection.PageSize}&$skip={skip}" + (compareToIterationId is { } compare ? $"&$compareTo={compare}" : "");
+            var query = new Dictionary<string, string?> { ["$top"] = connection.PageSize.ToString(), ["$skip"] = skip.ToString(), ["$compareTo"] = compareToIterationId?.ToString() };
             var page = await GetJsonAsync<IterationChangesResponse>(connection, AzureDevOpsRest.PullRequestUri(connection, pullRequest, $"pullRequests/{pullRequest.PullRequestId}/iterations/{iterationId}/changes", query), cancellationToken);
             var entries = page?.ChangeEntries ?? [];
             changes.AddRange(entries.Select(entry => new RawFileChange(
@@ -155,13 +153,17 @@ public sealed class AzureDevOpsPullRequestContextClient : IAzureDevOpsPullReques
 
     private async Task<IReadOnlyList<IterationDto>> GetIterationDtosAsync(AzureDevOpsConnectionSettings connection, PullRequestRef pullRequest, CancellationToken cancellationToken)
     {
-        var payload = await GetJsonAsync<IterationListResponse>(connection, AzureDevOpsRest.PullRequestUri(connection, pullRequest, $"pullRequests/{pullRequest.PullRequestId}/iterations", "includeCommits=true"), cancellationToken);
+        var payload = await GetJsonAsync<IterationListResponse>(connection, AzureDevOpsRest.PullRequestUri(connection, pullRequest, $"pullRequests/{pullRequest.PullRequestId}/iterations", new Dictionary<string, string?> { ["includeCommits"] = "true" }), cancellationToken);
         return payload?.Value?.OrderBy(iteration => iteration.Id).ToList() ?? [];
     }
 
     private async Task<(string? Content, bool IsBinary)> GetItemContentAsync(AzureDevOpsConnectionSettings connection, PullRequestRef pullRequest, string path, string commitId, CancellationToken cancellationToken)
     {
-        var query = $"path={Uri.EscapeDataString(path)}&versionDescriptor.version={Uri.EscapeDataString(commitId)}&versionDescriptor.versionType=commit&includeContent=true&includeContentMetadata=true&$format=json";
+        var query = new Dictionary<string, string?>
+        {
+            ["path"] = path, ["versionDescriptor.version"] = commitId, ["versionDescriptor.versionType"] = "commit",
+            ["includeContent"] = "true", ["includeContentMetadata"] = "true", ["$format"] = "json"
+        };
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, AzureDevOpsRest.PullRequestUri(connection, pullRequest, "items", query));

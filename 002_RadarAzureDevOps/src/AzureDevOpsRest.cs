@@ -26,15 +26,8 @@ internal static class AzureDevOpsRest
         return new AzureDevOpsConnectionSettings(AzureDevOpsNormalization.NormalizeOrganizationUrl(organizationUrl).ToString(), project, pat, settings.PageSize, settings.RequestTimeoutSeconds);
     }
 
-    public static Uri PullRequestUri(AzureDevOpsConnectionSettings connection, PullRequestRef pullRequest, string path, string? query = null)
-    {
-        var organizationUrl = AzureDevOpsNormalization.NormalizeOrganizationUrl(connection.OrganizationUrl).ToString().TrimEnd('/');
-        var builder = new UriBuilder($"{organizationUrl}/{Uri.EscapeDataString(connection.Project)}/_apis/git/repositories/{Uri.EscapeDataString(pullRequest.RepositoryId)}/{path}")
-        {
-            Query = "api-version=7.1" + (string.IsNullOrEmpty(query) ? "" : "&" + query)
-        };
-        return builder.Uri;
-    }
+    public static Uri PullRequestUri(AzureDevOpsConnectionSettings connection, PullRequestRef pullRequest, string path, IReadOnlyDictionary<string, string?>? query = null) =>
+        AzureDevOpsPullRequestClient.BuildUri(connection, $"_apis/git/repositories/{Uri.EscapeDataString(pullRequest.RepositoryId)}/{path}", query);
 
     public static async Task<HttpResponseMessage> SendAsync(
         HttpClient httpClient, IAzureDevOpsAuthenticator authenticator, AzureDevOpsConnectionSettings connection, HttpRequestMessage request, CancellationToken cancellationToken)

@@ -190,11 +190,6 @@ public sealed class AnthropicReviewModelClient : IReviewModelClient
                         ProviderErrorType = errorType ?? mapped.ProviderErrorType
                     };
                 }
-
-                if (errorType is not null && mapped.ProviderErrorType is null)
-                {
-                    return mapped with { ProviderErrorType = errorType };
-                }
             }
         }
         catch (JsonException)

@@ -11,8 +11,6 @@ public sealed class GenAiProviderCatalogue : IGenAiProviderCatalogue
 {
     public const string OllamaDefaultBaseUrl = "http://localhost:11434";
     public const string LmStudioDefaultBaseUrl = "http://localhost:1234/v1";
-    public const string OpenAiDefaultBaseUrl = "https://api.openai.com/v1";
-    public const string AnthropicDefaultBaseUrl = "https://api.anthropic.com/v1";
 
     private static readonly IReadOnlyList<GenAiProviderDescriptor> Descriptors =
     [
@@ -29,7 +27,7 @@ public sealed class GenAiProviderCatalogue : IGenAiProviderCatalogue
             DefaultBaseUrl: OllamaDefaultBaseUrl,
             DefaultModel: null,
             DefaultContextWindow: GenAiDefaults.LocalContextWindow,
-            SupportedFeatures: ["Local", "Chat", "Model discovery"]),
+            SupportedFeatures: []),
         new(
             Name: "LM Studio",
             Type: GenAiProviderType.LmStudio,
@@ -43,7 +41,7 @@ public sealed class GenAiProviderCatalogue : IGenAiProviderCatalogue
             DefaultBaseUrl: LmStudioDefaultBaseUrl,
             DefaultModel: null,
             DefaultContextWindow: GenAiDefaults.LocalContextWindow,
-            SupportedFeatures: ["Local", "Chat", "JSON schema output", "Model discovery"]),
+            SupportedFeatures: []),
         new(
             Name: "OpenAI-compatible",
             Type: GenAiProviderType.OpenAiCompatible,
@@ -57,7 +55,7 @@ public sealed class GenAiProviderCatalogue : IGenAiProviderCatalogue
             DefaultBaseUrl: null,
             DefaultModel: null,
             DefaultContextWindow: GenAiDefaults.FallbackContextWindow,
-            SupportedFeatures: ["Chat", "JSON mode"]),
+            SupportedFeatures: []),
         new(
             Name: "OpenAI",
             Type: GenAiProviderType.OpenAi,
@@ -68,10 +66,10 @@ public sealed class GenAiProviderCatalogue : IGenAiProviderCatalogue
             RequiresApiKey: true,
             RequiresModel: true,
             RequiresDeploymentName: false,
-            DefaultBaseUrl: OpenAiDefaultBaseUrl,
+            DefaultBaseUrl: "https://api.openai.com/v1",
             DefaultModel: null,
             DefaultContextWindow: GenAiDefaults.FallbackContextWindow,
-            SupportedFeatures: ["Chat", "JSON mode", "Reasoning models"]),
+            SupportedFeatures: []),
         new(
             Name: "Azure OpenAI",
             Type: GenAiProviderType.AzureOpenAi,
@@ -85,7 +83,7 @@ public sealed class GenAiProviderCatalogue : IGenAiProviderCatalogue
             DefaultBaseUrl: null,
             DefaultModel: null,
             DefaultContextWindow: GenAiDefaults.FallbackContextWindow,
-            SupportedFeatures: ["Chat", "JSON mode", "Deployments", "Responses API"]),
+            SupportedFeatures: []),
         new(
             Name: "Anthropic",
             Type: GenAiProviderType.Anthropic,
@@ -96,10 +94,10 @@ public sealed class GenAiProviderCatalogue : IGenAiProviderCatalogue
             RequiresApiKey: true,
             RequiresModel: true,
             RequiresDeploymentName: false,
-            DefaultBaseUrl: AnthropicDefaultBaseUrl,
+            DefaultBaseUrl: "https://api.anthropic.com/v1",
             DefaultModel: null,
             DefaultContextWindow: GenAiDefaults.FallbackContextWindow,
-            SupportedFeatures: ["Chat"]),
+            SupportedFeatures: []),
         new(
             Name: "Custom",
             Type: GenAiProviderType.Custom,
@@ -113,7 +111,7 @@ public sealed class GenAiProviderCatalogue : IGenAiProviderCatalogue
             DefaultBaseUrl: null,
             DefaultModel: null,
             DefaultContextWindow: GenAiDefaults.FallbackContextWindow,
-            SupportedFeatures: ["Chat"]),
+            SupportedFeatures: []),
         new(
             Name: "Mock",
             Type: GenAiProviderType.Mock,
@@ -127,7 +125,7 @@ public sealed class GenAiProviderCatalogue : IGenAiProviderCatalogue
             DefaultBaseUrl: null,
             DefaultModel: "mock-reviewer-v1",
             DefaultContextWindow: GenAiDefaults.LocalContextWindow,
-            SupportedFeatures: ["Offline", "Deterministic"])
+            SupportedFeatures: [])
     ];
 
     public Task<IReadOnlyList<GenAiProviderDescriptor>> GetAvailableProvidersAsync(CancellationToken cancellationToken = default)

@@ -3,7 +3,6 @@
  * HttpClient) and the localhost provider detector.
  */
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Radar.Domain.GenAI;
 using Radar.Domain.Onboarding;
 
@@ -12,19 +11,17 @@ namespace Radar.GenAI;
 public static class GenAiServiceCollectionExtensions
 {
     /// <summary>
-    /// Registers <see cref="IGenAiProviderCatalogue"/>, <see cref="IReviewModelClientFactory"/>
+    /// Registers <see cref="IGenAiProviderCatalogue"/>, <see cref="ReviewModelClientFactory"/>
     /// and <see cref="ILocalProviderDetector"/>. The factory needs an
     /// <see cref="Radar.Domain.Secrets.ISecretStore"/> registered by the host.
     /// </summary>
     public static IServiceCollection AddRadarGenAI(this IServiceCollection services)
     {
-        ArgumentNullException.ThrowIfNull(services);
-
         services.AddHttpClient(ReviewModelClientFactory.HttpClientName, client => client.Timeout = Timeout.InfiniteTimeSpan);
-        services.TryAddSingleton<IGenAiProviderCatalogue, GenAiProviderCatalogue>();
-        services.TryAddScoped<IReviewModelClientFactory, ReviewModelClientFactory>();
+        services.AddSingleton<IGenAiProviderCatalogue, GenAiProviderCatalogue>();
+        services.AddScoped<ReviewModelClientFactory>();
 
-        services.TryAddSingleton(LocalProviderDetectorOptions.Default);
+        services.AddSingleton(LocalProviderDetectorOptions.Default);
         services.AddHttpClient<ILocalProviderDetector, LocalProviderDetector>();
         return services;
     }

@@ -6,17 +6,13 @@ using Radar.Domain.Settings;
 namespace Radar.GenAI;
 
 /// <summary>
-/// Where <see cref="LocalProviderDetector"/> looks. Only localhost URLs are probed.
+/// Where <see cref="LocalProviderDetector"/> looks.
 /// </summary>
-public sealed record LocalProviderDetectorOptions(
-    string LmStudioBaseUrl,
-    string OllamaBaseUrl,
-    TimeSpan ProbeTimeout)
+public sealed record LocalProviderDetectorOptions(string LmStudioBaseUrl, string OllamaBaseUrl)
 {
     public static LocalProviderDetectorOptions Default { get; } = new(
         GenAiProviderCatalogue.LmStudioDefaultBaseUrl,
-        GenAiProviderCatalogue.OllamaDefaultBaseUrl,
-        TimeSpan.FromSeconds(3));
+        GenAiProviderCatalogue.OllamaDefaultBaseUrl);
 }
 
 /// <summary>
@@ -25,13 +21,15 @@ public sealed record LocalProviderDetectorOptions(
 /// </summary>
 public sealed class LocalProviderDetector : ILocalProviderDetector
 {
+    private static readonly TimeSpan ProbeTimeout = TimeSpan.FromSeconds(3);
+
     private readonly HttpClient _httpClient;
     private readonly LocalProviderDetectorOptions _options;
 
-    public LocalProviderDetector(HttpClient httpClient, LocalProviderDetectorOptions? options = null)
+    public LocalProviderDetector(HttpClient httpClient, LocalProviderDetectorOptions options)
     {
-        _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
-        _options = options ?? LocalProviderDetectorOptions.Default;
+        _httpClient = httpClient;
+        _options = options;
     }
 
     public async Task<IReadOnlyList<LocalProviderProbeResult>> DetectAsync(CancellationToken cancellationToken = default)
@@ -41,16 +39,18 @@ public sealed class LocalProviderDetector : ILocalProviderDetector
             "LM Studio",
             GenAiProviderType.LmStudio,
             _options.LmStudioBaseUrl,
-            LmStudioModelsUri,
-            ReadLmStudioModels,
+            "/v1/models",
+            "data",
+            "id",
             cancellationToken);
         var ollama = ProbeAsync(
             LocalProviderKind.Ollama,
             "Ollama",
             GenAiProviderType.Ollama,
             _options.OllamaBaseUrl,
-            OllamaTagsUri,
-            ReadOllamaModels,
+            "/api/tags",
+            "models",
+            "name",
             cancellationToken);
 
         return await Task.WhenAll(lmStudio, ollama);
@@ -61,29 +61,20 @@ public sealed class LocalProviderDetector : ILocalProviderDetector
         string displayName,
         GenAiProviderType providerType,
         string baseUrl,
-        Func<string, Uri> probeUri,
-        Func<JsonElement, IReadOnlyList<string>> readModels,
+        string path,
+        string arrayName,
+        string nameProperty,
         CancellationToken cancellationToken)
     {
         LocalProviderProbeResult Result(bool reachable, IReadOnlyList<string> models, string detail)
             => new(kind, displayName, providerType, baseUrl, reachable, models, detail);
 
-        if (!ProviderSafety.IsLocalUrl(baseUrl))
-        {
-            return Result(false, [], "Detection only probes localhost.");
-        }
+        // LM Studio's base URL already ends in /v1 (or Ollama's in /api); the path is added once.
+        var trimmed = baseUrl.TrimEnd('/');
+        var prefix = path[..path.LastIndexOf('/')];
+        var uri = new Uri(trimmed.EndsWith(prefix, StringComparison.OrdinalIgnoreCase) ? trimmed + path[prefix.Length..] : trimmed + path);
 
-        Uri uri;
-        try
-        {
-            uri = probeUri(baseUrl);
-        }
-        catch (UriFormatException)
-        {
-            return Result(false, [], "The probe URL is not valid.");
-        }
-
-        using var timeout = new CancellationTokenSource(_options.ProbeTimeout);
+        using var timeout = new CancellationTokenSource(ProbeTimeout);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
         try
         {
@@ -97,7 +88,9 @@ public sealed class LocalProviderDetector : ILocalProviderDetector
 
             var body = await response.Content.ReadAsStringAsync(linked.Token);
             using var document = JsonDocument.Parse(body);
-            var models = readModels(document.RootElement);
+            var models = document.RootElement.GetProperty(arrayName).EnumerateArray()
+                .Select(item => item.GetProperty(nameProperty).GetString()!)
+                .ToList();
             return Result(
                 true,
                 models,
@@ -107,77 +100,15 @@ public sealed class LocalProviderDetector : ILocalProviderDetector
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return Result(false, [], $"{displayName} did not answer at {baseUrl} within {_options.ProbeTimeout.TotalSeconds:0} seconds.");
+            return Result(false, [], $"{displayName} did not answer at {baseUrl} within {ProbeTimeout.TotalSeconds:0} seconds.");
         }
         catch (HttpRequestException)
         {
             return Result(false, [], $"{displayName} is not running at {baseUrl}.");
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException)
         {
             return Result(false, [], $"Something answered at {baseUrl}, but not as {displayName} does.");
         }
-    }
-
-    private static Uri LmStudioModelsUri(string baseUrl)
-    {
-        var trimmed = baseUrl.Trim().TrimEnd('/');
-        return new Uri(
-            trimmed.EndsWith("/v1", StringComparison.OrdinalIgnoreCase) ? trimmed + "/models" : trimmed + "/v1/models",
-            UriKind.Absolute);
-    }
-
-    private static Uri OllamaTagsUri(string baseUrl)
-    {
-        var trimmed = baseUrl.Trim().TrimEnd('/');
-        return new Uri(
-            trimmed.EndsWith("/api", StringComparison.OrdinalIgnoreCase) ? trimmed + "/tags" : trimmed + "/api/tags",
-            UriKind.Absolute);
-    }
-
-    /// <summary>OpenAI shape: <c>{"data":[{"id":"…"}]}</c>.</summary>
-    private static IReadOnlyList<string> ReadLmStudioModels(JsonElement root)
-        => ReadNames(root, "data", "id");
-
-    /// <summary>Ollama shape: <c>{"models":[{"name":"…","model":"…"}]}</c>.</summary>
-    private static IReadOnlyList<string> ReadOllamaModels(JsonElement root)
-        => ReadNames(root, "models", "name", "model");
-
-    private static IReadOnlyList<string> ReadNames(JsonElement root, string arrayName, params string[] nameProperties)
-    {
-        if (root.ValueKind != JsonValueKind.Object
-            || !root.TryGetProperty(arrayName, out var items)
-            || items.ValueKind != JsonValueKind.Array)
-        {
-            throw new JsonException($"Expected a '{arrayName}' array.");
-        }
-
-        var names = new List<string>();
-        foreach (var item in items.EnumerateArray())
-        {
-            if (item.ValueKind != JsonValueKind.Object)
-            {
-                continue;
-            }
-
-            foreach (var property in nameProperties)
-            {
-                if (item.TryGetProperty(property, out var value)
-                    && value.ValueKind == JsonValueKind.String
-                    && value.GetString() is { Length: > 0 } name)
-                {
-                    // Embedding models cannot write a review.
-                    if (!name.Contains("embed", StringComparison.OrdinalIgnoreCase)
-                        && !names.Contains(name, StringComparer.OrdinalIgnoreCase))
-                    {
-                        names.Add(name);
-                    }
-
-                    break;
-                }
-            }
-        }
-
-        return names;
     }
 }

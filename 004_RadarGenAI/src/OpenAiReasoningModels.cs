@@ -11,34 +11,13 @@ public static class OpenAiReasoningModels
 
     public static bool IsReasoningModel(string? model)
     {
-        if (string.IsNullOrWhiteSpace(model))
+        var name = model?.Trim().ToLowerInvariant() ?? string.Empty;
+        if (OSeriesPrefixes.Any(prefix => name == prefix || name.StartsWith(prefix + "-", StringComparison.Ordinal)))
         {
-            return false;
+            return true;
         }
 
-        var name = model.Trim().ToLowerInvariant();
-
-        // "openai/o3-mini" (OpenRouter style) or "models/gpt-5": judge the last segment.
-        var slash = name.LastIndexOf('/');
-        if (slash >= 0)
-        {
-            name = name[(slash + 1)..];
-        }
-
-        foreach (var prefix in OSeriesPrefixes)
-        {
-            if (name == prefix || name.StartsWith(prefix + "-", StringComparison.Ordinal))
-            {
-                return true;
-            }
-        }
-
-        // gpt-5, gpt-5-mini, gpt-5.1, gpt-5-nano…; the "-chat" variants are ordinary chat models.
-        if (name.StartsWith("gpt-5", StringComparison.Ordinal))
-        {
-            return !name.Contains("-chat", StringComparison.Ordinal);
-        }
-
-        return false;
+        // gpt-5, gpt-5-mini, gpt-5.1…; the "-chat" variants are ordinary chat models.
+        return name.StartsWith("gpt-5", StringComparison.Ordinal) && !name.Contains("-chat", StringComparison.Ordinal);
     }
 }

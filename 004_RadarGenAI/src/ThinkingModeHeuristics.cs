@@ -10,16 +10,8 @@ namespace Radar.GenAI;
 /// </summary>
 public static partial class ThinkingModeHeuristics
 {
-    /// <summary>
-    /// Keys in <see cref="GenAiProviderSettings.ExtraParameters"/> that say directly whether
-    /// thinking is disabled ("true" = disable).
-    /// </summary>
-    private static readonly string[] DisableKeys = ["disableThinking", "disable_thinking", "noThink", "no_think"];
-
-    /// <summary>
-    /// Keys that say whether thinking is enabled ("true"/"on" = keep thinking, "false"/"off" = disable).
-    /// </summary>
-    private static readonly string[] EnableKeys = ["thinking", "enableThinking", "enable_thinking", "think", "reasoning"];
+    /// <summary>The <see cref="GenAiProviderSettings.ExtraParameters"/> key ("true"/"false") that sets it.</summary>
+    private const string DisableThinkingKey = "disableThinking";
 
     /// <summary>
     /// Model-name fragments of local models that think by default and can be told not to.
@@ -34,22 +26,13 @@ public static partial class ThinkingModeHeuristics
     /// off, or when they say nothing and the model is one that thinks by default.
     /// </summary>
     public static bool ShouldDisableThinking(GenAiProviderSettings settings, string? model)
-    {
-        ArgumentNullException.ThrowIfNull(settings);
-        if (IsExplicitlyConfigured(settings, out var disableThinking))
-        {
-            return disableThinking;
-        }
-
-        return IsThinkingModel(model);
-    }
+        => IsExplicitlyConfigured(settings, out var disableThinking) ? disableThinking : IsThinkingModel(model);
 
     /// <summary>
     /// True when the model honours the Qwen3-style <c>/no_think</c> directive in a user message.
     /// </summary>
     public static bool SupportsNoThinkDirective(string? model)
-        => !string.IsNullOrWhiteSpace(model)
-           && model.Contains("qwen3", StringComparison.OrdinalIgnoreCase);
+        => model?.Contains("qwen3", StringComparison.OrdinalIgnoreCase) == true;
 
     /// <summary>
     /// True when the provider's extra parameters state a thinking preference;
@@ -57,33 +40,9 @@ public static partial class ThinkingModeHeuristics
     /// </summary>
     public static bool IsExplicitlyConfigured(GenAiProviderSettings settings, out bool disableThinking)
     {
-        ArgumentNullException.ThrowIfNull(settings);
         disableThinking = false;
-        var extra = settings.ExtraParameters;
-        if (extra is null || extra.Count == 0)
-        {
-            return false;
-        }
-
-        foreach (var key in DisableKeys)
-        {
-            if (TryGet(extra, key, out var value) && TryParseSwitch(value, out var on))
-            {
-                disableThinking = on;
-                return true;
-            }
-        }
-
-        foreach (var key in EnableKeys)
-        {
-            if (TryGet(extra, key, out var value) && TryParseSwitch(value, out var on))
-            {
-                disableThinking = !on;
-                return true;
-            }
-        }
-
-        return false;
+        return settings.ExtraParameters.TryGetValue(DisableThinkingKey, out var value)
+               && bool.TryParse(value, out disableThinking);
     }
 
     /// <summary>
@@ -136,37 +95,6 @@ public static partial class ThinkingModeHeuristics
         }
 
         return false;
-    }
-
-    private static bool TryGet(IReadOnlyDictionary<string, string> extra, string key, out string value)
-    {
-        foreach (var pair in extra)
-        {
-            if (string.Equals(pair.Key, key, StringComparison.OrdinalIgnoreCase))
-            {
-                value = pair.Value;
-                return true;
-            }
-        }
-
-        value = string.Empty;
-        return false;
-    }
-
-    private static bool TryParseSwitch(string? value, out bool on)
-    {
-        switch (value?.Trim().ToLowerInvariant())
-        {
-            case "true" or "on" or "yes" or "1" or "enabled" or "enable":
-                on = true;
-                return true;
-            case "false" or "off" or "no" or "0" or "disabled" or "disable" or "none":
-                on = false;
-                return true;
-            default:
-                on = false;
-                return false;
-        }
     }
 
     [GeneratedRegex(@"<(think|thinking)>.*?</\1>", RegexOptions.IgnoreCase | RegexOptions.Singleline)]

@@ -6,7 +6,6 @@
  * shared vote cache until the pull request changes. No GitHub provider gives an empty result.
  */
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using Radar.Domain.PullRequests;
 using Radar.Domain.Secrets;
 using Radar.Domain.Settings;
@@ -26,13 +25,13 @@ public sealed class GitHubPullRequestRefreshService : ISourceControlPullRequestR
         GitHubMyVoteCache voteCache,
         ISettingsService settingsService,
         ISecretStore secretStore,
-        ILogger<GitHubPullRequestRefreshService>? logger = null)
+        ILogger<GitHubPullRequestRefreshService> logger)
     {
         _client = client;
         _voteCache = voteCache;
         _settingsService = settingsService;
         _secretStore = secretStore;
-        _logger = logger ?? NullLogger<GitHubPullRequestRefreshService>.Instance;
+        _logger = logger;
     }
 
     public PullRequestProviderSource Source => PullRequestProviderSource.GitHub;

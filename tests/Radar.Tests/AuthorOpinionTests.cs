@@ -5,7 +5,6 @@ using Radar.Domain.AuthorOpinion;
 using Radar.Domain.GenAI;
 using Radar.Domain.PullRequests;
 using Radar.Domain.Reviews;
-using Radar.Domain.Secrets;
 using Radar.Domain.Settings;
 using stubs::Radar.Stubs;
 
@@ -113,13 +112,11 @@ public sealed class AuthorOpinionTests : IClassFixture<RadarAppFactory>
         var packs = Path.Combine(_factory.DataDirectory, "packs");
         var mock = RadarSettingsDefaults.Create().GenAi.Providers.Single(provider => provider.Type == GenAiProviderType.Mock);
         var broken = new GenAiProviderSettings("Broken", GenAiProviderType.Ollama, stub.HttpBaseUrl, "no-such-model", null, null, 8192, 2048, 0.1m, 30, false, true, false, new Dictionary<string, string>());
-        await _factory.Services.UpdateSettingsAsync(settings => settings with
+        await _factory.UseAzureDevOpsStubAsync(stub, settings => settings with
         {
             GenAi = new GenAiSettings(mock.Name, [mock, broken]),
-            Output = settings.Output with { Folder = packs },
-            AzureDevOps = settings.AzureDevOps with { OrganizationUrl = stub.AzureDevOpsOrganizationUrl, Project = stub.AzureDevOpsProject, ReviewerMode = ReviewerMode.RepositoryScope }
+            Output = settings.Output with { Folder = packs }
         });
-        await _factory.Service<ISecretStore>().SetSecretAsync(SecretKeys.AzureDevOpsPersonalAccessToken, stub.AzureDevOpsPersonalAccessToken!);
         return packs;
     }
 }

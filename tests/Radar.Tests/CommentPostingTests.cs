@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Radar.Domain.Comments;
 using Radar.Domain.PullRequests;
 using Radar.Domain.Reviews;
-using Radar.Domain.Secrets;
 using Radar.Domain.Settings;
 using stubs::Radar.Stubs;
 
@@ -81,19 +80,11 @@ public sealed class CommentPostingTests : IClassFixture<RadarAppFactory>
         Assert.Contains("not supported", Assert.Single(capability.Limitations));
     }
 
-    private async Task ConfigureAsync(StubServerHandle? stub, bool postingEnabled)
+    private Task ConfigureAsync(StubServerHandle? stub, bool postingEnabled)
     {
-        var settingsService = _factory.Service<ISettingsService>();
-        var settings = await settingsService.LoadAsync();
-        settings = settings with { CommentPosting = (settings.CommentPosting ?? CommentPostingSettings.Default) with { IsPostingEnabled = postingEnabled } };
-        if (stub is not null)
-        {
-            settings = settings with { AzureDevOps = settings.AzureDevOps with { OrganizationUrl = stub.AzureDevOpsOrganizationUrl, Project = stub.AzureDevOpsProject } };
-            await _factory.Service<ISecretStore>().SetSecretAsync(SecretKeys.AzureDevOpsPersonalAccessToken, stub.AzureDevOpsPersonalAccessToken!);
-        }
-
-        var saved = await settingsService.SaveAsync(settings);
-        Assert.True(saved.Succeeded, saved.Message);
+        RadarSettings Posting(RadarSettings settings) =>
+            settings with { CommentPosting = (settings.CommentPosting ?? CommentPostingSettings.Default) with { IsPostingEnabled = postingEnabled } };
+        return stub is null ? _factory.Services.UpdateSettingsAsync(Posting) : _factory.UseAzureDevOpsStubAsync(stub, Posting);
     }
 
     private async Task<(ReviewRun Run, CommentDraft Draft)> SavedDraftAsync(string id)

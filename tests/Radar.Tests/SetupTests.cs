@@ -21,7 +21,7 @@ public sealed class SetupTests : IClassFixture<RadarAppFactory>
     {
         await using var stub = await StubServer.StartAsync(new StubServerOptions(StubServer.DefaultDataDirectory) { Urls = ["http://127.0.0.1:0"] });
 
-        var results = await DetectAsync(new LocalProviderDetectorOptions(stub.HttpBaseUrl!, stub.HttpBaseUrl!, TimeSpan.FromSeconds(5)));
+        var results = await DetectAsync(new LocalProviderDetectorOptions(stub.HttpBaseUrl!, stub.HttpBaseUrl!));
 
         var models = stub.Data.GenAi.Models.Select(model => model.Id).ToList();
         Assert.Equal([LocalProviderKind.LmStudio, LocalProviderKind.Ollama], results.Select(result => result.Kind));
@@ -38,7 +38,7 @@ public sealed class SetupTests : IClassFixture<RadarAppFactory>
     public async Task DetectionWithNoProviderRespondingReportsEveryProviderUnreachable()
     {
         // Port 1 on loopback has no listener: the setup step then shows "No local provider responded".
-        var results = await DetectAsync(new LocalProviderDetectorOptions("http://127.0.0.1:1", "http://localhost:1", TimeSpan.FromSeconds(5)));
+        var results = await DetectAsync(new LocalProviderDetectorOptions("http://127.0.0.1:1", "http://localhost:1"));
 
         Assert.Equal(2, results.Count);
         Assert.All(results, result =>

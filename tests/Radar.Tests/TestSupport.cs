@@ -1,5 +1,9 @@
+extern alias stubs;
+
 using Microsoft.Extensions.DependencyInjection;
+using Radar.Domain.Secrets;
 using Radar.Domain.Settings;
+using stubs::Radar.Stubs;
 
 namespace Radar.Tests;
 
@@ -12,6 +16,16 @@ internal static class TestSupport
         var settingsService = services.GetRequiredService<ISettingsService>();
         var saved = await settingsService.SaveAsync(change(await settingsService.LoadAsync()));
         Assert.True(saved.Succeeded, saved.Message);
+    }
+
+    /// <summary>Points the Azure DevOps settings at the stub, in the same save as <paramref name="change"/>, and stores the stub's token.</summary>
+    public static async Task UseAzureDevOpsStubAsync(this RadarAppFactory factory, StubServerHandle stub, Func<RadarSettings, RadarSettings> change)
+    {
+        await factory.Services.UpdateSettingsAsync(settings => change(settings) with
+        {
+            AzureDevOps = settings.AzureDevOps with { OrganizationUrl = stub.AzureDevOpsOrganizationUrl, Project = stub.AzureDevOpsProject, ReviewerMode = ReviewerMode.RepositoryScope }
+        });
+        await factory.Service<ISecretStore>().SetSecretAsync(SecretKeys.AzureDevOpsPersonalAccessToken, stub.AzureDevOpsPersonalAccessToken!);
     }
 }
 

@@ -11,12 +11,8 @@ namespace Radar.App.Services;
 public sealed class BuildInfoProvider : IBuildInfoProvider
 {
     public BuildInfoProvider()
-        : this(typeof(BuildInfoProvider).Assembly)
     {
-    }
-
-    public BuildInfoProvider(Assembly assembly)
-    {
+        var assembly = typeof(BuildInfoProvider).Assembly;
         InformationalVersion = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? assembly.GetName().Version?.ToString()
             ?? "0.0.0";

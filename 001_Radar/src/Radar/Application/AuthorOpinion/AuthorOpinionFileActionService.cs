@@ -1,6 +1,5 @@
-using Radar.Application.Browser;
+using Radar.Application.Reviews;
 using Radar.Domain.AuthorOpinion;
-using Radar.Domain.Reviews;
 
 namespace Radar.Application.AuthorOpinion;
 
@@ -30,29 +29,9 @@ public sealed class AuthorOpinionFileActionService : IAuthorOpinionFileActionSer
             return AuthorOpinionFileActionResult.Failure("This author opinion is no longer in the history.");
         }
 
-        var path = entry.OutputFilePath ?? string.Empty;
-        var availability = AuthorOpinionLookup.FileAvailability(entry);
-        if (openFolder)
-        {
-            path = string.IsNullOrWhiteSpace(path) ? string.Empty : Path.GetDirectoryName(path) ?? string.Empty;
-            if (!Directory.Exists(path))
-            {
-                return AuthorOpinionFileActionResult.Failure("The output folder for this author opinion no longer exists.");
-            }
-        }
-        else if (availability != ReviewFileAvailability.Available)
-        {
-            return AuthorOpinionFileActionResult.Failure($"The Markdown opinion pack cannot be opened: {availability}.");
-        }
-
-        try
-        {
-            var executable = SystemOpener.Open(path);
-            return AuthorOpinionFileActionResult.Success(openFolder ? "Opened the output folder." : "Opened the Markdown opinion pack.", executable, path);
-        }
-        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException)
-        {
-            return AuthorOpinionFileActionResult.Failure($"The system could not open {path}: {exception.Message}");
-        }
+        var opened = ReviewFileActionService.OpenPack(entry.OutputFilePath, AuthorOpinionLookup.FileAvailability(entry), openFolder, "this author opinion", "Markdown opinion pack");
+        return opened.Executable is null
+            ? AuthorOpinionFileActionResult.Failure(opened.Message)
+            : AuthorOpinionFileActionResult.Success(opened.Message, opened.Executable, opened.Path);
     }
 }

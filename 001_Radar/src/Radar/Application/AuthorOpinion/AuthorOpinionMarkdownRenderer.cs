@@ -19,12 +19,12 @@ public sealed class AuthorOpinionMarkdownRenderer : IAuthorOpinionMarkdownRender
         var md = new StringBuilder();
         AppendHeader(md, "Author opinion", context.Details, opinion.PullRequestAuthor);
         md.AppendLine($"- Generated: {opinion.GeneratedAtUtc.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)} UTC with {opinion.ProviderId} ({opinion.ModelName})");
-        md.AppendLine($"- Focus: {Words(opinion.Focus.ToString())} · depth {opinion.Depth}");
+        md.AppendLine($"- Focus: {Words(opinion.Focus)} · depth {opinion.Depth}");
         md.AppendLine();
 
         md.AppendLine("## Readiness");
         md.AppendLine();
-        md.AppendLine(Words(opinion.Readiness.ToString()));
+        md.AppendLine(Words(opinion.Readiness));
         md.AppendLine();
 
         md.AppendLine("## Summary");
@@ -42,7 +42,7 @@ public sealed class AuthorOpinionMarkdownRenderer : IAuthorOpinionMarkdownRender
         foreach (var recommendation in opinion.Recommendations)
         {
             md.AppendLine($"### {recommendation.RecommendationId}: {Inline(recommendation.Title)}");
-            md.AppendLine($"- Priority: {Words(recommendation.Priority.ToString())}");
+            md.AppendLine($"- Priority: {Words(recommendation.Priority)}");
             md.AppendLine($"- Kind: {recommendation.Kind}");
             md.AppendLine($"- Confidence: {recommendation.Confidence}");
             md.AppendLine($"- Affected files: {(recommendation.AffectedFiles.Count == 0 ? "none named" : string.Join(", ", recommendation.AffectedFiles.Select(file => $"`{file}`")))}");
@@ -75,7 +75,7 @@ public sealed class AuthorOpinionMarkdownRenderer : IAuthorOpinionMarkdownRender
             var example = recommendation.Example;
             if (!string.IsNullOrWhiteSpace(example.Content))
             {
-                md.AppendLine($"Example ({Words(example.Type.ToString())}{(example.IsIllustrative ? ", illustrative" : string.Empty)}):");
+                md.AppendLine($"Example ({Words(example.Type)}{(example.IsIllustrative ? ", illustrative" : string.Empty)}):");
                 AppendFenced(md, example.Content, example.Language);
                 md.AppendLine();
             }

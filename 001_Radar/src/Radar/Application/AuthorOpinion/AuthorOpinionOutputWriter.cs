@@ -26,10 +26,9 @@ public sealed class AuthorOpinionOutputWriter : IAuthorOpinionOutputWriter
         AuthorOpinionPack opinion,
         CancellationToken cancellationToken)
     {
-        var (folder, name) = await ReviewOutputWriter.FolderAndNameAsync(_settingsService, opinion.RepositoryName, opinion.PullRequestId, opinion.PullRequestTitle, cancellationToken);
-        var stem = (name.EndsWith(".md", StringComparison.OrdinalIgnoreCase) ? name[..^3] : name) + "-author-opinion";
+        var (folder, stem) = await ReviewOutputWriter.FolderAndStemAsync(_settingsService, opinion.RepositoryName, opinion.PullRequestId, opinion.PullRequestTitle, cancellationToken);
         var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(markdown);
-        var path = await ReviewOutputWriter.WriteNewFileAsync(folder, stem + ".md", stem, bytes, cancellationToken);
+        var path = await ReviewOutputWriter.WriteNewFileAsync(folder, stem + "-author-opinion", bytes, cancellationToken);
         return new AuthorOpinionOutputFile(path, Path.GetFileName(path), bytes.Length, DateTimeOffset.UtcNow);
     }
 }

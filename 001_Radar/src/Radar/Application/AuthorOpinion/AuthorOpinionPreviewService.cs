@@ -1,3 +1,4 @@
+using Radar.Application.Reviews;
 using Radar.Domain.AuthorOpinion;
 using Radar.Domain.Reviews;
 
@@ -10,9 +11,6 @@ namespace Radar.Application.AuthorOpinion;
 /// </summary>
 public sealed class AuthorOpinionPreviewService : IAuthorOpinionPreviewService
 {
-    /// <summary>The history store keeps at most this many opinions.</summary>
-    private const int MaxHistoryEntries = 250;
-
     private readonly IAuthorOpinionHistoryStore _historyStore;
     private readonly IMarkdownPreviewRenderer _renderer;
 
@@ -24,8 +22,7 @@ public sealed class AuthorOpinionPreviewService : IAuthorOpinionPreviewService
 
     public async Task<AuthorOpinionPreviewResult> LoadAsync(string opinionId, CancellationToken cancellationToken)
     {
-        var entries = string.IsNullOrWhiteSpace(opinionId) ? [] : await _historyStore.LoadRecentAsync(MaxHistoryEntries, cancellationToken);
-        var entry = entries.FirstOrDefault(candidate => string.Equals(candidate.OpinionId, opinionId, StringComparison.OrdinalIgnoreCase));
+        var entry = await AuthorOpinionLookup.FindAsync(_historyStore, opinionId, cancellationToken);
         if (entry is null)
         {
             return new AuthorOpinionPreviewResult(
@@ -34,21 +31,7 @@ public sealed class AuthorOpinionPreviewService : IAuthorOpinionPreviewService
                 [new ReviewPreviewMessage("AUTHOR-OPINION-NOT-FOUND", "Error", $"No saved author opinion has the id '{opinionId}'.", string.Empty)]);
         }
 
-        var availability = string.IsNullOrWhiteSpace(entry.OutputFilePath)
-            ? entry.Status == AuthorOpinionRunStatus.Completed ? ReviewFileAvailability.PathNotRecorded : ReviewFileAvailability.NotGenerated
-            : File.Exists(entry.OutputFilePath) ? ReviewFileAvailability.Available : ReviewFileAvailability.Missing;
-        string? markdown = null;
-        if (availability == ReviewFileAvailability.Available)
-        {
-            try
-            {
-                markdown = await File.ReadAllTextAsync(entry.OutputFilePath!, cancellationToken);
-            }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-            {
-                availability = ReviewFileAvailability.Unreadable;
-            }
-        }
+        var (markdown, availability) = await ReviewRunLookup.ReadPackAsync(entry.OutputFilePath, AuthorOpinionLookup.FileAvailability(entry), cancellationToken);
 
         var messages = new List<ReviewPreviewMessage>();
         switch (availability)

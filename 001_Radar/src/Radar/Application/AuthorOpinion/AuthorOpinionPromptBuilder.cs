@@ -1,8 +1,6 @@
-using System.Globalization;
 using System.Text;
 using Radar.Application.Reviews;
 using Radar.Domain.AuthorOpinion;
-using Radar.Domain.GenAI;
 using Radar.Domain.PullRequests;
 
 namespace Radar.Application.AuthorOpinion;
@@ -77,24 +75,8 @@ public sealed class AuthorOpinionPromptBuilder : IAuthorOpinionPromptBuilder
             ReviewPromptText.AppendExcludedFiles(user, "Files left out of this author opinion (not shown):", context.ExcludedFiles);
         }
 
-        var request = new ReviewModelRequest(
-            ProviderName: options.ProviderName,
-            Model: options.Model,
-            Messages:
-            [
-                new ReviewModelMessage("system", system.ToString()),
-                new ReviewModelMessage("user", user.ToString())
-            ],
-            MaxOutputTokens: options.MaxOutputTokens,
-            Temperature: options.Temperature,
-            PreferJson: options.PreferJson,
-            Metadata: new Dictionary<string, string>
-            {
-                ["workflow"] = "authorOpinion",
-                ["pullRequestId"] = details.Ref.PullRequestId.ToString(CultureInfo.InvariantCulture),
-                ["pullRequestTitle"] = details.Title,
-                ["focus"] = options.Focus.ToString()
-            });
+        var request = ReviewPromptText.ModelRequest(options.ProviderName, options.Model, options.MaxOutputTokens, options.Temperature, options.PreferJson,
+            system, user, "authorOpinion", details, "focus", options.Focus.ToString());
 
         var metadata = new AuthorOpinionPromptMetadata(
             PromptBuilderVersion: Version,

@@ -20,7 +20,7 @@ public sealed class AuthorOpinionWorkflowService : IAuthorOpinionWorkflowService
     private readonly ISettingsService _settingsService;
     private readonly IPullRequestReviewContextBuilder _contextBuilder;
     private readonly IAuthorOpinionPromptBuilder _promptBuilder;
-    private readonly IReviewModelClientFactory _clientFactory;
+    private readonly ReviewModelClientFactory _clientFactory;
     private readonly IAuthorOpinionResponseParser _parser;
     private readonly IAuthorOpinionMarkdownRenderer _renderer;
     private readonly IAuthorOpinionOutputWriter _outputWriter;
@@ -32,7 +32,7 @@ public sealed class AuthorOpinionWorkflowService : IAuthorOpinionWorkflowService
         ISettingsService settingsService,
         IPullRequestReviewContextBuilder contextBuilder,
         IAuthorOpinionPromptBuilder promptBuilder,
-        IReviewModelClientFactory clientFactory,
+        ReviewModelClientFactory clientFactory,
         IAuthorOpinionResponseParser parser,
         IAuthorOpinionMarkdownRenderer renderer,
         IAuthorOpinionOutputWriter outputWriter,
@@ -96,12 +96,10 @@ public sealed class AuthorOpinionWorkflowService : IAuthorOpinionWorkflowService
             }
 
             var settings = await _settingsService.LoadAsync(cancellationToken);
-            var provider = settings.GenAi.Providers.FirstOrDefault(candidate =>
-                candidate.IsEnabled && string.Equals(candidate.Name, request.ProviderName, StringComparison.OrdinalIgnoreCase));
+            var provider = ReviewOrchestrator.EnabledProvider(settings, request.ProviderName);
             if (provider is null)
             {
-                return await FailAsync(request, entry, messages, "provider_not_found",
-                    $"No enabled GenAI provider is named '{request.ProviderName}'. Check the providers in Settings.");
+                return await FailAsync(request, entry, messages, "provider_not_found", ReviewOrchestrator.ProviderNotFound(request.ProviderName));
             }
 
             var model = provider.Model ?? provider.DeploymentName ?? string.Empty;

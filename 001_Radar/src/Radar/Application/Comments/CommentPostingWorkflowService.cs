@@ -64,13 +64,10 @@ public sealed class CommentPostingWorkflowService : ICommentPostingWorkflowServi
             {
                 items.Add(new CommentPostingResultItem(draftId, CommentPostingStatus.DuplicatePrevented, null, "REPOST-NOT-CONFIRMED", "This comment was already posted; confirm the repost to post it again.", item.Messages));
             }
-            else if (client is null)
-            {
-                items.Add(new CommentPostingResultItem(draftId, CommentPostingStatus.Blocked, null, "NO-POSTING-CLIENT", "No posting client is available for this pull request's source.", item.Messages));
-            }
             else
             {
-                var response = await client.PostCommentAsync(request.PullRequest, item, cancellationToken);
+                // An eligible item comes from a capability that the source's posting client gave.
+                var response = await client!.PostCommentAsync(request.PullRequest, item, cancellationToken);
                 items.Add(response.IsSuccess
                     ? new CommentPostingResultItem(draftId, CommentPostingStatus.Posted, response.PostedComment, null, null, response.Messages)
                     : new CommentPostingResultItem(draftId, CommentPostingStatus.Failed, null, response.ErrorCode, response.ErrorMessage, response.Messages));

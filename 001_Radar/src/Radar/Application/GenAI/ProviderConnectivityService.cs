@@ -11,9 +11,9 @@ namespace Radar.Application.GenAI;
 public sealed class ProviderConnectivityService : IProviderConnectivityService
 {
     private readonly ISettingsService _settingsService;
-    private readonly IReviewModelClientFactory _clientFactory;
+    private readonly ReviewModelClientFactory _clientFactory;
 
-    public ProviderConnectivityService(ISettingsService settingsService, IReviewModelClientFactory clientFactory)
+    public ProviderConnectivityService(ISettingsService settingsService, ReviewModelClientFactory clientFactory)
     {
         _settingsService = settingsService;
         _clientFactory = clientFactory;

@@ -25,7 +25,7 @@ public sealed class LicenseKeyCodec : ILicenseKeyCodec
 
     public LicenseKeyParts? TryDecodeKey(string licenseKey)
     {
-        var compact = string.Concat((licenseKey ?? string.Empty).Where(character => !char.IsWhiteSpace(character)));
+        var compact = string.Concat(licenseKey.Where(character => !char.IsWhiteSpace(character)));
         if (!compact.StartsWith(Prefix, StringComparison.Ordinal))
         {
             return null;

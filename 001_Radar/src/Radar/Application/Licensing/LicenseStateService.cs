@@ -72,13 +72,13 @@ public sealed class LicenseStateService : ILicenseStateService
 
     public async Task<LicenseValidationResult> ApplyLicenseKeyAsync(string licenseKey, CancellationToken cancellationToken = default)
     {
-        var result = _verifier.Verify(licenseKey ?? string.Empty);
+        var result = _verifier.Verify(licenseKey);
         if (!result.IsValid)
         {
             return result;
         }
 
-        await _repository.SetLicenseKeyAsync(licenseKey!.Trim(), cancellationToken);
+        await _repository.SetLicenseKeyAsync(licenseKey.Trim(), cancellationToken);
         StatusChanged?.Invoke();
         return result;
     }

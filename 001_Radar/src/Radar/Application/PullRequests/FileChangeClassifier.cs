@@ -1,9 +1,9 @@
 /*
  * Classifies a changed file from its path, change type and the metadata the source reported
- * (binary first, then lock files, generated files, deletions and pure renames, then by folder,
- * file name and extension), and decides which files stay out of the review context: folders,
- * lock, generated and binary files, deletions without a diff, files matching a configured exclude
- * pattern, and files larger than the fetch limit.
+ * (binary first, then lock files, generated files and deletions, then by folder and extension),
+ * and decides which files stay out of the review context: folders, lock, generated and binary
+ * files, deletions without a diff, files matching a configured exclude pattern, and files larger
+ * than the fetch limit.
  */
 using System.Text.RegularExpressions;
 using Radar.Domain.PullRequests;
@@ -24,33 +24,12 @@ public sealed class FileChangeClassifier : IFileChangeClassifier
         "package-lock.json", "npm-shrinkwrap.json", "yarn.lock", "pnpm-lock.yaml", "packages.lock.json", "go.sum"
     };
 
-    private static readonly HashSet<string> DependencyManifestNames = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "package.json", "packages.config", "Directory.Packages.props", "requirements.txt", "Pipfile", "pyproject.toml", "Gemfile", "go.mod", "Cargo.toml", "composer.json"
-    };
-
-    private static readonly HashSet<string> ProjectBuildExtensions = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ".csproj", ".fsproj", ".vbproj", ".sln", ".slnx", ".props", ".targets", ".gradle"
-    };
-
-    private static readonly HashSet<string> ProjectBuildNames = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "Makefile", "CMakeLists.txt", "pom.xml", "global.json", "nuget.config"
-    };
-
-    private static readonly HashSet<string> InfrastructureExtensions = new(StringComparer.OrdinalIgnoreCase) { ".tf", ".tfvars", ".bicep" };
-
     private static readonly HashSet<string> DocumentationExtensions = new(StringComparer.OrdinalIgnoreCase) { ".md", ".markdown", ".rst", ".adoc", ".txt" };
 
     private static readonly HashSet<string> ConfigurationExtensions = new(StringComparer.OrdinalIgnoreCase)
     {
         ".json", ".yml", ".yaml", ".xml", ".config", ".ini", ".toml", ".env", ".editorconfig", ".gitignore", ".gitattributes", ".runsettings", ".resx"
     };
-
-    private static readonly HashSet<string> ScriptExtensions = new(StringComparer.OrdinalIgnoreCase) { ".sh", ".bash", ".ps1", ".psm1", ".bat", ".cmd" };
-
-    private static readonly HashSet<string> AssetExtensions = new(StringComparer.OrdinalIgnoreCase) { ".svg" };
 
     private static readonly HashSet<string> CodeExtensions = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -85,53 +64,19 @@ public sealed class FileChangeClassifier : IFileChangeClassifier
             return FileChangeClassification.Deleted;
         }
 
-        if (changeType.Trim().Equals("rename", StringComparison.OrdinalIgnoreCase))
-        {
-            return FileChangeClassification.Renamed;
-        }
-
         if (IsTest(fileName, folder))
         {
             return FileChangeClassification.Test;
         }
 
-        if (DependencyManifestNames.Contains(fileName))
-        {
-            return FileChangeClassification.DependencyManifest;
-        }
-
-        if (ProjectBuildExtensions.Contains(extension) || ProjectBuildNames.Contains(fileName))
-        {
-            return FileChangeClassification.ProjectBuild;
-        }
-
-        if (InfrastructureExtensions.Contains(extension)
-            || fileName.StartsWith("Dockerfile", StringComparison.OrdinalIgnoreCase)
-            || fileName.StartsWith("docker-compose", StringComparison.OrdinalIgnoreCase)
-            || fileName.StartsWith("azure-pipelines", StringComparison.OrdinalIgnoreCase)
-            || folder.Contains("/.github/workflows/"))
-        {
-            return FileChangeClassification.Infrastructure;
-        }
-
-        if (DocumentationExtensions.Contains(extension) || folder.Contains("/docs/") || fileName.StartsWith("LICENSE", StringComparison.OrdinalIgnoreCase))
+        if (DocumentationExtensions.Contains(extension))
         {
             return FileChangeClassification.Documentation;
         }
 
-        if (ConfigurationExtensions.Contains(extension) || (extension.Length == 0 && fileName.StartsWith('.')))
+        if (ConfigurationExtensions.Contains(extension))
         {
             return FileChangeClassification.Configuration;
-        }
-
-        if (ScriptExtensions.Contains(extension))
-        {
-            return FileChangeClassification.Script;
-        }
-
-        if (AssetExtensions.Contains(extension))
-        {
-            return FileChangeClassification.Asset;
         }
 
         return CodeExtensions.Contains(extension) ? FileChangeClassification.Code : FileChangeClassification.Unknown;

@@ -136,27 +136,12 @@ public sealed class FindingVerificationService : IFindingVerificationService
     private static (ReviewFindingVerificationVerdict, string?, string, bool) ReadVerdict(string? content)
     {
         var text = content ?? string.Empty;
-        var start = text.IndexOf('{');
-        var end = text.LastIndexOf('}');
-        if (start >= 0 && end > start)
+        using var document = ReviewJson.TryReadObject(text, candidate => Verdict(candidate) is not null);
+        if (document is not null)
         {
-            try
-            {
-                using var document = JsonDocument.Parse(text[start..(end + 1)]);
-                var root = document.RootElement;
-                if (root.ValueKind == JsonValueKind.Object
-                    && root.TryGetProperty("verdict", out var verdictValue)
-                    && Enum.TryParse<ReviewFindingVerificationVerdict>(verdictValue.GetString(), ignoreCase: true, out var verdict)
-                    && Enum.IsDefined(verdict))
-                {
-                    var revised = root.TryGetProperty("revisedConfidence", out var confidence) && confidence.ValueKind == JsonValueKind.String ? confidence.GetString() : null;
-                    var reason = root.TryGetProperty("reason", out var reasonValue) && reasonValue.ValueKind == JsonValueKind.String ? reasonValue.GetString() : null;
-                    return (verdict, revised, string.IsNullOrWhiteSpace(reason) ? "No reason given." : reason.Trim(), false);
-                }
-            }
-            catch (JsonException)
-            {
-            }
+            var root = document.RootElement;
+            var reason = ReviewJson.String(root, "reason");
+            return (Verdict(root)!.Value, ReviewJson.String(root, "revisedConfidence"), string.IsNullOrWhiteSpace(reason) ? "No reason given." : reason, false);
         }
 
         foreach (var verdict in Enum.GetValues<ReviewFindingVerificationVerdict>())
@@ -169,4 +154,7 @@ public sealed class FindingVerificationService : IFindingVerificationService
 
         return (ReviewFindingVerificationVerdict.CannotVerify, null, "The cross-check answer held no verdict.", true);
     }
+
+    private static ReviewFindingVerificationVerdict? Verdict(JsonElement answer)
+        => Enum.TryParse<ReviewFindingVerificationVerdict>(ReviewJson.String(answer, "verdict"), ignoreCase: true, out var verdict) && Enum.IsDefined(verdict) ? verdict : null;
 }

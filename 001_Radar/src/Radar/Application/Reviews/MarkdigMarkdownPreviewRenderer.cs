@@ -11,7 +11,7 @@ namespace Radar.Application.Reviews;
 /// </summary>
 public sealed class MarkdigMarkdownPreviewRenderer : IMarkdownPreviewRenderer
 {
-    internal static readonly MarkdownPipeline SafePipeline = new MarkdownPipelineBuilder()
+    private static readonly MarkdownPipeline SafePipeline = new MarkdownPipelineBuilder()
         .UsePipeTables()
         .UseEmphasisExtras()
         .UseTaskLists()

@@ -29,29 +29,40 @@ public sealed class ReviewFileActionService : IReviewFileActionService
             return new ReviewFileActionResult(false, "This review is no longer in the history.", null);
         }
 
-        var path = entry.Run.OutputFilePath;
-        var availability = ReviewRunLookup.FileAvailability(entry.Run);
+        var opened = OpenPack(entry.Run.OutputFilePath, ReviewRunLookup.FileAvailability(entry.Run), openFolder, "this review", "Markdown pack");
+        return new ReviewFileActionResult(opened.Executable is not null, opened.Message, opened.Path);
+    }
+
+    /// <summary>Opens the pack, or the folder holding it; without an <c>Executable</c> the message says why it was not opened.</summary>
+    internal static (string Message, string Path, string? Executable) OpenPack(
+        string? outputFilePath,
+        ReviewFileAvailability availability,
+        bool openFolder,
+        string subject,
+        string packName)
+    {
+        var path = outputFilePath ?? string.Empty;
         if (openFolder)
         {
             path = string.IsNullOrWhiteSpace(path) ? string.Empty : Path.GetDirectoryName(path) ?? string.Empty;
             if (!Directory.Exists(path))
             {
-                return new ReviewFileActionResult(false, "The output folder for this review no longer exists.", path);
+                return ($"The output folder for {subject} no longer exists.", path, null);
             }
         }
         else if (availability != ReviewFileAvailability.Available)
         {
-            return new ReviewFileActionResult(false, $"The Markdown pack cannot be opened: {availability}.", path);
+            return ($"The {packName} cannot be opened: {availability}.", path, null);
         }
 
         try
         {
-            SystemOpener.Open(path);
-            return new ReviewFileActionResult(true, openFolder ? "Opened the output folder." : "Opened the Markdown pack.", path);
+            var executable = SystemOpener.Open(path);
+            return (openFolder ? "Opened the output folder." : $"Opened the {packName}.", path, executable);
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
-            return new ReviewFileActionResult(false, $"The system could not open {path}: {exception.Message}", path);
+            return ($"The system could not open {path}: {exception.Message}", path, null);
         }
     }
 }

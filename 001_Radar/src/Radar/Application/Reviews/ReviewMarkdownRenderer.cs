@@ -209,7 +209,7 @@ public sealed class ReviewMarkdownRenderer : IReviewMarkdownRenderer
     }
 
     private static string EvidenceLabel(ReviewFindingEvidence? evidence)
-        => evidence is null ? "Evidence not attached" : $"{Words(evidence.Availability.ToString())}, {evidence.EvidenceConfidence} confidence";
+        => evidence is null ? "Evidence not attached" : $"{Words(evidence.Availability)}, {evidence.EvidenceConfidence} confidence";
 
     private static string Location(string? filePath, int? line, string? hunk)
         => string.IsNullOrWhiteSpace(filePath)

@@ -90,6 +90,7 @@ internal static class ReviewMarkdownText
     public static string Inline(string? text)
         => (text ?? string.Empty).Replace("\r\n", " ").Replace('\n', ' ').Trim();
 
-    public static string Words(string value)
-        => string.Concat(value.Select((ch, index) => index > 0 && char.IsUpper(ch) ? " " + char.ToLowerInvariant(ch) : ch.ToString()));
+    /// <summary>"NeedsAttentionBeforeReview" as "Needs attention before review".</summary>
+    public static string Words(Enum value)
+        => string.Concat(value.ToString().Select((ch, index) => index > 0 && char.IsUpper(ch) ? " " + char.ToLowerInvariant(ch) : ch.ToString()));
 }

@@ -21,7 +21,7 @@ public sealed class ReviewOrchestrator : IReviewOrchestrator
     private readonly IPullRequestReviewContextBuilder _contextBuilder;
     private readonly IReviewProfileCatalog _profiles;
     private readonly IReviewPromptBuilder _promptBuilder;
-    private readonly IReviewModelClientFactory _clientFactory;
+    private readonly ReviewModelClientFactory _clientFactory;
     private readonly IReviewResponseParser _parser;
     private readonly IFindingEvidenceService _evidence;
     private readonly IFindingVerificationService _verification;
@@ -36,7 +36,7 @@ public sealed class ReviewOrchestrator : IReviewOrchestrator
         IPullRequestReviewContextBuilder contextBuilder,
         IReviewProfileCatalog profiles,
         IReviewPromptBuilder promptBuilder,
-        IReviewModelClientFactory clientFactory,
+        ReviewModelClientFactory clientFactory,
         IReviewResponseParser parser,
         IFindingEvidenceService evidence,
         IFindingVerificationService verification,
@@ -100,12 +100,10 @@ public sealed class ReviewOrchestrator : IReviewOrchestrator
             }
 
             var settings = await _settingsService.LoadAsync(cancellationToken);
-            var provider = settings.GenAi.Providers.FirstOrDefault(candidate =>
-                candidate.IsEnabled && string.Equals(candidate.Name, request.ProviderName, StringComparison.OrdinalIgnoreCase));
+            var provider = EnabledProvider(settings, request.ProviderName);
             if (provider is null)
             {
-                return await FailAsync(request, run, context, messages, "provider_not_found",
-                    $"No enabled GenAI provider is named '{request.ProviderName}'. Check the providers in Settings.");
+                return await FailAsync(request, run, context, messages, "provider_not_found", ProviderNotFound(request.ProviderName));
             }
 
             var model = provider.Model ?? provider.DeploymentName ?? string.Empty;
@@ -277,6 +275,14 @@ public sealed class ReviewOrchestrator : IReviewOrchestrator
             status == ReviewRunStatus.Cancelled ? "Cancelled" : "Review generation failed", errorMessage);
         return new ReviewGenerationResult(false, run, null, new ReviewOutputFile(string.Empty, string.Empty, 0, completedAt), messages, errorMessage);
     }
+
+    /// <summary>The enabled provider of that name, if any.</summary>
+    internal static GenAiProviderSettings? EnabledProvider(RadarSettings settings, string? providerName)
+        => settings.GenAi.Providers.FirstOrDefault(candidate =>
+            candidate.IsEnabled && string.Equals(candidate.Name, providerName, StringComparison.OrdinalIgnoreCase));
+
+    internal static string ProviderNotFound(string? providerName)
+        => $"No enabled GenAI provider is named '{providerName}'. Check the providers in Settings.";
 
     /// <summary>The provider and model that answered, with the usage the response reports.</summary>
     internal static ReviewModelMetadata ModelMetadata(GenAiProviderSettings provider, string model, ReviewModelResponse response)

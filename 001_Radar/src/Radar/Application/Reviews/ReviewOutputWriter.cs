@@ -27,19 +27,14 @@ public sealed class ReviewOutputWriter : IReviewOutputWriter
         ReviewProfile profile,
         CancellationToken cancellationToken)
     {
-        var (folder, name) = await FolderAndNameAsync(_settingsService, run.RepositoryName, run.PullRequestId, run.PullRequestTitle, cancellationToken);
-        if (!name.EndsWith(".md", StringComparison.OrdinalIgnoreCase))
-        {
-            name += ".md";
-        }
-
+        var (folder, stem) = await FolderAndStemAsync(_settingsService, run.RepositoryName, run.PullRequestId, run.PullRequestTitle, cancellationToken);
         var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(markdown);
-        var path = await WriteNewFileAsync(folder, name, Path.GetFileNameWithoutExtension(name), bytes, cancellationToken);
+        var path = await WriteNewFileAsync(folder, stem, bytes, cancellationToken);
         return new ReviewOutputFile(path, Path.GetFileName(path), bytes.Length, DateTimeOffset.UtcNow);
     }
 
-    /// <summary>The output folder and the file name from <c>Output.FileNamePattern</c>, with characters a file name cannot hold replaced.</summary>
-    internal static async Task<(string Folder, string Name)> FolderAndNameAsync(
+    /// <summary>The output folder and the file name from <c>Output.FileNamePattern</c> without ".md", with characters a file name cannot hold replaced.</summary>
+    internal static async Task<(string Folder, string Stem)> FolderAndStemAsync(
         ISettingsService settingsService,
         string repositoryName,
         int pullRequestId,
@@ -53,14 +48,15 @@ public sealed class ReviewOutputWriter : IReviewOutputWriter
             .Replace("{repository}", Slug(repositoryName, 60), StringComparison.OrdinalIgnoreCase)
             .Replace("{prId}", pullRequestId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
             .Replace("{slug}", Slug(pullRequestTitle, 60), StringComparison.OrdinalIgnoreCase);
-        return (folder, string.Concat(name.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch)));
+        name = string.Concat(name.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch));
+        return (folder, name.EndsWith(".md", StringComparison.OrdinalIgnoreCase) ? name[..^3] : name);
     }
 
-    /// <summary>Writes <paramref name="bytes"/> to a new file; when the name is taken, "{stem}-2.md", "{stem}-3.md"... Returns the path written.</summary>
-    internal static async Task<string> WriteNewFileAsync(string folder, string name, string stem, byte[] bytes, CancellationToken cancellationToken)
+    /// <summary>Writes <paramref name="bytes"/> to "{stem}.md"; when the name is taken, "{stem}-2.md", "{stem}-3.md"... Returns the path written.</summary>
+    internal static async Task<string> WriteNewFileAsync(string folder, string stem, byte[] bytes, CancellationToken cancellationToken)
     {
         Directory.CreateDirectory(folder);
-        var path = Path.Combine(folder, name);
+        var path = Path.Combine(folder, stem + ".md");
         for (var attempt = 2; ; attempt++)
         {
             try
@@ -76,7 +72,7 @@ public sealed class ReviewOutputWriter : IReviewOutputWriter
         }
     }
 
-    internal static string Slug(string? text, int maxLength)
+    private static string Slug(string? text, int maxLength)
     {
         var builder = new StringBuilder();
         foreach (var ch in (text ?? string.Empty).Trim().ToLowerInvariant())

@@ -29,19 +29,8 @@ public sealed class ReviewPreviewService : IReviewPreviewService
         }
 
         var run = entry.Run;
-        var availability = ReviewRunLookup.FileAvailability(run);
-        var markdown = string.Empty;
-        if (availability == ReviewFileAvailability.Available)
-        {
-            try
-            {
-                markdown = await File.ReadAllTextAsync(run.OutputFilePath, cancellationToken);
-            }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-            {
-                availability = ReviewFileAvailability.Unreadable;
-            }
-        }
+        var (pack, availability) = await ReviewRunLookup.ReadPackAsync(run.OutputFilePath, ReviewRunLookup.FileAvailability(run), cancellationToken);
+        var markdown = pack ?? string.Empty;
 
         var messages = new List<ReviewPreviewMessage>();
         switch (availability)

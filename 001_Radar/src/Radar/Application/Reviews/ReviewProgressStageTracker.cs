@@ -66,8 +66,6 @@ public sealed class ReviewProgressStageTracker
                 }
 
                 return;
-            case ReviewGenerationStage.Queued:
-                return;
         }
 
         var activeIndex = _stages.FindIndex(stage => stage.Stage == progress.Stage);

@@ -1,6 +1,4 @@
-using System.Globalization;
 using System.Text;
-using Radar.Domain.GenAI;
 using Radar.Domain.PullRequests;
 using Radar.Domain.Reviews;
 
@@ -108,24 +106,8 @@ public sealed class ReviewPromptBuilder : IReviewPromptBuilder
             ReviewPromptText.AppendExcludedFiles(user, "Files excluded from this review (not shown):", context.ExcludedFiles);
         }
 
-        var request = new ReviewModelRequest(
-            ProviderName: options.ProviderName,
-            Model: options.Model,
-            Messages:
-            [
-                new ReviewModelMessage("system", system.ToString()),
-                new ReviewModelMessage("user", user.ToString())
-            ],
-            MaxOutputTokens: options.MaxOutputTokens,
-            Temperature: options.Temperature,
-            PreferJson: options.PreferJson,
-            Metadata: new Dictionary<string, string>
-            {
-                ["workflow"] = "review",
-                ["pullRequestId"] = details.Ref.PullRequestId.ToString(CultureInfo.InvariantCulture),
-                ["pullRequestTitle"] = details.Title,
-                ["reviewProfileId"] = profile.Id
-            });
+        var request = ReviewPromptText.ModelRequest(options.ProviderName, options.Model, options.MaxOutputTokens, options.Temperature, options.PreferJson,
+            system, user, "review", details, "reviewProfileId", profile.Id);
 
         var metadata = new ReviewPromptMetadata(
             PromptBuilderVersion: Version,

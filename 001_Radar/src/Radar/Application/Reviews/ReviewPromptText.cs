@@ -1,11 +1,13 @@
+using System.Globalization;
 using System.Text;
+using Radar.Domain.GenAI;
 using Radar.Domain.PullRequests;
 
 namespace Radar.Application.Reviews;
 
 /// <summary>
 /// The prompt pieces the review and author-opinion requests write alike: the answer-shape rule, the
-/// pull request facts and the list of files left out.
+/// pull request facts, the list of files left out and the model request itself.
 /// </summary>
 internal static class ReviewPromptText
 {
@@ -44,4 +46,36 @@ internal static class ReviewPromptText
             user.AppendLine($"- {file.Path}: {file.ExclusionDetail ?? file.ExclusionReason?.ToString() ?? "excluded"}");
         }
     }
+
+    /// <summary>The system and user messages for the provider's model, with the workflow, the pull request and one more entry in the metadata.</summary>
+    public static ReviewModelRequest ModelRequest(
+        string providerName,
+        string model,
+        int? maxOutputTokens,
+        decimal? temperature,
+        bool preferJson,
+        StringBuilder system,
+        StringBuilder user,
+        string workflow,
+        PullRequestDetails details,
+        string metadataKey,
+        string metadataValue)
+        => new(
+            ProviderName: providerName,
+            Model: model,
+            Messages:
+            [
+                new ReviewModelMessage("system", system.ToString()),
+                new ReviewModelMessage("user", user.ToString())
+            ],
+            MaxOutputTokens: maxOutputTokens,
+            Temperature: temperature,
+            PreferJson: preferJson,
+            Metadata: new Dictionary<string, string>
+            {
+                ["workflow"] = workflow,
+                ["pullRequestId"] = details.Ref.PullRequestId.ToString(CultureInfo.InvariantCulture),
+                ["pullRequestTitle"] = details.Title,
+                [metadataKey] = metadataValue
+            });
 }

@@ -47,4 +47,25 @@ public static class ReviewRunLookup
             return ReviewFileAvailability.Unreadable;
         }
     }
+
+    /// <summary>The pack's text when it is available; a read that fails makes it unreadable.</summary>
+    internal static async Task<(string? Markdown, ReviewFileAvailability Availability)> ReadPackAsync(
+        string? outputFilePath,
+        ReviewFileAvailability availability,
+        CancellationToken cancellationToken)
+    {
+        if (availability != ReviewFileAvailability.Available)
+        {
+            return (null, availability);
+        }
+
+        try
+        {
+            return (await File.ReadAllTextAsync(outputFilePath!, cancellationToken), availability);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return (null, ReviewFileAvailability.Unreadable);
+        }
+    }
 }
