@@ -44,6 +44,7 @@ public sealed class AnthropicReviewModelClient : IReviewModelClient
         {
             model = request.Model,
             max_tokens = request.MaxOutputTokens ?? _settings.MaxOutputTokens ?? 8192,
+            temperature = request.Temperature ?? _settings.Temperature,
             system = string.IsNullOrWhiteSpace(system) ? null : system,
             messages = conversation.Select(m => new { role = m.Role, content = m.Content }).ToArray()
         });

@@ -44,6 +44,8 @@ public sealed class ConnectionsTests : IClassFixture<RadarAppFactory>
             [], ReviewerMode.RepositoryScope, "", "", 50, 30, new Dictionary<string, string>());
 
         Assert.Null(GitHubNormalization.ValidateSettings(provider, stub.GitHubToken));
+        var missingToken = GitHubNormalization.ValidateSettings(provider, null);
+        Assert.Equal(("VAL-1010", false), (missingToken!.Code, missingToken.CanRetry));
         var result = await client.TestConnectionAsync(GitHubNormalization.ToConnection(provider, stub.GitHubToken!), CancellationToken.None);
 
         Assert.True(result.Succeeded, result.Error?.TechnicalMessage);

@@ -1,13 +1,17 @@
 extern alias stubs;
 
+using Bunit;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using System.Text.Json;
 using Radar.App.Components.Monitoring;
+using Radar.App.Components.Pages;
 using Radar.Application.Configuration;
 using Radar.Application.GenAI;
 using Radar.Domain.Secrets;
 using Radar.Domain.Settings;
+using Radar.GenAI;
 using stubs::Radar.Stubs;
 
 namespace Radar.Tests;
@@ -45,6 +49,47 @@ public sealed class ProvidersTests : IClassFixture<RadarAppFactory>
         var unknown = await connectivity.TestProviderAsync("Nobody");
         Assert.False(unknown.IsSuccess);
         Assert.Contains("Nobody", unknown.Message);
+    }
+
+    [Fact]
+    public async Task AnthropicTestSendsTheTemperatureItAsksFor()
+    {
+        await using var stub = await StubServer.StartAsync(new StubServerOptions(StubServer.DefaultDataDirectory) { Urls = ["http://127.0.0.1:0"] });
+        var recorder = new RecordingHandler();
+        var anthropic = Provider("Stub Anthropic", GenAiProviderType.Anthropic, stub.HttpBaseUrl + "/v1", "claude-sonnet-5", external: true);
+        var client = new AnthropicReviewModelClient(new ReviewModelClientOptions(anthropic, stub.GenAiApiKey, new HttpClient(recorder)));
+
+        var result = await client.TestConnectionAsync(CancellationToken.None);
+
+        Assert.True(result.IsSuccess, result.Message);
+        Assert.Equal(0m, JsonDocument.Parse(recorder.Bodies.Single()).RootElement.GetProperty("temperature").GetDecimal());
+    }
+
+    [Fact]
+    public async Task ProvidersPageKeepsTheDefaultOnDeletingAnotherAndEveryRenamedProvidersKey()
+    {
+        var ollama = Provider("Stub Ollama", GenAiProviderType.Ollama, "http://127.0.0.1:11434", "llama3.1:8b", external: false);
+        var keyed = Provider("Keyed", GenAiProviderType.OpenAiCompatible, "http://127.0.0.1:1234/v1", "qwen2.5-coder-7b-instruct", external: true);
+        var mock = RadarSettingsDefaults.Create().GenAi.Providers.Single();
+        await _factory.Services.UpdateSettingsAsync(settings => settings with { GenAi = new GenAiSettings(mock.Name, [ollama, keyed, mock]) });
+        var secrets = _factory.Service<ISecretStore>();
+        await secrets.SetSecretAsync(SecretKeys.GenAiApiKey("Keyed"), "keyed-secret");
+        await using var components = _factory.Services.Components();
+        var page = components.Render<Providers>();
+        void Select(string name) => page.WaitForElement($"button[title^='{name}']").Click();
+
+        Select("Keyed");
+        page.FindAll("label").Single(label => label.TextContent.Trim().StartsWith("Display name")).QuerySelector("input")!.Change("Keyed Renamed");
+        Select("Stub Ollama");
+        page.FindAll("button").Single(button => button.TextContent == "Delete").Click();
+        Select("Mock");
+        page.Find("header button.btn-primary").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("Provider settings saved.", page.Markup));
+        var saved = (await _factory.Service<ISettingsService>().LoadAsync()).GenAi;
+        Assert.Equal(("Mock", "Keyed Renamed, Mock"), (saved.DefaultProviderName, string.Join(", ", saved.Providers.Select(provider => provider.Name))));
+        Assert.Equal("keyed-secret", await secrets.GetSecretAsync(SecretKeys.GenAiApiKey("Keyed Renamed")));
+        Assert.Null(await secrets.GetSecretAsync(SecretKeys.GenAiApiKey("Keyed")));
     }
 
     [Theory]
@@ -89,4 +134,15 @@ public sealed class ProvidersTests : IClassFixture<RadarAppFactory>
 
     private static GenAiProviderSettings Provider(string name, GenAiProviderType type, string? baseUrl, string model, bool external)
         => new(name, type, string.IsNullOrEmpty(baseUrl) ? null : baseUrl, model, null, null, 8192, 256, 0.1m, 30, external, true, false, new Dictionary<string, string>());
+
+    private sealed class RecordingHandler() : DelegatingHandler(new HttpClientHandler())
+    {
+        public List<string> Bodies { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Bodies.Add(await request.Content!.ReadAsStringAsync(cancellationToken));
+            return await base.SendAsync(request, cancellationToken);
+        }
+    }
 }

@@ -1,9 +1,12 @@
 extern alias stubs;
 
+using Bunit;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using Radar.App.Components.Pages;
 using Radar.Application.Monitoring;
+using Radar.Application.Reviews;
 using Radar.Domain.GenAI;
 using Radar.Domain.Inbox;
 using Radar.Domain.Licensing;
@@ -182,6 +185,27 @@ public sealed class ReviewGenerationTests : IClassFixture<RadarAppFactory>
         Assert.Equal((12, 20), (evidence[0].StartLine, evidence[0].EndLine));
         Assert.Contains("+        await cache.SetAsync(sku, item, TimeSpan.FromHours(24), cancellationToken);", evidence[0].Snippets.Single().Content);
         Assert.Equal(ReviewFindingContextStatus.UnknownFile, evidence[3].ContextStatus);
+    }
+
+    [Fact]
+    public async Task LeavingTheProgressPageWhileTheReviewWaitsForItsTurnCancelsIt()
+    {
+        await using var stub = await StubServer.StartAsync(StubServer.DefaultDataDirectory);
+        await UseProvidersAsync(MockProvider());
+        await _factory.UseAzureDevOpsStubAsync(stub, settings => settings);
+        var coordinator = _app.Services.GetRequiredService<IReviewExecutionCoordinator>();
+        var history = _app.Services.GetRequiredService<IReviewHistoryStore>();
+        var before = (await history.LoadRecentAsync(250, default)).Count;
+        var otherReview = await coordinator.AcquireAsync(ReviewTrigger.Manual, default);
+        await using (var components = _app.Services.Components())
+        {
+            var page = components.Render<ReviewInProgress>(parameters => parameters.Add(p => p.PullRequestId, 148217));
+            page.WaitForAssertion(() => Assert.False(page.Find("button.btn-secondary").HasAttribute("disabled")), TimeSpan.FromSeconds(30));
+        }
+
+        otherReview.Dispose();
+        using var next = await coordinator.AcquireAsync(ReviewTrigger.Manual, new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+        Assert.Equal(before, (await history.LoadRecentAsync(250, default)).Count);
     }
 
     private async Task<ReviewGenerationResult> GenerateAsync(string provider, IProgress<ReviewGenerationProgress>? progress = null, CancellationToken cancellationToken = default)

@@ -1,5 +1,7 @@
 extern alias stubs;
 
+using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Radar.Domain.Secrets;
 using Radar.Domain.Settings;
@@ -16,6 +18,16 @@ internal static class TestSupport
         var settingsService = services.GetRequiredService<ISettingsService>();
         var saved = await settingsService.SaveAsync(change(await settingsService.LoadAsync()));
         Assert.True(saved.Succeeded, saved.Message);
+    }
+
+    /// <summary>A bunit context whose components get the app's own services, rendered as interactive server components.</summary>
+    public static BunitContext Components(this IServiceProvider services)
+    {
+        var context = new BunitContext();
+        context.Services.AddFallbackServiceProvider(services.CreateScope().ServiceProvider);
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.SetRendererInfo(new RendererInfo("Server", isInteractive: true));
+        return context;
     }
 
     /// <summary>Points the Azure DevOps settings at the stub, in the same save as <paramref name="change"/>, and stores the stub's token.</summary>

@@ -78,6 +78,11 @@ public sealed class JsonReviewHistoryStore : IReviewHistoryStore
             JsonOptions,
             read =>
             {
+                if (read.IsCorrupt && read.PreservedCorruptFilePath is null)
+                {
+                    throw new InvalidOperationException("The review history file exists but could not be read, so Diffsift did not overwrite it.", read.Error);
+                }
+
                 var entries = UnwrapForContinuation(read).ToList();
                 var index = entries.FindIndex(candidate =>
                     string.Equals(candidate.Run.Id, reviewRunId, StringComparison.OrdinalIgnoreCase));

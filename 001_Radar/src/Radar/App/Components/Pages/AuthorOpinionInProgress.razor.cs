@@ -9,7 +9,7 @@ using System.Text;
 namespace Radar.App.Components.Pages;
 
 [Route("/pull-requests/{PullRequestId:int}/author-opinion")]
-public partial class AuthorOpinionInProgress
+public partial class AuthorOpinionInProgress : IDisposable
 {
     private PullRequestSummary? _pullRequest;
     private bool _loading = true;
@@ -119,7 +119,8 @@ public partial class AuthorOpinionInProgress
             if (_result.IsSuccess)
             {
                 await Task.Delay(TimeSpan.FromMilliseconds(850), CancellationToken.None);
-                Navigation.NavigateTo($"/author-opinions/{Uri.EscapeDataString(_result.HistoryEntry!.OpinionId)}");
+                if (!_generationCancellation.IsCancellationRequested)
+                    Navigation.NavigateTo($"/author-opinions/{Uri.EscapeDataString(_result.HistoryEntry!.OpinionId)}");
             }
         }
         catch (Exception ex)
@@ -204,6 +205,12 @@ public partial class AuthorOpinionInProgress
     private void CancelOpinion()
     {
         _generationCancellation?.Cancel();
+    }
+
+    public void Dispose()
+    {
+        _generationCancellation?.Cancel();
+        _generationCancellation?.Dispose();
     }
 
     private void BackToPullRequest()

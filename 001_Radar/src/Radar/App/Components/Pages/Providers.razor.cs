@@ -145,8 +145,8 @@ public partial class Providers
 
             if (result.Succeeded && !_validation.Any(message => message.Severity == "Error"))
             {
-                if (SelectedProvider is not null)
-                    await SaveSecretAsync(SelectedProvider);
+                foreach (var provider in _providers)
+                    await SaveSecretAsync(provider);
 
                 _settings = await SettingsService.LoadAsync();
                 foreach (var provider in _providers)
@@ -188,6 +188,9 @@ public partial class Providers
             return;
         }
 
+        if (_statusClass != "notice success")
+            return;
+
         _busy = true;
         try
         {
@@ -213,9 +216,11 @@ public partial class Providers
         if (SelectedProvider is null || _providers.Count == 1)
             return;
 
-        _providers.Remove(SelectedProvider);
+        var deleted = SelectedProvider;
+        _providers.Remove(deleted);
         SelectedProvider = _providers.FirstOrDefault();
-        _defaultProviderName = SelectedProvider?.Name;
+        if (string.Equals(_defaultProviderName, deleted.Name, StringComparison.OrdinalIgnoreCase))
+            _defaultProviderName = SelectedProvider?.Name;
         RefreshValidation();
     }
 
@@ -236,18 +241,20 @@ public partial class Providers
 
     private async Task SaveSecretAsync(ProviderEditModel provider)
     {
+        // The key field belongs to the selected provider; the others only carry their stored key over a rename.
+        var apiKey = provider == SelectedProvider ? _apiKey : null;
         if (!string.Equals(provider.OriginalName, provider.Name, StringComparison.OrdinalIgnoreCase))
         {
             var existingSecret = await SecretStore.GetSecretAsync(SecretKeys.GenAiApiKey(provider.OriginalName));
-            if (!string.IsNullOrWhiteSpace(existingSecret) && string.IsNullOrWhiteSpace(_apiKey))
+            if (!string.IsNullOrWhiteSpace(existingSecret) && string.IsNullOrWhiteSpace(apiKey))
             {
                 await SecretStore.SetSecretAsync(SecretKeys.GenAiApiKey(provider.Name), existingSecret);
                 await SecretStore.DeleteSecretAsync(SecretKeys.GenAiApiKey(provider.OriginalName));
             }
         }
 
-        if (!string.IsNullOrWhiteSpace(_apiKey))
-            await SecretStore.SetSecretAsync(SecretKeys.GenAiApiKey(provider.Name), _apiKey);
+        if (!string.IsNullOrWhiteSpace(apiKey))
+            await SecretStore.SetSecretAsync(SecretKeys.GenAiApiKey(provider.Name), apiKey);
     }
 
     private void RefreshValidation()

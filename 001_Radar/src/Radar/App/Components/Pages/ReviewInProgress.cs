@@ -12,7 +12,7 @@ namespace Radar.App.Components.Pages;
 
 [Microsoft.AspNetCore.Components.Route("/pull-requests/{PullRequestId:int}/review")]
 [ReviewInProgress.InteractiveServerWithoutPrerender]
-public class ReviewInProgress : ComponentBase
+public class ReviewInProgress : ComponentBase, IDisposable
 {
     private bool _loading = true;
     private PullRequestSummary? _pullRequest;
@@ -323,7 +323,8 @@ public class ReviewInProgress : ComponentBase
             if (_result.IsSuccess)
             {
                 await Task.Delay(850, CancellationToken.None);
-                Navigation.NavigateTo($"/reviews/{Uri.EscapeDataString(_result.Run.Id)}", replace: true);
+                if (!_reviewCancellation.IsCancellationRequested)
+                    Navigation.NavigateTo($"/reviews/{Uri.EscapeDataString(_result.Run.Id)}", replace: true);
             }
         }
         catch (Exception exception)
@@ -357,6 +358,11 @@ public class ReviewInProgress : ComponentBase
     private void CancelReview()
     {
         _reviewCancellation?.Cancel();
+    }
+    public void Dispose()
+    {
+        _reviewCancellation?.Cancel();
+        _reviewCancellation?.Dispose();
     }
     private void BackToPullRequest()
     {

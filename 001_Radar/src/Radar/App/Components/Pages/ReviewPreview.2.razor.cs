@@ -276,7 +276,7 @@ public partial class ReviewPreview
     private CommentDraft EffectiveDraft(CommentDraft draft)
     {
         var body = DraftBodyFor(draft).Trim();
-        return string.Equals(body, draft.Body, StringComparison.Ordinal)
+        return string.Equals(body, draft.Body.Trim(), StringComparison.Ordinal)
             ? draft
             : draft with { Body = body, SuggestedComment = body, Source = CommentDraftSource.UserEditedDraft };
     }

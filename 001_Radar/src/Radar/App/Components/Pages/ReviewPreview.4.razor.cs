@@ -473,7 +473,7 @@ public sealed partial class ReviewPreview
 
         private static IReadOnlyList<FindingViewModel> ParseFindings(string section)
         {
-            if (string.IsNullOrWhiteSpace(section) || section.Contains("None found.", StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrWhiteSpace(section) || section.Trim().Equals("None found.", StringComparison.OrdinalIgnoreCase))
             {
                 return [];
             }

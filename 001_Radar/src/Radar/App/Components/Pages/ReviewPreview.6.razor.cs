@@ -37,16 +37,4 @@ public partial class ReviewPreview
             : $" - {draft.CoverageConfidence}";
         return $"{draft.CoverageStatus}{confidence}";
     }
-
-    private sealed record QuestionViewModel(
-        string Id,
-        string Question,
-        string Location,
-        string Reason,
-        string EvidenceStatus,
-        EvidenceDisplayModel Evidence);
-
-    private sealed record FileNoteViewModel(
-        string Path,
-        string Summary);
 }

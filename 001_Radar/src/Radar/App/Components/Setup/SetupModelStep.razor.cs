@@ -170,7 +170,7 @@ public class SetupModelStep : ComponentBase
             builder.OpenElement(52, "input");
             builder.AddAttribute(53, "placeholder", Descriptor?.DefaultBaseUrl);
             builder.AddAttribute(54, "value", BindConverter.FormatValue(_baseUrl));
-            builder.AddAttribute(55, "onchange", EventCallback.Factory.CreateBinder(this, (string? value) => { _baseUrl = value!; }, _baseUrl));
+            builder.AddAttribute(55, "onchange", EventCallback.Factory.CreateBinder(this, (string? value) => { _baseUrl = value!; _touched = true; }, _baseUrl));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.CloseElement();
@@ -182,7 +182,7 @@ public class SetupModelStep : ComponentBase
             {
                 builder.OpenElement(59, "select");
                 builder.AddAttribute(60, "value", BindConverter.FormatValue(_model));
-                builder.AddAttribute(61, "onchange", EventCallback.Factory.CreateBinder(this, (string? value) => { _model = value!; }, _model));
+                builder.AddAttribute(61, "onchange", EventCallback.Factory.CreateBinder(this, (string? value) => { _model = value!; _touched = true; }, _model));
                 builder.SetUpdatesAttributeName("value");
                 foreach (var modelId in _detectedModels)
                 {
@@ -198,7 +198,7 @@ public class SetupModelStep : ComponentBase
                 builder.OpenElement(65, "input");
                 builder.AddAttribute(66, "placeholder", Descriptor?.DefaultModel);
                 builder.AddAttribute(67, "value", BindConverter.FormatValue(_model));
-                builder.AddAttribute(68, "onchange", EventCallback.Factory.CreateBinder(this, (string? value) => { _model = value!; }, _model));
+                builder.AddAttribute(68, "onchange", EventCallback.Factory.CreateBinder(this, (string? value) => { _model = value!; _touched = true; }, _model));
                 builder.SetUpdatesAttributeName("value");
                 builder.CloseElement();
             }

@@ -47,7 +47,7 @@ public class CollapsibleFilters : ComponentBase {
         builder.AddAttribute(8, "type", "button");
         builder.AddAttribute(9, "class", "filter-toggle");
         builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Toggle));
-        builder.AddAttribute(11, "aria-expanded", _expanded);
+        builder.AddAttribute(11, "aria-expanded", _expanded ? "true" : "false");
         builder.AddAttribute(12, "aria-controls", _panelId);
         builder.AddMarkupContent(13, "<span>Filters</span>");
         // The badge appears only when the panel is collapsed and the count is positive. With 3
