@@ -1,10 +1,10 @@
 extern alias stubs;
 
+using System.Text.Json;
 using Bunit;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using System.Text.Json;
 using Radar.App.Components.Monitoring;
 using Radar.App.Components.Pages;
 using Radar.Application.Configuration;

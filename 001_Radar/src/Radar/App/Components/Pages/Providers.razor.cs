@@ -241,7 +241,6 @@ public partial class Providers
 
     private async Task SaveSecretAsync(ProviderEditModel provider)
     {
-        // The key field belongs to the selected provider; the others only carry their stored key over a rename.
         var apiKey = provider == SelectedProvider ? _apiKey : null;
         if (!string.Equals(provider.OriginalName, provider.Name, StringComparison.OrdinalIgnoreCase))
         {
