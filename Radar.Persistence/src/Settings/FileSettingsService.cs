@@ -95,7 +95,6 @@ public sealed class FileSettingsService : ISettingsService
     private static RadarSettings Normalize(RadarSettings settings)
     {
         var defaults = RadarSettingsDefaults.Create();
-        var normalized = settings with { };
         var azureDevOps = settings.AzureDevOps with
         {
             Repositories = settings.AzureDevOps.Repositories ?? Array.Empty<string>(),
@@ -108,7 +107,7 @@ public sealed class FileSettingsService : ISettingsService
                 ? settings.AzureDevOps.RequestTimeoutSeconds
                 : defaults.AzureDevOps.RequestTimeoutSeconds
         };
-        normalized = normalized with { AzureDevOps = azureDevOps };
+        var normalized = settings with { AzureDevOps = azureDevOps };
         normalized = normalized with { ReviewPackContext = NormalizeReviewPackContext(settings.ReviewPackContext, defaults.ReviewPackContext ?? ReviewPackContextSettings.Default) };
         normalized = normalized with { SourceControl = NormalizeSourceControl(settings.SourceControl, defaults.SourceControl) };
         normalized = normalized with { CommentPosting = NormalizeCommentPosting(settings.CommentPosting, defaults.CommentPosting ?? CommentPostingSettings.Default) };
@@ -159,8 +158,7 @@ public sealed class FileSettingsService : ISettingsService
     private static SourceControlSettings NormalizeSourceControl(SourceControlSettings? settings, SourceControlSettings defaults)
     {
         settings ??= defaults;
-        var normalized = settings with { };
-        normalized = normalized with { Providers = settings.Providers?
+        var normalized = settings with { Providers = settings.Providers?
             .Select(NormalizeSourceProvider)
             .Where(provider => !string.IsNullOrWhiteSpace(provider.Name))
             .ToList()
@@ -201,8 +199,7 @@ public sealed class FileSettingsService : ISettingsService
 
     private static SourceControlProviderSettings NormalizeSourceProvider(SourceControlProviderSettings provider)
     {
-        var normalized = provider with { };
-        normalized = normalized with { Name = provider.Name?.Trim() ?? "" };
+        var normalized = provider with { Name = provider.Name?.Trim() ?? "" };
         normalized = normalized with { BaseUrl = string.IsNullOrWhiteSpace(provider.BaseUrl) ? null : provider.BaseUrl.Trim() };
         normalized = normalized with { OrganizationOrOwner = string.IsNullOrWhiteSpace(provider.OrganizationOrOwner) ? null : provider.OrganizationOrOwner.Trim() };
         normalized = normalized with { Project = string.IsNullOrWhiteSpace(provider.Project) ? null : provider.Project.Trim() };
@@ -237,13 +234,6 @@ public sealed class FileSettingsService : ISettingsService
         settings ??= defaults;
         return settings with
         {
-            RequireFinalConfirmation = settings.RequireFinalConfirmation,
-            RequireAiAssistedMarker = settings.RequireAiAssistedMarker,
-            PreventDuplicatePosting = settings.PreventDuplicatePosting,
-            AllowPrLevelFallback = settings.AllowPrLevelFallback,
-            AllowRepostWithConfirmation = settings.AllowRepostWithConfirmation,
-            IncludeRelatedFindingMetadata = settings.IncludeRelatedFindingMetadata,
-            DefaultFormat = settings.DefaultFormat,
             BlockedSeverityOrConfidenceRules = NormalizeList(settings.BlockedSeverityOrConfidenceRules)
         };
     }
