@@ -60,7 +60,7 @@ public static class GitHubNormalization
     /// <summary>
     /// Validates GitHub source settings before the provider is instantiated.
     /// </summary>
-    /// <param name="settings">Source-provider settings from ViewSettings.</param>
+    /// <param name="settings">Source-provider settings from RadarSettings.</param>
     /// <param name="token">Credential-manager token for the source connection.</param>
     /// <returns>A user-facing provider error, or <see langword="null"/> when settings are valid.</returns>
     public static PullRequestRefreshError? ValidateSettings(SourceControlProviderSettings settings, string? token)
@@ -120,7 +120,7 @@ public static class GitHubNormalization
     }
 
     /// <summary>
-    /// Converts ViewSettings into an immutable client configuration.
+    /// Converts source-provider settings into an immutable client configuration.
     /// </summary>
     /// <param name="settings">Source-provider settings.</param>
     /// <param name="token">Credential-manager token.</param>
