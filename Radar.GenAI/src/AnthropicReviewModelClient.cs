@@ -43,7 +43,7 @@ public sealed class AnthropicReviewModelClient : IReviewModelClient
         httpRequest.Content = OpenAiCompatibleReviewModelClient.JsonContent(new
         {
             model = request.Model,
-            max_tokens = request.MaxOutputTokens ?? _settings.MaxOutputTokens ?? 8192,
+            max_tokens = request.MaxOutputTokens ?? _settings.MaxOutputTokens ?? GenAiDefaults.MaxOutputTokens,
             temperature = request.Temperature ?? _settings.Temperature,
             system = string.IsNullOrWhiteSpace(system) ? null : system,
             messages = conversation.Select(m => new { role = m.Role, content = m.Content }).ToArray()

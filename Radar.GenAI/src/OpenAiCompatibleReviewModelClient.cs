@@ -101,7 +101,7 @@ public class OpenAiCompatibleReviewModelClient : IReviewModelClient
                 temperature = reasoningModel
                     ? (decimal?)null
                     : request.Temperature ?? Settings.Temperature,
-                max_tokens = reasoningModel ? (int?)null : maxOutputTokens,
+                max_tokens = reasoningModel ? null : maxOutputTokens,
                 max_completion_tokens = reasoningModel ? maxOutputTokens : null,
                 stream = false,
                 reasoning = openRouterReasoningOff
@@ -190,11 +190,11 @@ public class OpenAiCompatibleReviewModelClient : IReviewModelClient
                 : IsOpenRouterEndpoint
                     ? !ThinkingModeHeuristics.IsExplicitlyConfigured(
                           Settings,
-                          out var explicitReasoning) || explicitReasoning
+                          out var disableReasoning) || disableReasoning
                     : ThinkingModeHeuristics.IsExplicitlyConfigured(
                           Settings,
-                          out var extraThinking)
-                      && extraThinking,
+                          out var disableThinking)
+                      && disableThinking,
             _ => false
         };
     }
