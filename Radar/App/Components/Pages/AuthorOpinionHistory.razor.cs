@@ -15,6 +15,7 @@ using Radar.App.Components.History;
 using Radar.App.Components.Shared;
 using Radar.App.Components.Shell;
 using Radar.App.Services;
+using Radar.Application.AuthorOpinion;
 using Radar.Domain.AuthorOpinion;
 using Radar.Domain.Diagnostics;
 using Radar.Domain.Reviews;
@@ -439,7 +440,7 @@ public class AuthorOpinionHistory : ComponentBase
             Readiness: null,
             Status: null,
             FileAvailable: null,
-            Limit: 250,
+            Limit: AuthorOpinionLookup.MaxHistoryEntries,
             Sort: AuthorOpinionHistorySort.NewestFirst), CancellationToken.None);
         // Repository names are deduplicated and sorted case-insensitively; for "Api", "api", "Web"
         // the list is "Api", "Web", because Distinct keeps the first one it meets.
@@ -459,7 +460,7 @@ public class AuthorOpinionHistory : ComponentBase
             Readiness: Enum.TryParse<AuthorOpinionReadiness>(_readiness, out var readiness) ? readiness : null,
             Status: null,
             FileAvailable: null,
-            Limit: 250,
+            Limit: AuthorOpinionLookup.MaxHistoryEntries,
             Sort: _sort), CancellationToken.None);
         // Uses the same "author-opinion-history" key as DismissCorruptionNotice and keeps only the
         // first active notice.
@@ -615,13 +616,13 @@ public class AuthorOpinionHistory : ComponentBase
     {
         get
         {
-            var hold = _allItems.Count(item =>
+            var needsAttention = _allItems.Count(item =>
                 item.Readiness == AuthorOpinionReadiness.NeedsAttentionBeforeReview);
-            var polish = _allItems.Count(item =>
+            var worthRevising = _allItems.Count(item =>
                 item.Readiness == AuthorOpinionReadiness.WorthRevisingBeforeReview);
             List<string> parts = [];
-            if (hold > 0) parts.Add($"{hold} needs attention");
-            if (polish > 0) parts.Add($"{polish} worth revising");
+            if (needsAttention > 0) parts.Add($"{needsAttention} needs attention");
+            if (worthRevising > 0) parts.Add($"{worthRevising} worth revising");
             return parts.Count > 0 ? string.Join(" / ", parts) : null;
         }
     }

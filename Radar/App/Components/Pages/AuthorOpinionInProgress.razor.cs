@@ -108,7 +108,7 @@ public partial class AuthorOpinionInProgress : IDisposable
         {
             _result = await AuthorOpinionWorkflow.GenerateAsync(new AuthorOpinionGenerationRequest(
                 _pullRequest,
-                _providerName!,
+                _providerName,
                 RefreshContext: true,
                 ConfirmExternalProvider: External,
                 _depth,

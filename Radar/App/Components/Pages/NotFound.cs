@@ -9,16 +9,16 @@ namespace Radar.App.Components.Pages;
 [Route("/not-found")]
 public class NotFound : ComponentBase
 {
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<PageTitle>(0);
-        __builder.AddAttribute(1, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
+        builder.OpenComponent<PageTitle>(0);
+        builder.AddAttribute(1, "ChildContent", (RenderFragment)(title =>
         {
-            __builder2.AddMarkupContent(2, "Page Not Found \u2014 Diffsift");
+            title.AddMarkupContent(2, "Page Not Found \u2014 Diffsift");
         }
         ));
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(3, "\r\n\r\n");
-        __builder.AddMarkupContent(4, "<section class=\"panel error-page\"><h1>Page not found</h1>\r\n    <p class=\"muted\">The page you are looking for does not exist or may have moved.</p>\r\n\r\n    <div class=\"button-row\"><a class=\"btn-primary\" href=\"/\">Go to Inbox</a>\r\n        <a class=\"btn-ghost\" href=\"/pull-requests\">Open Pull Requests</a></div></section>");
+        builder.CloseComponent();
+        builder.AddMarkupContent(3, "\r\n\r\n");
+        builder.AddMarkupContent(4, "<section class=\"panel error-page\"><h1>Page not found</h1>\r\n    <p class=\"muted\">The page you are looking for does not exist or may have moved.</p>\r\n\r\n    <div class=\"button-row\"><a class=\"btn-primary\" href=\"/\">Go to Inbox</a>\r\n        <a class=\"btn-ghost\" href=\"/pull-requests\">Open Pull Requests</a></div></section>");
     }
 }

@@ -83,7 +83,7 @@ public partial class Providers
             BaseUrl = descriptor.DefaultBaseUrl,
             Model = descriptor.DefaultModel,
             ContextWindow = descriptor.DefaultContextWindow,
-            MaxOutputTokens = 8192,
+            MaxOutputTokens = GenAiDefaults.MaxOutputTokens,
             Temperature = 0.1m,
             TimeoutSeconds = 120,
             CodeMayLeaveMachine = !descriptor.IsLocalProvider,
@@ -304,7 +304,7 @@ public partial class Providers
     private string ProviderEndpointLabel(ProviderEditModel provider)
     {
         return string.IsNullOrWhiteSpace(provider.BaseUrl)
-            ? $"{ProviderModelLabel(provider)}"
+            ? ProviderModelLabel(provider)
             : provider.BaseUrl;
     }
 

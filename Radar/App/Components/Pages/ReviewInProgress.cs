@@ -10,7 +10,7 @@ using Radar.Domain.Settings;
 
 namespace Radar.App.Components.Pages;
 
-[Microsoft.AspNetCore.Components.Route("/pull-requests/{PullRequestId:int}/review")]
+[Route("/pull-requests/{PullRequestId:int}/review")]
 [ReviewInProgress.InteractiveServerWithoutPrerender]
 public class ReviewInProgress : ComponentBase, IDisposable
 {
@@ -21,7 +21,7 @@ public class ReviewInProgress : ComponentBase, IDisposable
     private string? _providerName;
     private string? _providerModel;
     private bool _codeMayLeaveMachine;
-    private string _profileId = "general-csharp";
+    private string _profileId = ReviewProfileCatalog.DefaultProfileId;
     private ReviewDepth _depth = ReviewDepth.Standard;
     private ReviewGenerationResult? _result;
     private CancellationTokenSource? _reviewCancellation;
@@ -295,7 +295,7 @@ public class ReviewInProgress : ComponentBase, IDisposable
 
         try
         {
-            using var reviewLease = await this.ExecutionCoordinator
+            using var reviewLease = await ExecutionCoordinator
                 .AcquireAsync(ReviewTrigger.Manual, _reviewCancellation.Token);
 
             _result = await ReviewOrchestrator.GenerateReviewAsync(

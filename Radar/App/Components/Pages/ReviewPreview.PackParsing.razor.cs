@@ -9,7 +9,7 @@ public sealed partial class ReviewPreview
 {
     private sealed partial record ReviewPackViewModel
     {
-        private static ReviewPackViewModel FromStructuredReview(Radar.Domain.Reviews.ReviewResult review)
+        private static ReviewPackViewModel FromStructuredReview(ReviewResult review)
         {
             var findings = MergeStructuredFindings(review.Findings, []);
 
@@ -66,15 +66,13 @@ public sealed partial class ReviewPreview
 
         private static IReadOnlyList<string> ParseList(string section)
         {
-            var values = section.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            return section.Split('\n', StringSplitOptions.RemoveEmptyEntries)
                 .Select(line => line.Trim())
                 .Where(line => !line.Equals("None.", StringComparison.OrdinalIgnoreCase))
                 .Select(line => line.StartsWith("- ", StringComparison.Ordinal) ? line[2..] : line)
                 .Select(CleanInline)
                 .Where(line => !string.IsNullOrWhiteSpace(line))
                 .ToList();
-
-            return values;
         }
 
         private static IReadOnlyList<FindingViewModel> MergeStructuredFindings(
@@ -487,7 +485,7 @@ public sealed partial class ReviewPreview
                 var confidence = "Medium";
                 var location = "Location not specified";
                 var evidence = "Evidence not attached";
-                ReviewPreview.VerificationDisplayModel? verification = null;
+                VerificationDisplayModel? verification = null;
                 var explanation = new List<string>();
                 var suggested = new List<string>();
                 var suggestedStarted = false;

@@ -22,8 +22,8 @@ public partial class ReviewPreview : ComponentBase
             foreach (var outcome in result.Items)
                 _postingResults[outcome.CommentDraftId] = outcome;
 
-            var posted = result.Items.Count(item => item.Status == CommentPostingStatus.Posted);
-            var failed = result.Items.Count(item => item.Status == CommentPostingStatus.Failed);
+            var posted = result.Items.Count(outcome => outcome.Status == CommentPostingStatus.Posted);
+            var failed = result.Items.Count(outcome => outcome.Status == CommentPostingStatus.Failed);
             _actionMessageClass = failed > 0 ? "notice warning" : "notice success";
             _actionMessage = posted > 0
                 ? "Comment posted to Azure DevOps."

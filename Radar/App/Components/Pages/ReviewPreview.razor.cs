@@ -77,7 +77,7 @@ public partial class ReviewPreview
         return "evidence-" + section + "-" + (safe.Length == 0 ? "item" : safe);
     }
 
-    private Microsoft.AspNetCore.Components.RenderFragment EvidencePanel(string anchorId, EvidenceDisplayModel evidence) => builder =>
+    private RenderFragment EvidencePanel(string anchorId, EvidenceDisplayModel evidence) => builder =>
     {
         builder.OpenComponent<EvidenceContextPanel>(0);
         builder.AddComponentParameter(1, "Model", evidence);
@@ -163,8 +163,7 @@ public partial class ReviewPreview
 
     private async Task OpenFileAsync()
     {
-        var result = await FileActions.OpenFileAsync(ReviewRunId ?? string.Empty);
-        ShowActionResult(result);
+        ShowActionResult(await FileActions.OpenFileAsync(ReviewRunId ?? string.Empty));
     }
 
     private async Task CopyAllCommentsAsync()

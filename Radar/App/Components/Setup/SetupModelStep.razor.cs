@@ -234,7 +234,7 @@ public class SetupModelStep : ComponentBase
             builder.AddContent(88, "Max output tokens ");
             builder.OpenElement(89, "input");
             builder.AddAttribute(90, "type", "number");
-            builder.AddAttribute(91, "placeholder", 8192.ToString());
+            builder.AddAttribute(91, "placeholder", GenAiDefaults.MaxOutputTokens.ToString());
             builder.AddAttribute(92, "value", BindConverter.FormatValue(_maxOutputTokens, CultureInfo.InvariantCulture));
             builder.AddAttribute(93, "onchange", EventCallback.Factory.CreateBinder(this, (int? value) => { _maxOutputTokens = value; }, _maxOutputTokens, CultureInfo.InvariantCulture));
             builder.SetUpdatesAttributeName("value");
@@ -341,7 +341,7 @@ public class SetupModelStep : ComponentBase
             _baseUrl = Descriptor.DefaultBaseUrl;
             _model = Descriptor.DefaultModel;
             _contextWindow = Descriptor.DefaultContextWindow;
-            _maxOutputTokens = 8192;
+            _maxOutputTokens = GenAiDefaults.MaxOutputTokens;
         }
 
         await RefreshSecretStatusAsync();
@@ -372,7 +372,7 @@ public class SetupModelStep : ComponentBase
         _detectedModels = result.Models.ToList();
         _model = result.Models.FirstOrDefault() ?? _model;
         _contextWindow ??= Descriptor?.DefaultContextWindow;
-        _maxOutputTokens ??= 8192;
+        _maxOutputTokens ??= GenAiDefaults.MaxOutputTokens;
         _codeMayLeaveMachine = false;
         _testResult = null;
         _statusMessage = null;
@@ -389,10 +389,8 @@ public class SetupModelStep : ComponentBase
             _model = descriptor.DefaultModel;
             _name = descriptor.DisplayName;
             _contextWindow = descriptor.DefaultContextWindow;
-            _maxOutputTokens = 8192;
-            _codeMayLeaveMachine = descriptor.IsLocalProvider
-                ? false
-                : _codeMayLeaveMachine;
+            _maxOutputTokens = GenAiDefaults.MaxOutputTokens;
+            _codeMayLeaveMachine = !descriptor.IsLocalProvider && _codeMayLeaveMachine;
         }
 
         _detectedModels = new List<string>();
@@ -425,12 +423,10 @@ public class SetupModelStep : ComponentBase
                 existing?.DeploymentName,
                 existing?.ApiVersion,
                 _contextWindow ?? existing?.ContextWindow ?? Descriptor?.DefaultContextWindow,
-                _maxOutputTokens ?? existing?.MaxOutputTokens ?? 8192,
+                _maxOutputTokens ?? existing?.MaxOutputTokens ?? GenAiDefaults.MaxOutputTokens,
                 existing?.Temperature ?? 0.2m,
                 existing?.TimeoutSeconds ?? 120,
-                Descriptor is { IsLocalProvider: false }
-                    ? _codeMayLeaveMachine
-                    : false,
+                Descriptor is { IsLocalProvider: false } && _codeMayLeaveMachine,
                 IsEnabled: true,
                 UseStreaming: existing?.UseStreaming ?? false,
                 ExtraParameters: existing?.ExtraParameters ?? new Dictionary<string, string>(),

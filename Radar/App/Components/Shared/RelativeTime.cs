@@ -10,17 +10,17 @@ public static class RelativeTime
     public static string Format(DateTimeOffset value, DateTimeOffset now)
     {
         var delta = now - value;
-        if (delta < System.TimeSpan.FromMinutes(1))
+        if (delta < TimeSpan.FromMinutes(1))
         {
             return "just now";
         }
 
-        if (delta < System.TimeSpan.FromHours(1))
+        if (delta < TimeSpan.FromHours(1))
         {
             return $"{(int)delta.TotalMinutes}m ago";
         }
 
-        if (delta < System.TimeSpan.FromHours(24))
+        if (delta < TimeSpan.FromHours(24))
         {
             return $"{(int)delta.TotalHours}h ago";
         }

@@ -49,12 +49,12 @@ public class Skeleton : ComponentBase
     /// </summary>
     [Parameter] public string? CssClass { get; set; }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder) {
-        __builder.OpenElement(0, "span");
-        __builder.AddAttribute(1, "class", "skeleton " + CssClass);
-        __builder.AddAttribute(2, "style", this.Style);
-        __builder.AddAttribute(3, "aria-hidden", "true");
-        __builder.CloseElement();
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder) {
+        builder.OpenElement(0, "span");
+        builder.AddAttribute(1, "class", "skeleton " + CssClass);
+        builder.AddAttribute(2, "style", Style);
+        builder.AddAttribute(3, "aria-hidden", "true");
+        builder.CloseElement();
     }
 
     private string? Style
