@@ -4,8 +4,6 @@
  */
 using System.Net.Http.Headers;
 using System.Text;
-using Radar.Domain.PullRequests;
-using Radar.Domain.Settings;
 
 namespace Radar.AzureDevOps;
 

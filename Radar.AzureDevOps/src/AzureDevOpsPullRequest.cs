@@ -1,7 +1,7 @@
 namespace Radar.AzureDevOps;
 
 /// <summary>
-/// Een pull request zoals Azure DevOps 'm teruggeeft.
+/// A pull request as Azure DevOps returns it.
 /// </summary>
 public sealed record AzureDevOpsPullRequest(
     string RepositoryId,

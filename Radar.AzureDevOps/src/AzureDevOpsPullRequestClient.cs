@@ -212,7 +212,7 @@ public sealed class AzureDevOpsPullRequestClient : IAzureDevOpsPullRequestClient
 
         var pairs = new List<string>
         {
-            "api-version=" + Uri.EscapeDataString("7.1")
+            "api-version=7.1"
         };
 
         if (query is not null)
@@ -254,13 +254,13 @@ public sealed class AzureDevOpsPullRequestClient : IAzureDevOpsPullRequestClient
     {
         return ex switch
         {
-            AzureDevOpsClientException client => new PullRequestRefreshError(
-                $"ADO-{(int)client.StatusCode}",
-                client.UserMessage,
-                client.TechnicalMessage,
-                client.IsAuthenticationError,
-                client.IsPermissionError,
-                client.StatusCode is HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable),
+            AzureDevOpsClientException clientException => new PullRequestRefreshError(
+                $"ADO-{(int)clientException.StatusCode}",
+                clientException.UserMessage,
+                clientException.TechnicalMessage,
+                clientException.IsAuthenticationError,
+                clientException.IsPermissionError,
+                clientException.StatusCode is HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable),
             HttpRequestException => new PullRequestRefreshError("ADO-NETWORK", "Diffsift could not reach Azure DevOps. Check the organisation URL and network connection.", ex.Message, isTransient: true),
             TimeoutException => new PullRequestRefreshError("ADO-TIMEOUT", "Azure DevOps request timed out. Try again or increase the timeout in Settings → Connections.", ex.Message, isTransient: true),
             TaskCanceledException => new PullRequestRefreshError("ADO-TIMEOUT", "Azure DevOps request timed out. Try again or increase the timeout in Settings → Connections.", ex.Message, isTransient: true),

@@ -1,7 +1,7 @@
 namespace Radar.AzureDevOps;
 
 /// <summary>
-/// Alles wat de fetcher nodig heeft voor het ophalen van PRs in meerdere repo's.
+/// Everything the fetcher needs to fetch PRs across several repositories.
 /// </summary>
 public sealed record AzureDevOpsPullRequestQuery(
     AzureDevOpsConnectionSettings Connection,

@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace Radar.AzureDevOps;
 
 // ------------------------------------------------------------------------
-// Models internes : miroirs JSON de l'API REST Azure DevOps. Non exportés.
+// Internal models: JSON mirrors of the Azure DevOps REST API. Not exported.
 // ------------------------------------------------------------------------
 internal sealed record ContentMetadataDto(
     [property: JsonPropertyName("contentType")] string? ContentType,
