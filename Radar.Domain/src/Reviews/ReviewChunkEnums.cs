@@ -1,5 +1,3 @@
-using Radar.Domain.Settings;
-
 namespace Radar.Domain.Reviews;
 
 public enum ReviewChunkPurpose

@@ -1,10 +1,12 @@
+using Radar.Domain.GenAI;
+
 namespace Radar.Domain.Reviews;
 
 public sealed record ReviewPlanningOptions(
     bool ForceMultiPass = false,
     int ReservedInstructionTokens = 1600,
-    int FallbackContextWindowTokens = 65536,
-    int DefaultMaxOutputTokens = 8192,
+    int FallbackContextWindowTokens = GenAiDefaults.FallbackContextWindow,
+    int DefaultMaxOutputTokens = GenAiDefaults.MaxOutputTokens,
     decimal SafetyMarginRatio = 0.15m);
 
 public sealed record ReviewChunkPlanningOptions(int? MaxSummaryPasses = null);

@@ -2,7 +2,6 @@ namespace Radar.Domain.Reviews;
 
 using System.Text.Json;
 using Radar.Domain.GenAI;
-using Radar.Domain.Reviews;
 
 public sealed record ReviewPromptBuildResult(
     bool IsSuccess,

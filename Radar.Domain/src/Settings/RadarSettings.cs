@@ -1,4 +1,5 @@
 using Radar.Domain.Comments;
+using Radar.Domain.GenAI;
 
 namespace Radar.Domain.Settings;
 
@@ -31,8 +32,8 @@ public static class RadarSettingsDefaults
                     Model: "mock-reviewer-v1",
                     DeploymentName: null,
                     ApiVersion: null,
-                    ContextWindow: 65_536,
-                    MaxOutputTokens: 8_192,
+                    ContextWindow: GenAiDefaults.LocalContextWindow,
+                    MaxOutputTokens: GenAiDefaults.MaxOutputTokens,
                     Temperature: 0.2m,
                     TimeoutSeconds: 120,
                     CodeMayLeaveMachine: false,
